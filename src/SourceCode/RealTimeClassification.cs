@@ -1,0 +1,363 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Linq;
+using System.IO;
+using System.Xml;
+using System.Xml.Linq;
+using XMLManager;
+using EPocalipse.IFilter;
+using System.Text;
+using DistributionServer;
+using System.Drawing.Imaging;
+using Tesseract;
+
+
+namespace RealTimeServer
+{
+    public partial class RealTimeClassification
+    {
+        public OCR ObjOCR;
+        List<string> OCRFileExtention;
+        bool m_bOCREnable;
+
+        public void ParsePPT(string strFileName, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, ref int[] iMatchCount, ref ErrorDetail ObjErrorDetails)
+        {
+            int z = 0;//starting page number
+            MemoryStream img = new MemoryStream();
+            try
+            {
+                StringBuilder text = new StringBuilder();
+                Stream fileStream = null;
+                ZipArchive zipFile = ZipFile.OpenRead(strFileName);
+                var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
+                foreach (ZipArchiveEntry entry in entries)
+                {
+                    z++;
+
+
+                    fileStream = entry.Open();
+                    var xmlReader = new XmlTextReader(fileStream);
+                    xmlReader.XmlResolver = null;
+                    var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
+                    var header = xmlDocument.Root.Value;
+                    var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
+                    var text6 = xmlDocument.Descendants(aNameSpace + "t")
+                      .Select(s => Environment.NewLine + s.Value);
+                    string text2 = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    ReadData(text2, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
+                    fileStream.Dispose();
+                    xmlReader.Dispose();
+                }
+
+                img.Dispose();
+                text.Clear();
+                text = null;
+                zipFile.Dispose();
+            }
+            catch (Exception ex)
+            {
+                ObjErrorDetails.bIsSuccess = false;
+                ObjErrorDetails.strErrorMessage = ex.Message;
+            }
+        }
+
+        private string ParseDataXl(FileInfo objFileInfo, string loc, ref ErrorDetail ObjErrorDetails)
+        {
+            string returntext = "";
+            string returntext2 = "";
+            string txt = objFileInfo.FullName;
+            ZipArchive zipFile = ZipFile.OpenRead(txt);
+            var entries = zipFile.Entries.Where(b => b.FullName.Contains("xl/worksheets") && b.FullName.EndsWith(".xml"));
+            try
+            {
+                foreach (ZipArchiveEntry entry in entries)
+                {
+
+                    Stream fileStream = entry.Open();
+                    var xmlReader = new XmlTextReader(fileStream);
+                    xmlReader.XmlResolver = null;
+                    var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
+                    var aNameSpace = xmlDocument.Root.Name.Namespace;
+                    var text6 = xmlDocument.Descendants(aNameSpace + "v")
+                      .Where(x => x.Parent.Attribute("t") == null) // skip cells that are strings, because they are stored seperately
+                      .Select(s => Environment.NewLine + s.Value);
+                    string text2 = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    returntext += " " + text2;
+
+
+                    fileStream.Dispose();
+                    xmlReader.Dispose();
+
+                }
+
+                zipFile.Dispose();
+                zipFile = ZipFile.OpenRead(txt);
+                entries = zipFile.Entries.Where(b => b.FullName == "xl/sharedStrings.xml");
+                if (entries.Count() == 1)
+                {
+                    Stream fileStream = entries.First().Open();
+                    var xmlReader = new XmlTextReader(fileStream);
+                    xmlReader.XmlResolver = null;
+                    var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
+                    var aNameSpace = xmlDocument.Root.Name.Namespace;
+                    var text6 = xmlDocument.Descendants(aNameSpace + "t")
+                      .Select(s => Environment.NewLine + s.Value);
+                    string text2 = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    returntext += " " + text2;
+                    fileStream.Dispose();
+                    xmlReader.Dispose();
+                }
+                if (m_bOCREnable == true)
+                {
+                    if (OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                    {
+                        DistributionServer.ErrorDetail objErrorDetails = new DistributionServer.ErrorDetail();
+                        List<System.IO.Stream> imageFileStreamToClassify = ObjOCR.GetImageFromCells(System.IO.File.OpenRead(objFileInfo.FullName));
+                        foreach (Stream imgStream in imageFileStreamToClassify)
+                        {
+                            returntext2 += Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
+                        }
+                        ObjErrorDetails.bIsSuccess = objErrorDetails.bIsSuccess;
+                        ObjErrorDetails.strErrorMessage = objErrorDetails.strErrorMessage;
+                    }
+                    if (!ObjErrorDetails.bIsSuccess)
+                    {
+                        if (returntext != "")
+                        {
+                            ObjErrorDetails.strErrorMessage = "One or more content failed, File is partially classified.";
+                        }
+                    }
+                }
+                returntext += Environment.NewLine + returntext2;
+            }
+            catch (Exception ex)
+            {
+                ObjErrorDetails.bIsSuccess = false;
+                ObjErrorDetails.strErrorMessage = ex.Message;
+            }
+            zipFile.Dispose();
+            return returntext;
+        }
+
+        private string ParseData(FileInfo objFileInfo, string loc, ref ErrorDetail ObjErrorDetails)
+        {
+            string fullFilePath = objFileInfo.FullName;
+            ZipArchive zipFile = ZipFile.OpenRead(fullFilePath);
+            var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides/slide1.xml"));
+
+            string returntext = "";
+            String returntext2 = "";
+
+
+            try
+            {
+                if (entries.Count() == 1)
+                {
+                    Stream fileStream = entries.First().Open();
+                    var xmlReader = new XmlTextReader(fileStream);
+                    xmlReader.XmlResolver = null;
+                    var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
+                    var aNameSpace = xmlDocument.Root.Name.Namespace;
+                    var text6 = xmlDocument.Descendants(aNameSpace + "p")
+                      .Select(s => Environment.NewLine + s.Value);
+                    returntext = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    fileStream.Dispose();
+                    xmlReader.Dispose();
+                }
+                if (m_bOCREnable == true)
+                {
+                    if (OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                    {
+                        DistributionServer.ErrorDetail objErrorDetails = new DistributionServer.ErrorDetail();
+                        List<System.IO.Stream> imageFileStreamToClassify = ObjOCR.GetImageFromWords(System.IO.File.OpenRead(objFileInfo.FullName));
+                        foreach (Stream imgStream in imageFileStreamToClassify)
+                        {
+                            returntext2 +=  Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
+                        }
+                        ObjErrorDetails.bIsSuccess = objErrorDetails.bIsSuccess;
+                        ObjErrorDetails.strErrorMessage = objErrorDetails.strErrorMessage;
+                    }
+                    if (!ObjErrorDetails.bIsSuccess)
+                    {
+                        if (returntext != "")
+                        {
+                            ObjErrorDetails.strErrorMessage = "One or more content failed, File is partially classified.";
+                        }
+                    }
+                }
+                returntext += Environment.NewLine + returntext2;
+
+            }
+            catch (Exception ex)
+            {
+                ObjErrorDetails.bIsSuccess = false;
+                ObjErrorDetails.strErrorMessage = ex.Message;
+            }
+
+            zipFile.Dispose();
+            return returntext;
+        }
+
+        private string ParseDataDocx(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
+        {
+            ZipArchive zipFile = ZipFile.OpenRead(filePath);
+            var xmlDocFile = zipFile.Entries.Where(b => b.FullName == "word/document.xml");
+
+            string returntext = "";
+            string returntext2 = "";
+            try
+            {
+                if (xmlDocFile.Count() == 1)
+                {
+                    Stream fileStream = xmlDocFile.First().Open();
+                    var xmlReader = new XmlTextReader(fileStream);
+                    xmlReader.XmlResolver = null;
+                    var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
+                    var aNameSpace = xmlDocument.Root.Name.Namespace;
+                    var text6 = xmlDocument.Descendants(aNameSpace + "t")
+                      .Select(s => Environment.NewLine + s.Value);
+                    returntext = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    fileStream.Dispose();
+                    xmlReader.Dispose();
+                }
+                if (m_bOCREnable == true)
+                {
+                }
+            }
+            catch (Exception ex)
+            {
+                ObjErrorDetails.bIsSuccess = false;
+                ObjErrorDetails.strErrorMessage = ex.Message;
+            }
+            zipFile.Dispose();
+            return returntext;
+        }
+
+        private string ParseDataOds(FileInfo objFileInfo, string loc, ref ErrorDetail ObjErrorDetails)
+        {
+            string fullFilePath = objFileInfo.FullName;
+            ZipArchive zipFile = ZipFile.OpenRead(fullFilePath);
+            var entries = zipFile.Entries.Where(b => b.FullName == "content.xml");
+
+            string returntext = "";
+            String returntext2 = "";
+
+            try
+            {
+                if (entries.Count() == 1)
+                {
+                    Stream fileStream = entries.First().Open();
+                    var xmlReader = new XmlTextReader(fileStream);
+                    xmlReader.XmlResolver = null;
+                    var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
+                    var aNameSpace = (XNamespace)@"urn:oasis:names:tc:opendocument:xmlns:text:1.0";
+                    var text6 = xmlDocument.Descendants(aNameSpace + "p")
+                      .Select(s => Environment.NewLine + s.Value);
+                    returntext = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    fileStream.Dispose();
+                    xmlReader.Dispose();
+                }
+                if (m_bOCREnable == true)
+                {
+                    if (OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                    {
+                        List<System.IO.Stream> imageFileStreamToClassify = ObjOCR.GetImageFromWords(System.IO.File.OpenRead(objFileInfo.FullName));
+                        DistributionServer.ErrorDetail objErrorDetails = new DistributionServer.ErrorDetail();
+                        foreach (Stream imgStream in imageFileStreamToClassify)
+                        {
+                            returntext2 += Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
+                        }
+                        ObjErrorDetails.bIsSuccess = objErrorDetails.bIsSuccess;
+                        ObjErrorDetails.strErrorMessage = objErrorDetails.strErrorMessage;
+                    }
+                    if (!ObjErrorDetails.bIsSuccess)
+                    {
+                        if (returntext != "")
+                        {
+                            ObjErrorDetails.strErrorMessage = "One or more content failed, File is partially classified.";
+                        }
+                    }
+                }
+                returntext += Environment.NewLine + returntext2;
+
+            }
+            catch (Exception ex)
+            {
+                ObjErrorDetails.bIsSuccess = false;
+                ObjErrorDetails.strErrorMessage = ex.Message;
+            }
+            zipFile.Dispose();
+            return returntext;
+        }
+        public string ParsePPT(FileInfo objFileInfo, ref ErrorDetail ObjErrorDetails)
+        {
+            int z = 0;//starting page number
+            MemoryStream img = new MemoryStream();
+
+            StringBuilder text = new StringBuilder();
+            Stream fileStream = null;
+            string StringForOCR = "", ReturnOCRClassifiedText = "";
+            string txt = objFileInfo.FullName;
+            try
+            {
+                ZipArchive zipFile = ZipFile.OpenRead(txt);
+                var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
+                foreach (ZipArchiveEntry entry in entries)
+                {
+                    z++;
+                    fileStream = entry.Open();
+                    var xmlReader = new XmlTextReader(fileStream);
+                    xmlReader.XmlResolver = null;
+                    var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
+                    var header = xmlDocument.Root.Value;
+                    var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
+                    var text6 = xmlDocument.Descendants(aNameSpace + "t")
+                      .Select(s => Environment.NewLine + s.Value);
+                    string text2 = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+
+                    StringForOCR += " " + text2;
+                    fileStream.Dispose();
+                    xmlReader.Dispose();
+                }
+
+                img.Dispose();
+                text.Clear();
+                text = null;
+                zipFile.Dispose();
+
+                if (m_bOCREnable == true)
+                {
+                    if (OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                    {
+                        DistributionServer.ErrorDetail objErrorDetails = new DistributionServer.ErrorDetail();
+                        List<System.IO.Stream> imageFileStreamToClassify = ObjOCR.GetImageFromSlides(System.IO.File.OpenRead(objFileInfo.FullName));
+
+                        foreach (Stream imgStreamTemp in imageFileStreamToClassify)
+                        {
+                            ReturnOCRClassifiedText += Environment.NewLine + ObjOCR.OCRTesseract(imgStreamTemp, ref objErrorDetails);
+                        }
+
+                        ObjErrorDetails.bIsSuccess = objErrorDetails.bIsSuccess;
+                        ObjErrorDetails.strErrorMessage = objErrorDetails.strErrorMessage;
+                    }
+                    if (!ObjErrorDetails.bIsSuccess)
+                    {
+                        if (StringForOCR != "")
+                        {
+                            ObjErrorDetails.strErrorMessage = "One or more content failed, File is partially classified.";
+                        }
+                    }
+                }
+                StringForOCR += Environment.NewLine + ReturnOCRClassifiedText;
+
+            }
+            catch (Exception ex)
+            {
+                ObjErrorDetails.bIsSuccess = false;
+                ObjErrorDetails.strErrorMessage = ex.Message;
+            }
+            return StringForOCR;
+        }
+    }
+}
