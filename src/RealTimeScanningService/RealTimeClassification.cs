@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using DAL;
 using System.Xml.Serialization;
 using System.Data;
 using System.IO.Compression;

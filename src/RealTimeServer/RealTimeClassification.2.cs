@@ -23,52 +23,15 @@ namespace RealTimeServer
             string strInsertResult;
             try
             {
-                string strInterimFileContent = string.Empty;
-                int iLocalFileCount = 0;
+                ClassificationLoopContext ObjContext = new ClassificationLoopContext { Classifier = this, ObjProfile = ObjProfile, IRegexProfileCollection = IRegexProfileCollection, IStringProfileCollection = IStringProfileCollection, ICaseStringProfileCollection = ICaseStringProfileCollection, FileServer = FileServer, ProfileID = ProfileID, bIsFirst = bIsFirst };
                 Parallel.ForEach(Files, new ParallelOptions { MaxDegreeOfParallelism = THREADCOUNT }, (objFileInfo, loopstate) =>
                 {
 
                     try
                     {
-                        if (checkNewOrModified(ObjProfile, objFileInfo, ObjProfile.strChecksum, bIsFirst, FileServer, ProfileID))
+                        if (checkNewOrModified(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum, bIsFirst, FileServer, ProfileID))
                         {
-                            iLocalFileCount++;
-                            string Data;
-                            if (!FileReader.FileIndentifier.FileExtensions.Contains(objFileInfo.ObjFileInfo.Extension.ToLower()))
-                            {
-                                Data = File.ReadAllText(objFileInfo.ObjFileInfo.FullName);
-                            }
-                            else
-                            {
-                                Data = Utility.Filereader.Read(objFileInfo.ObjFileInfo.FullName);
-                                if (Data == "-1")
-                                {
-                                    Data = RTC_ReadDataFromArchive(objFileInfo.ObjFileInfo.Extension, objFileInfo.ObjFileInfo.FullName, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection);
-                                }
-                            }
-
-
-                            if (!string.IsNullOrEmpty(Data))
-                            {
-                                DataToXmlString(objFileInfo.ObjFileInfo.FullName, ObjProfile, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref strInterimFileContent, Data, iLocalFileCount, FileServer, ProfileID);
-                            }
-                            else
-                            {
-                                InsertFailedData(objFileInfo.ObjFileInfo, "", bIsFirst, FileServer, ObjProfile, ProfileID, "");
-                            }
-
-                            PInvokeWin32Api.WriteAlternateStream(objFileInfo.ObjFileInfo.FullName, "DATE_SIZE", "<PCHK>" + ObjProfile.strChecksum + "</PCHK><DATE>" + objFileInfo.ObjFileInfo.LastWriteTime.ToString("MM") + "/" + objFileInfo.ObjFileInfo.LastWriteTime.ToString("dd") + "/" + objFileInfo.ObjFileInfo.LastWriteTime.ToString("yyyy") + " " + objFileInfo.ObjFileInfo.LastWriteTime.ToString("HH") + ":" + objFileInfo.ObjFileInfo.LastWriteTime.ToString("mm") + ":" + objFileInfo.ObjFileInfo.LastWriteTime.ToString("ss") + "</DATE><SIZE>" + objFileInfo.ObjFileInfo.Length.ToString() + "</SIZE>");
-
-
-                            if (iLocalFileCount >= 50)
-                            {
-                                UpdateRealTimeData();
-                                Data = null;
-                                strInsertResult = SqlHelper.CommitToFile(strInterimFileContent);
-                                iLocalFileCount = 0;
-                                strInterimFileContent = string.Empty;
-                                GC.Collect();
-                            }
+                            ObjContext.ClassifyFile(objFileInfo, loopstate);
                         }
                     }
                     catch (Exception ex)
@@ -94,11 +57,11 @@ namespace RealTimeServer
                     }
                 });
 
-                if (!string.IsNullOrEmpty(strInterimFileContent))
+                if (!string.IsNullOrEmpty(ObjContext.strInterimFileContent))
                 {
                     UpdateRealTimeData();
-                    strInsertResult = SqlHelper.CommitToFile(strInterimFileContent);
-                    strInterimFileContent = string.Empty;
+                    strInsertResult = SqlHelper.CommitToFile(ObjContext.strInterimFileContent);
+                    ObjContext.strInterimFileContent = string.Empty;
                     GC.Collect();
                 }
                 DeleteInsensitiveFile();
@@ -279,7 +242,7 @@ namespace RealTimeServer
                 strPath = WinSharePath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 WinSharePath = WinSharePath + "\\";
 
-                IEnumerable<WindowsClusterShareInfo> wscl = m_WinClusterShareInfo.Where(t => WinSharePath.Contains(t.SharedPath));
+                IEnumerable<WindowsClusterShareInfo> wscl = m_WinClusterShareInfo.Where(t => WinSharePath.Contains(t.SharePath));
                 if(wscl != null)
                 {
                     sLogicalPath = wscl.FirstOrDefault().LocalPath;

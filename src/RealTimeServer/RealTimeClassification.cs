@@ -10,7 +10,6 @@ namespace RealTimeServer
     using System.Text.RegularExpressions;
     using System.IO;
     using DataAccessLayer;
-    using DistributionServer.HelperClasses;
     using DistributionServer;
     using System.Reflection;
     using XMLManager;
@@ -18,8 +17,6 @@ namespace RealTimeServer
     using System.Runtime.InteropServices;
     using System.Security.Principal;
     using System.Collections;
-    using DistributionServer.Files;
-    using DistributionServer.Classes;
     using System.Drawing.Imaging;
     using System.Drawing;
     using System.Text.RegularExpressions;
@@ -200,7 +197,7 @@ namespace RealTimeServer
                     var WithOutEmpty = withoutDuplicates.Where(s => !string.IsNullOrWhiteSpace(s));
                     ObjProfile.FileMask.Masks.FileTypes = WithOutEmpty.ToList();
                     // Add Only Wild Card as Specific file
-                    m_IncludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(new Predicate<string>(FilterOnlyWildCard));
+                    m_IncludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(new Predicate<string>(CheckForWildCard));
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("*."))
@@ -221,7 +218,7 @@ namespace RealTimeServer
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
                     // Add Only Wild Card as Specific file
-                    m_ExcludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(new Predicate<string>(FilterOnlyWildCardExclude));
+                    m_ExcludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(new Predicate<string>(CheckForWildCard));
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("*."))
@@ -241,8 +238,8 @@ namespace RealTimeServer
                 }
                 List<string> SensitivePatternIds = new List<string>();
                 CommonTask TmpProcessUtility = new CommonTask();
-                byte[] Key1 = Convert.FromBase64String("<AES_KEY_BASE64>");
-                byte[] IV1 = Convert.FromBase64String("<AES_IV_BASE64>");
+                byte[] Key1 = Convert.FromBase64String("Dv8mjSw3JJw2WzEAI9JCLiVkFVyo/rYIWOg0h9Wj21s=");
+                byte[] IV1 = Convert.FromBase64String("6ASWtvIKdzsXN5p1XCDVSg==");
                 using (AesCryptoServiceProvider provider = new AesCryptoServiceProvider())
                 {
                     if (ObjProfile.Templates != null)
@@ -558,10 +555,10 @@ namespace RealTimeServer
                             }
                             if (!bIsShareWithDollar)
                             {
-                                if (LogonUser(UserNameWithDomain.Last(), Domain.TrimEnd('.'), m_IFSAShareInfo[Data].Password, LogonType.LOGON32_LOGON_NEW_CREDENTIALS, 0, out ReturnLogonUser) != 0)
+                                if (LogonUser(UserNameWithDomain.Last(), Domain.TrimEnd('.'), m_IFSAShareInfo[Data].Password, 9, 0, ref ReturnLogonUser) != 0)
                                 {
                                     m_wic = new WindowsIdentity(ReturnLogonUser).Impersonate();
-                                    ObjConnection.CheckOrCreateConnection(UserNameWithDomain.First(), UserNameWithDomain.Last(), m_IFSAShareInfo[Data].Password, m_IFSAShareInfo[Data].ServerIP, out userToken, sSharePath, out dwError, out objError);
+                                    ObjConnection.CheckOrCreateConnection(UserNameWithDomain.First(), UserNameWithDomain.Last(), m_IFSAShareInfo[Data].Password, m_IFSAShareInfo[Data].ServerIP, ref userToken, sSharePath, ref dwError, ref objError);
                                     if (dwError != 0)
                                     {
                                         if (dwError != 1219 && dwError != 71)
@@ -592,9 +589,9 @@ namespace RealTimeServer
                             {
                                 ErrorDetail objError1 = new ErrorDetail();
                                 // calling method for check if IP address or not of file server
-                                if (!ObjConnection.bIsIPAddress(m_IFSAShareInfo[Data].ServerIP, out objError1))
+                                if (!ObjConnection.bIsIPAddress(m_IFSAShareInfo[Data].ServerIP, ref objError1))
                                 {
-                                    m_IFSAShareInfo[Data].ServerIP = ObjConnection.GetIPorHost(m_IFSAShareInfo[Data].ServerIP, out objError1); // replace the sever name to server instance
+                                    m_IFSAShareInfo[Data].ServerIP = ObjConnection.GetIPorHost(m_IFSAShareInfo[Data].ServerIP, ref objError1); // replace the sever name to server instance
                                 }
 
                             }

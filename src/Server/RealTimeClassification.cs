@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using PageChunk;
 using System.IO.Compression;
 using RealTimeServer;
 using XMLManager;
@@ -40,9 +39,9 @@ namespace RealTimeServer
                     DistributionServer.Algorithm objAlgo = new DistributionServer.Algorithm();
                     DistributionServer.FalsePositive objFalsePositive = new DistributionServer.FalsePositive();
 
-                    MatchCollection[] mrMatches = IRegexProfileCollection.Select(o => Regex.Matches(Content, o.Value + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
-                    MatchCollection[] msMatches = IStringProfileCollection.Select(o => Regex.Matches(Content.ToLower().Replace("&#039;", "\'"), o.Value.ToLower() + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
-                    MatchCollection[] mscMatches = ICaseStringProfileCollection.Select(o => Regex.Matches(Content.Replace("&#039;", "\'"), o.Value + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
+                    MatchCollection[] mrMatches = IRegexProfileCollection.Select(o => Regex.Matches(Content, o.SearchFor + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
+                    MatchCollection[] msMatches = IStringProfileCollection.Select(o => Regex.Matches(Content.ToLower().Replace("&#039;", "\'"), o.SearchFor.ToLower() + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
+                    MatchCollection[] mscMatches = ICaseStringProfileCollection.Select(o => Regex.Matches(Content.Replace("&#039;", "\'"), o.SearchFor + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
                     bool bContinueLoop = false;
                     bool mbContinueLoop = false;
                     bool mscbContinueLoop = false;

@@ -17,10 +17,6 @@ namespace RealTimeServer
 {
     public partial class RealTimeClassification
     {
-        public OCR ObjOCR;
-        List<string> OCRFileExtention;
-        bool m_bOCREnable;
-
         public void ParsePPT(string strFileName, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, ref int[] iMatchCount, ref ErrorDetail ObjErrorDetails)
         {
             int z = 0;//starting page number

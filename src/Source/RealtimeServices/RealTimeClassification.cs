@@ -12,6 +12,7 @@ namespace RealTimeServer
     public partial class RealTimeClassification
     {
         private static Dictionary<string, string> UNCToLogicalPath;
+        private const int LOGON32_PROVIDER_DEFAULT = 0;
 
         [DllImport("advapi32.DLL", EntryPoint = "LogonUser", SetLastError = true)]
         public static extern int LogonUser(String lpszUsername, String lpszDomain, String lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);

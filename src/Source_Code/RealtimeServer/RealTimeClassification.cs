@@ -1,5 +1,3 @@
-using Logger;
-using DAL;
 using DistributionServer;
 using EPocalipse.IFilter;
 using System;
@@ -109,7 +107,7 @@ namespace RealTimeServer
                         {
                             if (fileInfo.Length > 0L)
                             {
-                                strContent = Classifier.ParseData(fileInfo, "word/document.xml", ref objErrorDetail);
+                                strContent = Classifier.ParseDataDocx(fileInfo.FullName, "word/document.xml", ref objErrorDetail);
                                 Classifier.ReadData(strContent, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref matchCounts, ref objErrorDetail);
                             }
                         }

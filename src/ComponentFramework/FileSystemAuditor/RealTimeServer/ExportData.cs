@@ -234,8 +234,8 @@ namespace RealTimeServer
                 List<String> Pattern_ProcessedTag = new List<string>();
 
                 CommonTask ObjCommonTask = new CommonTask();
-                byte[] m_KeyBytes = Convert.FromBase64String("<AES-KEY-BASE64>");
-                byte[] m_IVBytes = Convert.FromBase64String("<AES-IV-BASE64>");
+                byte[] m_KeyBytes = Convert.FromBase64String("Dv8mjSw3JJw2WzEAI9JCLiVkFVyo/rYIWOg0h9Wj21s=");
+                byte[] m_IVBytes = Convert.FromBase64String("6ASWtvIKdzsXN5p1XCDVSg==");
                 using (var aesAlg = new System.Security.Cryptography.AesCryptoServiceProvider())
                 {
 

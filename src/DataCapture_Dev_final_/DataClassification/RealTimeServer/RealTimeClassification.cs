@@ -5,7 +5,6 @@ using System.Security;
 using System.Runtime.InteropServices;
 using System.IO.Compression;
 using DataAccessLayer;
-using Ini;
 using XMLManager;
 
 namespace RealTimeServer
