@@ -41,7 +41,7 @@ namespace RealTimeServer
 
                     MatchCollection[] mrMatches = IRegexProfileCollection.Select(o => Regex.Matches(Content, o.SearchFor + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
                     MatchCollection[] msMatches = IStringProfileCollection.Select(o => Regex.Matches(Content.ToLower().Replace("&#039;", "\'"), o.SearchFor.ToLower() + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
-                    MatchCollection[] mscMatches = ICaseStringProfileCollection.Select(o => Regex.Matches(Content.Replace("&#039;", "\'"), o.SearchFor + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
+                    MatchCollection[] mscMatches = ICaseStringProfileCollection.Select(o => Regex.Matches(Content.Replace("&#039;", "\'"), o.SearchFor + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.Singleline)).ToArray();
                     bool bContinueLoop = false;
                     bool mbContinueLoop = false;
                     bool mscbContinueLoop = false;
