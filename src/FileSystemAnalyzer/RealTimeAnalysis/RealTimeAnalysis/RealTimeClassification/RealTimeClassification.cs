@@ -38,7 +38,7 @@ namespace RealTimeServer
         private SqlConnection m_FSASqlConnection = new SqlConnection();
         private DataTable m_FailedDataTable = new DataTable();
         private DataTable m_RealTimeDataTable = new DataTable();
-        private DataTable m_FailedSQLiteTOMainDBDataTable = new DataTable();
+        private DataTable m_FailedSQLiteTOMainDBDataTable = new DataTable("tblErrorInfo");
         private DataTable m_TempFailedDataTable = new DataTable();
         private bool[] bMatchCount = null;
         private bool m_bIsThreadRunning = true;
