@@ -5,6 +5,7 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build tests/RealTimeServer.Tests -c Release -nologo -v q
 dotnet build stubs/SqlServer -c Release -nologo -v q
+dotnet build examples/RealTimeHost -c Release -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 out=tests/RealTimeServer.Tests/bin/Release/net48
 set +e

@@ -15,7 +15,7 @@ public sealed class SqliteDatabase : IDisposable
     private static readonly string[] StatementKeywords = { "DECLARE", "SET", "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "DROP", "ALTER", "EXEC" };
     private readonly SqliteConnection m_Connection;
 
-    public SqliteDatabase(string filePath, string schemaFolder)
+    public SqliteDatabase(string filePath, string[] scriptFolders)
     {
         lock (CreateLock)
         {
@@ -30,8 +30,11 @@ public sealed class SqliteDatabase : IDisposable
             m_Connection.CreateFunction<string, string, bool?>("like", (pattern, value) => pattern == null || value == null ? null : Regex.IsMatch(value, LikeToRegex(pattern), Options));
             if (isNew)
             {
-                foreach (string script in Directory.GetFiles(schemaFolder, "*.sql").OrderBy(f => f, StringComparer.Ordinal))
-                    Execute(File.ReadAllText(script), new Dictionary<string, object>());
+                foreach (string folder in scriptFolders)
+                {
+                    foreach (string script in Directory.GetFiles(folder, "*.sql").OrderBy(f => f, StringComparer.Ordinal))
+                        Execute(File.ReadAllText(script), new Dictionary<string, object>());
+                }
             }
         }
     }

@@ -17,17 +17,21 @@ public sealed class TdsSession
     private readonly TcpClient m_Client;
     private readonly NetworkStream m_Stream;
     private readonly string m_DataFolder;
-    private readonly string m_SchemaFolder;
+    private readonly string m_Login;
+    private readonly string m_Password;
+    private readonly string[] m_ScriptFolders;
     private SqliteDatabase m_Database;
     private string m_BulkTable;
     private byte m_PacketId;
 
-    public TdsSession(TcpClient client, string dataFolder, string schemaFolder)
+    public TdsSession(TcpClient client, string dataFolder, string login, string password, string[] scriptFolders)
     {
+        m_Login = login;
+        m_Password = password;
+        m_ScriptFolders = scriptFolders;
         m_Client = client;
         m_Stream = client.GetStream();
         m_DataFolder = dataFolder;
-        m_SchemaFolder = schemaFolder;
     }
 
     public void Run()
@@ -138,10 +142,18 @@ public sealed class TdsSession
 
     private void Login(byte[] payload)
     {
+        string user = ReadLoginString(payload, 40);
+        byte[] password = Encoding.Unicode.GetBytes(ReadLoginString(payload, 44)).Select(b => (byte)(((b ^ 0xA5) << 4 | (b ^ 0xA5) >> 4) & 0xFF)).ToArray();
+        if (user != m_Login || Encoding.Unicode.GetString(password) != m_Password)
+        {
+            Console.WriteLine("login failed for " + user);
+            Respond(() => throw new SqlError(18456, "Login failed for user '" + user + "'."), false);
+            return;
+        }
         string database = ReadLoginString(payload, 68);
         if (database.Length == 0)
             database = "master";
-        m_Database = new SqliteDatabase(Path.Combine(m_DataFolder, database + ".sqlite"), m_SchemaFolder);
+        m_Database = new SqliteDatabase(Path.Combine(m_DataFolder, database + ".sqlite"), m_ScriptFolders);
         TdsWriter writer = new TdsWriter();
         EnvChange(writer, 1, w => w.BVarChar(database).BVarChar("master"));
         EnvChange(writer, 7, w => w.Byte(5).Bytes(Collation).Byte(0));

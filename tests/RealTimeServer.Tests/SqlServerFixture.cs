@@ -27,7 +27,7 @@ namespace RealTimeServer.Tests
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", string.Format("\"{0}/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll\" {1} \"{2}\" \"{0}/src/Sql\"", root, Port, Priv.NewFolder()));
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", string.Format("\"{0}/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll\" {1} \"{2}\" sa secret \"{0}/src/Sql\"", root, Port, Priv.NewFolder()));
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             m_Process = Process.Start(start);
