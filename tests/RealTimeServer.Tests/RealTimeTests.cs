@@ -14,19 +14,26 @@ namespace RealTimeServer.Tests
     /// The real-time loop, started on a thread and stopped as the agent service does.
     /// </summary>
     [Collection("sql")]
-    public class RealTimeTests
+    public class RealTimeTests : IDisposable
     {
         private readonly SqlServerFixture m_Sql;
         private readonly string m_Folder = Priv.NewFolder();
+        private readonly List<string> m_Servers = new List<string>();
 
         public RealTimeTests(SqlServerFixture sql)
         {
             m_Sql = sql;
         }
 
-        private static string NewServer(params string[] shares)
+        public void Dispose()
+        {
+            m_Servers.ForEach(server => Directory.Delete("/" + server, true));
+        }
+
+        private string NewServer(params string[] shares)
         {
             string server = "rts" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            m_Servers.Add(server);
             foreach (string share in shares)
                 Directory.CreateDirectory("/" + server + "/" + share);
             return server;
