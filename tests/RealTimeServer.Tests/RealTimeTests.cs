@@ -116,9 +116,11 @@ namespace RealTimeServer.Tests
             Event("FsaShare", 7, Time(0), "CR", share + "missing.txt");
             Event("FsaShare", 8, Time(0), "DL", share + "gone.txt");
             Event("FsaShare", 9, Time(0), "CR", share + "note.log");
+            Event("FsaShare", 10, Time(0), "RE", share + "draft.txt", share + "final.txt");
             foreach (string name in new[] { "old.txt", "b.txt", "x.tmp", "note.log", "gone.txt" })
                 Documents.Write("/" + server + "/rtc", name, "SSN 123-45-6789 ACME");
             Documents.Write("/" + server + "/rtc", "a.docx", "SSN 123-45-6789");
+            Documents.Write("/" + server + "/rtc", "final.txt", "ACME");
             Documents.Write("/" + server + "/rtc", "moved.csv", "id,card\n1,visa 4111 1111 1111 1111");
             Documents.Write("/" + server + "/other", "out.txt", "SSN 123-45-6789");
             RealTimeClassification classifier = Classifier(profile, "CentralShare");
@@ -128,7 +130,7 @@ namespace RealTimeServer.Tests
             Thread worker = Start(classifier, profile, new List<DatabaseInfo> { m_Sql.Database("FsaShare") }, new List<string> { server });
             try
             {
-                WaitFor(() => File.ReadAllText(stamp) == "9");
+                WaitFor(() => File.ReadAllText(stamp) == "10");
             }
             finally
             {
@@ -141,7 +143,7 @@ namespace RealTimeServer.Tests
             Assert.Contains("<n>Credit Card</n>", Tags(root + "moved.csv"));
             Assert.All(new[] { root + "old.txt", root + "x.tmp", root + "note.log", root + "gone.txt", "/" + server + "/other/out.txt" }, path => Assert.Equal("", Tags(path)));
             DataTable logs = m_Sql.Query("FsaShare", "SELECT Num, ContentStream FROM tblSysazoReportLogs WHERE ContentStream IS NOT NULL ORDER BY Num");
-            Assert.Equal(new[] { "2:US SSN", "3:US SSN<LEP_SEP>ACME", "4:Credit Card" }, logs.Rows.Cast<DataRow>().Select(row => row[0] + ":" + row[1]));
+            Assert.Equal(new[] { "2:US SSN", "3:US SSN<LEP_SEP>ACME", "4:Credit Card", "10:ACME" }, logs.Rows.Cast<DataRow>().Select(row => row[0] + ":" + row[1]));
             DataTable failed = m_Sql.Query("CentralShare", "SELECT FilePath FROM tblErrorInfo WHERE ErrorMessage = N'Selected file(s) could not be found.'");
             Assert.Equal(share + "missing.txt", failed.Rows.Cast<DataRow>().Single()["FilePath"]);
             Assert.False(File.Exists(stamp));
