@@ -31,7 +31,6 @@ namespace RealTimeServer.Tests
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             m_Process = Process.Start(start);
-            m_Process.OutputDataReceived += (sender, line) => { };
             m_Process.BeginOutputReadLine();
             for (int i = 0; ; i++)
             {
