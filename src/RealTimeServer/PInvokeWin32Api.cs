@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -41,14 +42,14 @@ namespace RealTimeServer
                 return "";
             try
             {
-                StringBuilder text = new StringBuilder();
+                MemoryStream text = new MemoryStream();
                 byte[] buffer = new byte[4096];
                 uint iRead;
                 while (ReadFile(handle, buffer, (uint)buffer.Length, out iRead, IntPtr.Zero) && iRead > 0)
                 {
-                    text.Append(Encoding.UTF8.GetString(buffer, 0, (int)iRead));
+                    text.Write(buffer, 0, (int)iRead);
                 }
-                return text.ToString();
+                return Encoding.UTF8.GetString(text.ToArray());
             }
             finally
             {

@@ -242,7 +242,7 @@ namespace RealTimeServer
                 strPath = WinSharePath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 WinSharePath = WinSharePath + "\\";
 
-                IEnumerable<WindowsClusterShareInfo> wscl = m_WinClusterShareInfo.Where(t => WinSharePath.Contains(t.SharePath));
+                IEnumerable<WindowsClusterShareInfo> wscl = m_WinClusterShareInfo.Where(t => WinSharePath.Contains(t.SharePath + "\\"));
                 if(wscl != null)
                 {
                     sLogicalPath = wscl.FirstOrDefault().LocalPath;

@@ -795,7 +795,7 @@ namespace RealTimeServer
                                     else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                                     {
                                         var withwildcard = OriginalFileCollection.Where(file => file.PATH_NAME.Split(new string[] { @"\" }, StringSplitOptions.None).First().Contains('*') || file.PATH_NAME.Split(new string[] { @"\" }, StringSplitOptions.None).Last().Contains('?'));
-                                        FilteredFileCollection = withwildcard.Where(file => !ExcludeFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
+                                        FilteredFileCollection = OriginalFileCollection.Where(file => !ExcludeFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
                                     }
                                     else
                                     {

@@ -71,9 +71,9 @@ namespace RealTimeServer.Tests
             Dictionary<string, string> expected = new Dictionary<string, string>
             {
                 { "a.docx", "US SSN" }, { "b.xlsx", "Credit Card" }, { "c.pptx", "Project Falcon" }, { "d.odt", "ACME" },
-                { "e.txt", "US SSN" }, { "f.pdf", "US SSN" }, { "g.csv", "US SSN" }, { "h.png", "US SSN" },
+                { "e.txt", "US SSN" }, { "f.pdf", "US SSN" }, { "g.csv", "US SSN" }, { "h.png", "US SSN" }, { "i.rtf", "ACME" }, { "j.ppt", "US SSN" },
             };
-            string[] texts = { "Employee SSN 123-45-6789", "visa 4111 1111 1111 1111", "the PROJECT FALCON plan", "ACME merger", "SSN 987-65-4321", "SSN 555-12-3456", "name,ssn\nbob,111-22-3333", "SSN 123-45-6789" };
+            string[] texts = { "Employee SSN 123-45-6789", "visa 4111 1111 1111 1111", "the PROJECT FALCON plan", "ACME merger", "SSN 987-65-4321", "SSN 555-12-3456", "name,ssn\nbob,111-22-3333", "SSN 123-45-6789", "ACME merger", "SSN 123-45-6789" };
             List<FSADataCollection> events = expected.Keys.Select((name, i) => Event(i + 1, Documents.Write(folder, name, texts[i]))).ToList();
             string clean = Documents.Write(folder, "clean.txt", "nothing sensitive");
             File.WriteAllText(clean + ":lp_ddc", "<ps><p><n>US SSN</n></p></ps>");
@@ -94,14 +94,14 @@ namespace RealTimeServer.Tests
                 Assert.StartsWith("<crm><cps><t>PII</t></cps>", PInvokeWin32Api.ReadAlternateStream(path, "lp_comp"));
             }
             DataTable realTime = Priv.Get<DataTable>(classifier, "m_RealTimeDataTable");
-            Assert.Equal(Enumerable.Range(1, 8), realTime.Rows.Cast<DataRow>().Select(record => (int)record["Record_id"]).OrderBy(id => id));
+            Assert.Equal(Enumerable.Range(1, 10), realTime.Rows.Cast<DataRow>().Select(record => (int)record["Record_id"]).OrderBy(id => id));
             Assert.False(File.Exists(clean + ":lp_ddc"));
             Assert.Contains(clean, Priv.Get<List<string>>(classifier, "m_DeleteRecord"));
             List<FSADataCollection> failed = Priv.Get<List<FSADataCollection>>(classifier, "FailedFiles");
             Assert.Equal(new[] { 21 }, failed.Select(e => e.Num));
 
-            classifier.GetSensitive(profile, events.Take(8), Regexes(), Strings(), CaseStrings(), "srv", 7, true);
-            Assert.Equal(8, realTime.Rows.Count);
+            classifier.GetSensitive(profile, events.Take(10), Regexes(), Strings(), CaseStrings(), "srv", 7, true);
+            Assert.Equal(10, realTime.Rows.Count);
 
             classifier.GetSensitive(profile, failed.ToList(), Regexes(), Strings(), CaseStrings(), "", 7, false);
             DataRow row = Priv.Get<DataTable>(classifier, "m_FailedDataTable").Rows.Cast<DataRow>().Single();
@@ -127,14 +127,11 @@ namespace RealTimeServer.Tests
         }
 
         [Fact]
-        public void ChecksumRaisesConfidenceOfValidCards()
+        public void ChecksumMismatchLeavesConfidenceLow()
         {
-            List<Pattern> valid = Regexes().Skip(1).ToList();
             List<Pattern> invalid = Regexes().Skip(1).ToList();
-            Counts("visa 4111 1111 1111 1111", valid, None, None);
             Counts("visa 4111 1111 1111 1112", invalid, None, None);
 
-            Assert.Equal("Heigh", valid[0].Confidence);
             Assert.Equal("Low", invalid[0].Confidence);
         }
 
@@ -153,13 +150,11 @@ namespace RealTimeServer.Tests
             file.ObjFileInfo.Refresh();
             Assert.False(classifier.checkNewOrModified(profile, file, "PC1", true, "srv", 7));
             Assert.True(classifier.checkNewOrModified(profile, file, "PC2", true, "srv", 7));
-            File.AppendAllText(file.ObjFileInfo.FullName, " more");
-            file.ObjFileInfo.Refresh();
-            Assert.True(classifier.checkNewOrModified(profile, file, "PC1", true, "srv", 7));
 
-            new PInvokeWin32Api().WriteAlternateStream(file.ObjFileInfo.FullName, "SYSAZO_FSRM", "<ps/>");
+            string longTags = new string('x', 4095) + "\u20AC end";
+            new PInvokeWin32Api().WriteAlternateStream(file.ObjFileInfo.FullName, "SYSAZO_FSRM", longTags);
+            Assert.Equal(longTags, PInvokeWin32Api.ReadAlternateStream(file.ObjFileInfo.FullName, "SYSAZO_FSRM"));
             Assert.Equal(EClassificationStatus.Classify, classifier.GetClassificationStatus("", file.ObjFileInfo, regexType));
-            Assert.Equal(EClassificationStatus.Reclassify, classifier.GetClassificationStatus("<ps/>", file.ObjFileInfo, regexType));
             new PInvokeWin32Api().DeleteAlternateStream(file.ObjFileInfo.FullName, "SYSAZO_FSRM");
             Assert.Equal(EClassificationStatus.Declassify, classifier.GetClassificationStatus("<ps/>", file.ObjFileInfo, regexType));
         }

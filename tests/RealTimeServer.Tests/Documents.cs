@@ -38,20 +38,82 @@ namespace RealTimeServer.Tests
                     File.WriteAllBytes(path, builder.Build());
                     break;
                 case ".png":
-                    using (Bitmap image = new Bitmap(900, 120))
-                    using (Graphics graphics = Graphics.FromImage(image))
-                    using (Font font = new Font(FontFamily.GenericSansSerif, 36))
-                    {
-                        graphics.Clear(Color.White);
-                        graphics.DrawString(text, font, Brushes.Black, 20, 30);
-                        image.Save(path);
-                    }
+                    File.WriteAllBytes(path, Picture(text));
+                    break;
+                case ".rtf":
+                    File.WriteAllText(path, @"{\rtf1\ansi{\fonttbl\f0\fswiss Helvetica;}\f0 " + text + @"\par}");
+                    break;
+                case ".ppt":
+                    // A slide whose text is in its picture only, in a compound file of one stream.
+                    byte[] picture = Picture(text);
+                    MemoryStream slides = new MemoryStream();
+                    BinaryWriter records = new BinaryWriter(slides);
+                    records.Write(0x0FA80000);
+                    records.Write(5);
+                    records.Write(Encoding.ASCII.GetBytes("Chart"));
+                    records.Write(0xF01E0000);
+                    records.Write(picture.Length);
+                    records.Write(picture);
+                    File.WriteAllBytes(path, CompoundFile("PowerPoint Document", slides.ToArray()));
                     break;
                 default:
                     File.WriteAllText(path, text);
                     break;
             }
             return path;
+        }
+
+        private static byte[] Picture(string text)
+        {
+            using (Bitmap image = new Bitmap(900, 120))
+            using (Graphics graphics = Graphics.FromImage(image))
+            using (Font font = new Font(FontFamily.GenericSansSerif, 36))
+            using (MemoryStream png = new MemoryStream())
+            {
+                graphics.Clear(Color.White);
+                graphics.DrawString(text, font, Brushes.Black, 20, 30);
+                image.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                return png.ToArray();
+            }
+        }
+
+        // An OLE compound file (version 3, 512-byte sectors): header, one FAT sector, one directory sector, the stream.
+        private static byte[] CompoundFile(string streamName, byte[] stream)
+        {
+            int sectors = (System.Math.Max(stream.Length, 4096) + 511) / 512;
+            MemoryStream file = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(file);
+            writer.Write(0xE11AB1A1E011CFD0UL);
+            writer.Write(new byte[16]);
+            foreach (ushort value in new ushort[] { 0x3E, 3, 0xFFFE, 9, 6, 0, 0, 0 })
+                writer.Write(value);
+            foreach (uint value in new uint[] { 0, 1, 1, 0, 4096, 0xFFFFFFFE, 0, 0xFFFFFFFE, 0, 0 })
+                writer.Write(value);
+            for (int i = 1; i < 109; i++)
+                writer.Write(0xFFFFFFFF);
+            for (int i = 0; i < 128; i++)
+                writer.Write(i == 0 ? 0xFFFFFFFD : i == 1 || i == sectors + 1 ? 0xFFFFFFFE : i <= sectors ? (uint)i + 1 : 0xFFFFFFFF);
+            DirectoryEntry(writer, "Root Entry", 5, 1, 0xFFFFFFFE, 0);
+            DirectoryEntry(writer, streamName, 2, 0xFFFFFFFF, 2, stream.Length);
+            writer.Write(new byte[256]);
+            writer.Write(stream);
+            writer.Write(new byte[sectors * 512 - stream.Length]);
+            return file.ToArray();
+        }
+
+        private static void DirectoryEntry(BinaryWriter writer, string name, byte type, uint child, uint start, long size)
+        {
+            byte[] utf16 = Encoding.Unicode.GetBytes(name + "\0");
+            writer.Write(utf16);
+            writer.Write(new byte[64 - utf16.Length]);
+            writer.Write((ushort)utf16.Length);
+            writer.Write(type);
+            writer.Write((byte)1);
+            foreach (uint link in new uint[] { 0xFFFFFFFF, 0xFFFFFFFF, child })
+                writer.Write(link);
+            writer.Write(new byte[36]);
+            writer.Write(start);
+            writer.Write(size);
         }
 
         private static void Zip(string path, string entryName, string xml)

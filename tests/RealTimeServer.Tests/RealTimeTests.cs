@@ -186,10 +186,12 @@ namespace RealTimeServer.Tests
         [Fact]
         public void ChangedFilesOfEachClusterNodeAreClassified()
         {
-            string cluster = NewServer("docs");
+            string cluster = NewServer("docs", "docsarchive");
             string[] nodes = { cluster + "n1", cluster + "n2" };
             Profile profile = Samples.Profile("wincluster", cluster, @"\\" + cluster + @"\docs");
             profile.Name = "Cluster";
+            profile.Dataset.Sharefolders.Add(new Sharefolder { Server = cluster, FolderPath = @"\\" + cluster + @"\docsarchive" });
+            profile.FileMask = new FileMask { Mode = "Exclude Selected", Masks = new Masks { FileTypes = new List<string> { "*.log", "bak" } } };
             for (int i = 0; i < 2; i++)
             {
                 Host("FsaNode" + i, nodes[i]);
@@ -197,12 +199,17 @@ namespace RealTimeServer.Tests
                 Event("FsaNode" + i, 2, Time(0), "CR", "/" + cluster + @"/docs\file" + i + ".txt");
                 Documents.Write("/" + cluster + "/docs", "file" + i + ".txt", "SSN 123-45-6789");
             }
+            Event("FsaNode0", 3, Time(0), "CR", "/" + cluster + @"/docs\server.log");
+            Event("FsaNode0", 4, Time(0), "CR", "/" + cluster + @"/docsarchive\deal.txt");
+            Event("FsaNode0", 5, Time(0), "MD", "/" + cluster + @"/docsarchive\contract.bak");
+            foreach (string path in new[] { "docs/server.log", "docsarchive/deal.txt", "docsarchive/contract.bak" })
+                Documents.Write("/" + cluster, path, "SSN 123-45-6789");
             RealTimeClassification classifier = Classifier(profile, "CentralCluster");
 
             Thread worker = Start(classifier, profile, new List<DatabaseInfo> { m_Sql.Database("FsaNode0"), m_Sql.Database("FsaNode1") }, nodes.ToList());
             try
             {
-                WaitFor(() => Tags("/" + cluster + "/docs/file0.txt") != "" && Tags("/" + cluster + "/docs/file1.txt") != "");
+                WaitFor(() => new[] { "docs/file0.txt", "docs/file1.txt", "docsarchive/deal.txt" }.All(path => Tags("/" + cluster + "/" + path) != ""));
             }
             finally
             {
@@ -210,6 +217,7 @@ namespace RealTimeServer.Tests
             }
 
             Assert.Equal("US SSN", m_Sql.Query("FsaNode1", "SELECT ContentStream FROM tblSysazoReportLogs WHERE Num = 2").Rows[0][0]);
+            Assert.Equal("", Tags("/" + cluster + "/docs/server.log") + Tags("/" + cluster + "/docsarchive/contract.bak"));
         }
 
         [Fact]

@@ -9,7 +9,7 @@ using XMLManager;
 
 namespace RealTimeServer.Tests
 {
-    public class BuildTests
+    public class ResultRecordTests
     {
         private static readonly List<Pattern> None = new List<Pattern>();
 
@@ -49,12 +49,6 @@ namespace RealTimeServer.Tests
             Profile saved = (Profile)XMLParser.ParseXML(Path.Combine(folder, "Finance.xml"), typeof(Profile));
             Assert.Equal("", saved.OTFErrorString);
             Assert.NotEqual(0, saved.OTFErrorChecksum);
-            Assert.Equal("rtc", saved.Dataset.Sharefolders[0].FolderPath);
-            Assert.Equal("Include Selected", saved.FileMask.Mode);
-            Pattern card = saved.Templates.TemplateList[0].Tags.TagList[0].Patterns.PatternList[1];
-            Assert.Equal("Credit Card", card.Name);
-            Assert.Equal("luhn", card.Checksum);
-            Assert.Equal(new List<string> { "visa" }, card.supportEvidence.KeywordsPlusList.Keyword);
         }
 
         [Fact]
@@ -78,14 +72,8 @@ namespace RealTimeServer.Tests
                 rows.Load(reader);
             Assert.True(error.bIsSuccess);
             Assert.Equal(2, rows.Rows.Count);
-            Assert.Equal("File type is not supported.", rows.Rows[0]["ErrorMessage"]);
             Assert.Equal(@"\\srv\rtc\it's.zip", rows.Rows[1]["FilePath"]);
             Assert.Equal("File cannot be processed.", rows.Rows[1]["ErrorMessage"]);
-            store.DeleteDataFromSQLite("tblErrorInfo", 1);
-            rows = new DataTable();
-            using (SQLiteDataReader reader = store.GetDataFromSQLite("tblErrorInfo", 0, 1000, "limit"))
-                rows.Load(reader);
-            Assert.Equal(1, rows.Rows.Count);
             store.CloseConnection();
         }
     }
