@@ -4,11 +4,14 @@
  * lacks; Mono's dllmap (RealTimeServer.dll.config) points those DLL names at this library.
  * - LogonUser succeeds and hands back the current uid as the token (Mono's WindowsIdentity takes it).
  * - A share \\server\share is the folder /server/share (where MONO_IOMAP maps it); the shares of a
- *   server are the folders directly under /server. No one holds a session or an open file here.
+ *   server are the folders directly under /server (a NULL server is this machine's host name). Its open
+ *   files are the files under /server that a process of this machine holds open (/proc/<pid>/fd), and
+ *   its sessions are the owners of those processes, each from the client \\127.0.0.1.
  * - A stream "file:name" is the plain file "file:name" beside the file.
  */
 #include <dirent.h>
 #include <fcntl.h>
+#include <pwd.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -118,14 +121,23 @@ typedef struct {
     WCHAR *passwd;
 } SHARE_INFO_2;
 
+/* The folder /server of a server; a NULL server is this machine, named by its host name. */
+static void server_folder(const WCHAR *server, char *folder, size_t size)
+{
+    char host[256] = "";
+    char *root = server ? to_local_path(server) : NULL;
+    if (!root)
+        gethostname(host, sizeof host);
+    snprintf(folder, size, "%s%s", root && root[0] == '/' ? "" : "/", root ? root : host);
+    free(root);
+}
+
 int NetShareEnum(const WCHAR *server, int level, void **buffer, int maxlen, int *read, int *total, int *resume)
 {
     *buffer = NULL;
     *read = *total = 0;
-    char *root = to_local_path(server);
     char folder[4096];
-    snprintf(folder, sizeof folder, "%s%s", root[0] == '/' ? "" : "/", root);
-    free(root);
+    server_folder(server, folder, sizeof folder);
     DIR *dir = opendir(folder);
     if (!dir)
         return ERROR_BAD_NETPATH;
@@ -166,17 +178,137 @@ int NetShareEnum(const WCHAR *server, int level, void **buffer, int maxlen, int 
     return NERR_Success;
 }
 
+typedef struct {
+    int permission;
+    char *path, *user;
+} OPEN_FILE;
+
+/* The regular files under the folder of a server that the processes of this machine hold open. */
+static int open_files(const WCHAR *server, OPEN_FILE **files)
+{
+    char folder[4096];
+    server_folder(server, folder, sizeof folder);
+    size_t prefix = strlen(folder);
+    int count = 0;
+    *files = NULL;
+    DIR *procs = opendir("/proc");
+    struct dirent *proc;
+    while (procs && (proc = readdir(procs))) {
+        char fds_path[300];
+        struct stat owner;
+        snprintf(fds_path, sizeof fds_path, "/proc/%s/fd", proc->d_name);
+        DIR *fds = proc->d_name[0] >= '1' && proc->d_name[0] <= '9' ? opendir(fds_path) : NULL;
+        struct dirent *fd;
+        while (fds && (fd = readdir(fds))) {
+            char link[600], target[4096], info[600], line[256];
+            struct stat st;
+            snprintf(link, sizeof link, "%s/%s", fds_path, fd->d_name);
+            ssize_t n = readlink(link, target, sizeof target - 1);
+            if (n <= (ssize_t)prefix || (target[n] = 0, strncmp(target, folder, prefix) != 0) || target[prefix] != '/'
+                || stat(target, &st) != 0 || !S_ISREG(st.st_mode) || stat(fds_path, &owner) != 0)
+                continue;
+            int flags = 0;
+            snprintf(info, sizeof info, "/proc/%s/fdinfo/%s", proc->d_name, fd->d_name);
+            FILE *fdinfo = fopen(info, "r");
+            while (fdinfo && fgets(line, sizeof line, fdinfo))
+                sscanf(line, "flags: %o", &flags);
+            if (fdinfo)
+                fclose(fdinfo);
+            struct passwd *account = getpwuid(owner.st_uid);
+            char uid[16];
+            snprintf(uid, sizeof uid, "%u", (unsigned)owner.st_uid);
+            *files = realloc(*files, (count + 1) * sizeof(OPEN_FILE));
+            (*files)[count].permission = (flags & O_ACCMODE) == O_RDWR ? 3 : (flags & O_ACCMODE) == O_WRONLY ? 2 : 1;
+            (*files)[count].path = strdup(target);
+            (*files)[count++].user = strdup(account ? account->pw_name : uid);
+        }
+        if (fds)
+            closedir(fds);
+    }
+    if (procs)
+        closedir(procs);
+    return count;
+}
+
+static void free_open_files(OPEN_FILE *files, int count)
+{
+    for (int i = 0; i < count; i++) {
+        free(files[i].path);
+        free(files[i].user);
+    }
+    free(files);
+}
+
+typedef struct {
+    WCHAR *cname, *username;
+    unsigned int num_opens, time, idle_time, user_flags;
+    WCHAR *cltype_name, *transport;
+} SESSION_INFO_502;
+
+#define SESSION_CLIENT "\\\\127.0.0.1"
+
 int NetSessionEnum(const WCHAR *server, const WCHAR *client, const WCHAR *user, int level, void **buffer, int maxlen, int *read, int *total, int *resume)
 {
-    *buffer = NULL;
-    *read = *total = 0;
+    OPEN_FILE *files;
+    int count = open_files(server, &files), users = 0, i, j;
+    const char **names = malloc((count + 1) * sizeof(char *));
+    unsigned int *opens = calloc(count + 1, sizeof(unsigned int));
+    size_t chars = 0;
+    for (i = 0; i < count; i++) {
+        for (j = 0; j < users && strcmp(names[j], files[i].user) != 0; j++)
+            ;
+        if (j == users) {
+            names[users++] = files[i].user;
+            chars += wide_length(SESSION_CLIENT) + wide_length(files[i].user) + 2;
+        }
+        opens[j]++;
+    }
+    SESSION_INFO_502 *sessions = calloc(1, users * sizeof(SESSION_INFO_502) + chars * sizeof(WCHAR));
+    WCHAR *text = (WCHAR *)(sessions + users);
+    for (i = 0; i < users; i++) {
+        sessions[i].cname = text;
+        text = put_wide(text, SESSION_CLIENT);
+        sessions[i].username = text;
+        text = put_wide(text, names[i]);
+        sessions[i].cltype_name = text;
+        text = put_wide(text, "");
+        sessions[i].transport = text;
+        text = put_wide(text, "");
+        sessions[i].num_opens = opens[i];
+    }
+    free(names);
+    free(opens);
+    free_open_files(files, count);
+    *buffer = sessions;
+    *read = *total = users;
     return NERR_Success;
 }
 
+typedef struct {
+    int id, permission, num_locks;
+    WCHAR *pathname, *username;
+} FILE_INFO_3;
+
 int NetFileEnum(const WCHAR *server, const WCHAR *basepath, const WCHAR *user, int level, void **buffer, int maxlen, int *read, int *total, void *resume)
 {
-    *buffer = NULL;
-    *read = *total = 0;
+    OPEN_FILE *files;
+    int count = open_files(server, &files), i;
+    size_t chars = 0;
+    for (i = 0; i < count; i++)
+        chars += wide_length(files[i].path) + wide_length(files[i].user);
+    FILE_INFO_3 *infos = calloc(1, count * sizeof(FILE_INFO_3) + chars * sizeof(WCHAR));
+    WCHAR *text = (WCHAR *)(infos + count);
+    for (i = 0; i < count; i++) {
+        infos[i].id = i + 1;
+        infos[i].permission = files[i].permission;
+        infos[i].pathname = text;
+        text = put_wide(text, files[i].path);
+        infos[i].username = text;
+        text = put_wide(text, files[i].user);
+    }
+    free_open_files(files, count);
+    *buffer = infos;
+    *read = *total = count;
     return NERR_Success;
 }
 

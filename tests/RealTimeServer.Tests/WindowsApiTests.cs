@@ -43,6 +43,11 @@ namespace RealTimeServer.Tests
             Directory.CreateDirectory("/" + server + "/docs");
             Directory.CreateDirectory("/" + server + "/hr");
             File.WriteAllText("/" + server + "/note.txt", "not a share");
+            // Sessions are those of this machine (NULL server), whose folder is its host name.
+            string host = "/" + Environment.MachineName;
+            bool bNewHost = !Directory.Exists(host);
+            string held = host + "/" + server + "/held.txt";
+            Directory.CreateDirectory(Path.GetDirectoryName(held));
             try
             {
                 var shares = GetNetShares.BuildNetShareEnumList(server).OrderBy(share => share.NetName).ToList();
@@ -50,12 +55,21 @@ namespace RealTimeServer.Tests
                 Assert.Equal(new[] { "docs", "hr" }, shares.Select(share => share.NetName));
                 Assert.Equal("/" + server + "/hr", shares[1].Path);
                 Assert.Empty(GetNetShares.BuildNetShareEnumList(server + "-none"));
-                Assert.Empty(GetNetShares.BuildNetSessionEnumList(server));
-                Assert.Empty(GetNetShares.BuildNetFileEnumList(server));
+                using (new FileStream(held, FileMode.Create, FileAccess.ReadWrite))
+                {
+                    GetNetShares.FILE_INFO_3 file = GetNetShares.BuildNetFileEnumList(Environment.MachineName).Single(open => open.fi3_pathname == held);
+                    Assert.Equal(Environment.UserName, file.fi3_username);
+                    Assert.Equal(3, file.fi3_permission);
+                    Assert.Empty(GetNetShares.BuildNetFileEnumList(server));
+                    GetNetShares.SESSION_INFO_502 session = GetNetShares.BuildNetSessionEnumList(server).Single(user => user.si502_username == Environment.UserName);
+                    Assert.Equal(@"\\127.0.0.1", session.si502_cname);
+                    Assert.Equal(1u, session.si502_num_opens);
+                }
             }
             finally
             {
                 Directory.Delete("/" + server, true);
+                Directory.Delete(bNewHost ? host : Path.GetDirectoryName(held), true);
             }
         }
     }

@@ -179,7 +179,7 @@ namespace RealTimeServer
             // If the call succeeds
             if ((res == (int)NET_API_STATUS.ERROR_MORE_DATA) || (res == (int)NET_API_STATUS.NERR_Success))
             {
-                int p = BufPtr.ToInt32();
+                long p = (long)BufPtr;
 
                 for (int i = 0; i < EntriesRead; i++)
                 {
@@ -213,7 +213,7 @@ namespace RealTimeServer
             {
                 for (int i = 0; i < entriesRead; i++)
                 {
-                    IntPtr current = new IntPtr(buffer.ToInt32() + (i * Marshal.SizeOf(fileinfo)));
+                    IntPtr current = new IntPtr((long)buffer + (i * Marshal.SizeOf(fileinfo)));
                     fileinfo = (FILE_INFO_3)Marshal.PtrToStructure(current, typeof(FILE_INFO_3));
                     // Add each one to the list that will be returned.
                     results.Add(fileinfo);
