@@ -425,11 +425,11 @@ namespace RealTimeServer
                             }
                             catch (Exception ex)
                             {
-                                if (ex.Message.Contains("Invalid object name 'tblSysazoReportLogs'."))
+                                if (ex.Message.Contains("Invalid object name 'tblSysazoReportLogs'.") && m_bIsThreadRunning)
                                 {
                                     WriteErrorLog("Exception in Get Top Record Id: " + ex.Message, "", m_LogFolderpath);
                                     Thread.Sleep(6000);
-                                    StartRealTimeServer(ObjProfile, p_FSADBInfo[0], ProfileID);
+                                    return StartRealTimeServer(ObjProfile, p_FSADBInfo[0], ProfileID);
                                 }
                                 m_bIsFSAMainSQLRunning = false;
                                 WriteErrorLog("Agent unable to connect to File Server database. : " + ex.Message, "", m_LogFolderpath);
@@ -445,9 +445,9 @@ namespace RealTimeServer
                                 string filePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                                 m_ProfileFolderpath = filePath.TrimEnd('\\') + @"\Profiles";
                             }
-                            if (System.IO.File.Exists(m_ProfileFolderpath + ObjFSAShareInfo.ClusterName + m_RecordStamp))
+                            if (System.IO.File.Exists(m_ProfileFolderpath + m_RecordStamp))
                             {
-                                var lines = System.IO.File.ReadAllText(m_ProfileFolderpath + ObjFSAShareInfo.ClusterName + m_RecordStamp).Trim();
+                                var lines = System.IO.File.ReadAllText(m_ProfileFolderpath + m_RecordStamp).Trim();
                                 var lineList = Regex.Split(lines, Environment.NewLine);
 
                                 for (int k = 0; k < lineList.Count(); k++)
@@ -459,7 +459,7 @@ namespace RealTimeServer
                                         {
                                             if (clustersharename == m_IFSAShareInfo[l].ClusterNodeIP + m_IFSAShareInfo[l].SharePath)
                                             {
-                                                m_IFSAShareInfo[l].RecordID = m_RecordId;
+                                                m_IFSAShareInfo[l].RecordID = Convert.ToInt32(Regex.Split(lineList[k], "<LEP_SEP>").First());
                                                 WriteErrorLog("ClusterNode and Share Name : " + clustersharename + "   New RecordID : " + m_IFSAShareInfo[l].RecordID, "", m_LogFolderpath);
 
                                                 break;
@@ -467,14 +467,14 @@ namespace RealTimeServer
                                         }
                                     }
                                 }
-                                var previousmaxrecordid = System.IO.File.ReadAllText(m_ProfileFolderpath + ObjFSAShareInfo.ClusterName + m_RecordStamp).Trim();
-                                m_RecordId = Convert.ToInt32(previousmaxrecordid);
-                                for (int l = 0; l < m_IFSAShareInfo.Count(); l++)
-                                {
-                                    m_IFSAShareInfo[l].RecordID = m_RecordId;
-                                    WriteErrorLog("New RecordID : " + m_IFSAShareInfo[l].RecordID, "", m_LogFolderpath);
+                                var previousmaxrecordid = System.IO.File.ReadAllText(m_ProfileFolderpath + m_RecordStamp).Trim();
+                                if (int.TryParse(previousmaxrecordid, out m_RecordId))
+                                    for (int l = 0; l < m_IFSAShareInfo.Count(); l++)
+                                    {
+                                        m_IFSAShareInfo[l].RecordID = m_RecordId;
+                                        WriteErrorLog("New RecordID : " + m_IFSAShareInfo[l].RecordID, "", m_LogFolderpath);
 
-                                }
+                                    }
 
 
                             }
@@ -569,6 +569,8 @@ namespace RealTimeServer
                                                 WriteErrorLog("Not able to communicate with " + sSharePath + " Error Code " + dwError.ToString(), "", m_LogFolderpath);
                                             }
                                             WriteErrorLog(m_IFSAShareInfo[Data].ServerIP + @"\" + sSharePath + "  Error Code : " + dwError.ToString() + objError.strErrorMessage, "", m_LogFolderpath);
+                                            m_wic.Undo();
+                                            NoOfPath++;
                                             continue;
                                         }
                                     }
@@ -787,15 +789,15 @@ namespace RealTimeServer
                                 {
                                     if (ObjProfile.FileMask.Mode == "Include Selected")
                                     {
-                                        var withwildcard = OriginalFileCollection.Where(file => file.PATH_NAME.Split(new string[] { @"\" }, StringSplitOptions.None).First().Contains('*') || file.PATH_NAME.Split(new string[] { @"\" }, StringSplitOptions.None).Last().Contains('?'));
+                                        var withwildcard = OriginalFileCollection.Where(file => m_IncludeWildCard.Contains(file.ObjFileInfo.Name, StringComparer.OrdinalIgnoreCase));
                                         var withoutwildcard = OriginalFileCollection.Where(file => IncludeFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
 
                                         FilteredFileCollection = withwildcard.Concat(withoutwildcard);
                                     }
                                     else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                                     {
-                                        var withwildcard = OriginalFileCollection.Where(file => file.PATH_NAME.Split(new string[] { @"\" }, StringSplitOptions.None).First().Contains('*') || file.PATH_NAME.Split(new string[] { @"\" }, StringSplitOptions.None).Last().Contains('?'));
-                                        FilteredFileCollection = OriginalFileCollection.Where(file => !ExcludeFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
+                                        var withwildcard = OriginalFileCollection.Where(file => m_ExcludeWildCard.Contains(file.ObjFileInfo.Name, StringComparer.OrdinalIgnoreCase));
+                                        FilteredFileCollection = OriginalFileCollection.Where(file => !ExcludeFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase)).Except(withwildcard);
                                     }
                                     else
                                     {
@@ -836,6 +838,7 @@ namespace RealTimeServer
                         catch (Exception ex)
                         {
                             WriteErrorLog(ex.Message, "", m_LogFolderpath);
+                            NoOfPath++;
                         }
 
                     }

@@ -42,11 +42,11 @@ namespace RealTimeServer
                     MatchCollection[] mrMatches = IRegexProfileCollection.Select(o => Regex.Matches(Content, o.SearchFor + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
                     MatchCollection[] msMatches = IStringProfileCollection.Select(o => Regex.Matches(Content.ToLower().Replace("&#039;", "\'"), o.SearchFor.ToLower() + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Singleline)).ToArray();
                     MatchCollection[] mscMatches = ICaseStringProfileCollection.Select(o => Regex.Matches(Content.Replace("&#039;", "\'"), o.SearchFor + "(?![^<]*>)", RegexOptions.Compiled | RegexOptions.Singleline)).ToArray();
-                    bool bContinueLoop = false;
                     bool mbContinueLoop = false;
                     bool mscbContinueLoop = false;
                     for (int iRegExcount = 0; iRegExcount < mrMatches.Count(); iRegExcount++)
                     {
+                        bool bContinueLoop = false;
                         int imatchCount = 0;
                         int imatch = 0;
                         int iRegMatch = mrMatches[iRegExcount].Count;
@@ -147,7 +147,7 @@ namespace RealTimeServer
                         }
                         if (!string.IsNullOrEmpty(IRegexProfileCollection[iRegExcount].Checksum))
                         {
-                            iRegExMatchCount[iRegExcount] = imatchCount;
+                            iRegExMatchCount[iRegExcount] = imatch;
                         }
                     }
                     for (int istringcount = 0; istringcount < msMatches.Count(); istringcount++)
@@ -192,7 +192,7 @@ namespace RealTimeServer
                                     }
                                 }
                             }
-                            if (msMatches[istringcount][inner].Success)
+                            if (msMatches[istringcount][inner].Success && (IStringProfileCollection[istringcount].supportEvidence == null || IStringProfileCollection[istringcount].supportEvidence.Enabled != 0))
                             {
                                 IStringProfileCollection[istringcount].Confidence = "Low";
                                 iStringMatchCount[istringcount] = 1;
@@ -242,7 +242,7 @@ namespace RealTimeServer
                                     }
                                 }
                             }
-                            if (mscMatches[ibstringcount][inner].Success)
+                            if (mscMatches[ibstringcount][inner].Success && (ICaseStringProfileCollection[ibstringcount].supportEvidence == null || ICaseStringProfileCollection[ibstringcount].supportEvidence.Enabled != 0))
                             {
                                 ICaseStringProfileCollection[ibstringcount].Confidence = "Low";
                                 iCaseStringMatchCount[ibstringcount] = 1;

@@ -154,7 +154,7 @@ namespace RealTimeServer
                     var xmlReader = new XmlTextReader(fileStream);
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
-                    var aNameSpace = xmlDocument.Root.Name.Namespace;
+                    var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
                     var text6 = xmlDocument.Descendants(aNameSpace + "p")
                       .Select(s => Environment.NewLine + s.Value);
                     returntext = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));

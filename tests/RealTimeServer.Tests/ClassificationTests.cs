@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 using XMLManager;
 
@@ -71,12 +72,13 @@ namespace RealTimeServer.Tests
             Dictionary<string, string> expected = new Dictionary<string, string>
             {
                 { "a.docx", "US SSN" }, { "b.xlsx", "Credit Card" }, { "c.pptx", "Project Falcon" }, { "d.odt", "ACME" },
-                { "e.txt", "US SSN" }, { "f.pdf", "US SSN" }, { "g.csv", "US SSN" }, { "h.png", "US SSN" }, { "i.rtf", "ACME" }, { "j.ppt", "US SSN" },
+                { "e&f.txt", "US SSN" }, { "f.pdf", "US SSN" }, { "g.csv", "US SSN" }, { "h.png", "US SSN" }, { "i.rtf", "ACME" }, { "j.ppt", "US SSN" },
             };
             string[] texts = { "Employee SSN 123-45-6789", "visa 4111 1111 1111 1111", "the PROJECT FALCON plan", "ACME merger", "SSN 987-65-4321", "SSN 555-12-3456", "name,ssn\nbob,111-22-3333", "SSN 123-45-6789", "ACME merger", "SSN 123-45-6789" };
             List<FSADataCollection> events = expected.Keys.Select((name, i) => Event(i + 1, Documents.Write(folder, name, texts[i]))).ToList();
             string clean = Documents.Write(folder, "clean.txt", "nothing sensitive");
-            File.WriteAllText(clean + ":lp_ddc", "<ps><p><n>US SSN</n></p></ps>");
+            File.WriteAllText(clean + ":lp_ddc", "<ps><p><n>US SSN</n><mv>10</mv></p></ps>");
+            File.WriteAllText(clean + ":lp_comp", "<crm><cps><t>PII</t></cps></crm>");
             events.Add(Event(20, clean));
             File.WriteAllText(Path.Combine(folder, "broken.docx"), "not a zip");
             events.Add(Event(21, Path.Combine(folder, "broken.docx")));
@@ -96,6 +98,10 @@ namespace RealTimeServer.Tests
             DataTable realTime = Priv.Get<DataTable>(classifier, "m_RealTimeDataTable");
             Assert.Equal(Enumerable.Range(1, 10), realTime.Rows.Cast<DataRow>().Select(record => (int)record["Record_id"]).OrderBy(id => id));
             Assert.False(File.Exists(clean + ":lp_ddc"));
+            Assert.False(File.Exists(clean + ":lp_comp"));
+            string waitingList = Path.Combine(Path.GetDirectoryName(typeof(RealTimeClassification).Assembly.Location), "DDCWaitingList.txt");
+            string ampersand = Path.Combine(folder, "e&f.txt");
+            Assert.Single(File.ReadAllLines(waitingList).Where(line => line.Contains(folder)).Select(line => XElement.Parse("<r>" + line + "</r>")), record => record.Descendants("fp").Single().Value == ampersand);
             Assert.Contains(clean, Priv.Get<List<string>>(classifier, "m_DeleteRecord"));
             List<FSADataCollection> failed = Priv.Get<List<FSADataCollection>>(classifier, "FailedFiles");
             Assert.Equal(new[] { 21 }, failed.Select(e => e.Num));
@@ -117,20 +123,24 @@ namespace RealTimeServer.Tests
         }
 
         [Fact]
-        public void SupportEvidenceDecidesCardMatches()
+        public void SupportEvidenceDecidesMatches()
         {
             List<Pattern> card = Regexes().Skip(1).ToList();
             Assert.Equal(new[] { 1 }, Counts("visa 4111 1111 1111 1111", card, None, None));
+            Assert.Equal(new[] { 1, 1 }, Counts("visa 4111 1111 1111 1111", card.Concat(Regexes().Skip(1)).ToList(), None, None));
             Assert.Equal(new[] { 1 }, Counts("4111 1111 1111 1111 exp 09/29", card, None, None));
             Assert.Equal(new[] { 0 }, Counts("visa" + new string('x', 40) + " 4111 1111 1111 1111", card, None, None));
             Assert.Equal(new[] { 0 }, Counts("visa sample 4111 1111 1111 1111", card, None, None));
+            List<Pattern> strings = Strings(), caseStrings = CaseStrings();
+            strings[0].supportEvidence = caseStrings[0].supportEvidence = card[0].supportEvidence;
+            Assert.Equal(new[] { 0, 0 }, Counts("project falcon ACME " + new string('x', 40) + " visa", None, strings, caseStrings));
         }
 
         [Fact]
         public void ChecksumMismatchLeavesConfidenceLow()
         {
             List<Pattern> invalid = Regexes().Skip(1).ToList();
-            Counts("visa 4111 1111 1111 1112", invalid, None, None);
+            Assert.Equal(new[] { 0 }, Counts("visa 4111 1111 1111 1112", invalid, None, None));
 
             Assert.Equal("Low", invalid[0].Confidence);
         }

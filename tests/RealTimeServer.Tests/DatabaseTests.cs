@@ -58,14 +58,20 @@ namespace RealTimeServer.Tests
             Directory.CreateDirectory(Path.Combine(folder, "SQLite"));
             store.CreateDataBase(Path.Combine(folder, "SQLite"), "Finance", ref error);
             store.BeginTransaction();
-            Priv.Call(classifier, "InsertRowInDataTable", "RTC", "agent1", @"\\srv\rtc\b.bin", "Access denied.", DateTime.Now, "", "srv", 7, 0, 0, "", "");
+            // More than two thousand rows wait in the store; the central database is down at the first try.
+            for (int i = 0; i < 2100; i++)
+                Priv.Call(classifier, "InsertRowInDataTable", "RTC", "agent1", @"\\srv\rtc\b" + i + ".bin", "Access denied.", DateTime.Now, "", "srv", 7, 0, 0, "", "");
             Assert.True((bool)Priv.Call(classifier, "InsertRowInSQLite", Priv.Get<DataTable>(classifier, "m_FailedDataTable")));
             Priv.Set(classifier, "m_DllFolderPath", folder);
             Priv.Set(classifier, "m_ProfileName", "Finance");
+            Priv.Set(classifier, "m_bIsCentralMainSQLRunning", false);
+            Assert.False((bool)Priv.Call(classifier, "InsertDataSQLiteToMainDB", 0, 1000));
+            Priv.Set(classifier, "m_bIsCentralMainSQLRunning", true);
             Assert.True((bool)Priv.Call(classifier, "InsertDataSQLiteToMainDB", 0, 1000));
 
             DataTable central = m_Sql.Query("CentralA", "SELECT FilePath, ErrorMessage, ProfileId, ErrorTime FROM tblErrorInfo ORDER BY FilePath");
-            Assert.Equal(new[] { @"\\srv\rtc\a.bin", @"\\srv\rtc\b.bin" }, central.Rows.Cast<DataRow>().Select(row => (string)row["FilePath"]));
+            Assert.Equal(2101, central.Rows.Cast<DataRow>().Select(row => (string)row["FilePath"]).Distinct().Count());
+            Assert.Equal(2101, central.Rows.Count);
             Assert.Equal("File type is not supported.", central.Rows[0]["ErrorMessage"]);
             Assert.Equal(7, central.Rows[1]["ProfileId"]);
             Assert.Equal(DateTime.Today, ((DateTime)central.Rows[1]["ErrorTime"]).Date);
@@ -98,14 +104,17 @@ namespace RealTimeServer.Tests
             string folder = Priv.NewFolder();
             m_Sql.Query("FsaC", "INSERT INTO tblSysazoReportLogs (Num, EVENT_INFO) VALUES (5, N'CR')");
             m_Sql.Query("FsaD", "ALTER TABLE tblSysazoReportLogs DROP COLUMN ContentStream; ALTER TABLE tblSysazoReportLogs DROP COLUMN RiskLevelStream; INSERT INTO SysazoSensitiveDataInformation (Record_id) VALUES (6)");
-            foreach (string database in new[] { "FsaC", "FsaD" })
+            // A failed update keeps the results in the cache folder, for the next update.
+            m_Sql.Query("FsaE", "ALTER TABLE tblSysazoReportLogs DROP COLUMN ContentStream; DROP TABLE SysazoSensitiveDataInformation");
+            foreach (string database in new[] { "FsaC", "FsaD", "FsaE" })
             {
                 RealTimeClassification classifier = Connected(folder, "CentralC");
+                classifier.m_CacheFolderPath = Path.Combine(folder, "cache");
                 Assert.True((bool)Priv.Call(classifier, "MakeSQLConnectionToFSADB", m_Sql.Database(database)));
                 Priv.Set(classifier, "m_bIsFSAMainSQLRunning", true);
                 Priv.Set(classifier, "m_bSensitiveColumnCSExist", Priv.Call(classifier, "CheckErrorColumnExistance", "tblSysazoReportLogs", "ContentStream"));
                 Priv.Set(classifier, "m_bSensitiveColumnRLSExist", Priv.Call(classifier, "CheckErrorColumnExistance", "tblSysazoReportLogs", "RiskLevelStream"));
-                Classify(classifier, database == "FsaC" ? 5 : 6, Documents.Write(folder, database + ".txt", "SSN 123-45-6789"));
+                Classify(classifier, database == "FsaC" ? 5 : database == "FsaD" ? 6 : 7, Documents.Write(folder, database + ".txt", "SSN 123-45-6789"));
             }
 
             DataTable log = m_Sql.Query("FsaC", "SELECT ContentStream, RiskLevelStream FROM tblSysazoReportLogs WHERE Num = 5");
@@ -115,6 +124,7 @@ namespace RealTimeServer.Tests
             Assert.Equal("US SSN", sensitive.Rows[0]["ContentStream"]);
             Assert.Equal("5", sensitive.Rows[0]["RiskLevelStream"]);
             Assert.Empty(m_Sql.Query("FsaC", "SELECT * FROM sys.tables WHERE name = N'TmpTable'").Rows);
+            Assert.StartsWith("7<LEP_RTC_SEP>US SSN<LEP_RTC_SEP>5", File.ReadAllText(Directory.GetFiles(Path.Combine(folder, "cache"), "*.rtc").Single()));
         }
     }
 }

@@ -126,10 +126,14 @@ namespace RealTimeServer.Tests
             RealTimeClassification classifier = Classifier(profile, "CentralShare");
             string stamp = Path.Combine(m_Folder, "Share_RecordStamp.txt");
             File.WriteAllText(stamp, "1");
+            // The auditor has not made its log table yet when the start asks for it.
+            m_Sql.Query("FsaShare", "ALTER TABLE tblSysazoReportLogs RENAME TO tblLateLogs");
 
             Thread worker = Start(classifier, profile, new List<DatabaseInfo> { m_Sql.Database("FsaShare") }, new List<string> { server });
             try
             {
+                Thread.Sleep(1000);
+                m_Sql.Query("FsaShare", "ALTER TABLE tblLateLogs RENAME TO tblSysazoReportLogs");
                 WaitFor(() => File.ReadAllText(stamp) == "10");
             }
             finally
@@ -147,6 +151,7 @@ namespace RealTimeServer.Tests
             DataTable failed = m_Sql.Query("CentralShare", "SELECT FilePath FROM tblErrorInfo WHERE ErrorMessage = N'Selected file(s) could not be found.'");
             Assert.Equal(share + "missing.txt", failed.Rows.Cast<DataRow>().Single()["FilePath"]);
             Assert.False(File.Exists(stamp));
+            Assert.Single(Priv.Get<List<FSAShareInfo>>(classifier, "m_IFSAShareInfo"));
         }
 
         [Fact]
@@ -191,7 +196,7 @@ namespace RealTimeServer.Tests
             Profile profile = Samples.Profile("wincluster", cluster, @"\\" + cluster + @"\docs");
             profile.Name = "Cluster";
             profile.Dataset.Sharefolders.Add(new Sharefolder { Server = cluster, FolderPath = @"\\" + cluster + @"\docsarchive" });
-            profile.FileMask = new FileMask { Mode = "Exclude Selected", Masks = new Masks { FileTypes = new List<string> { "*.log", "bak" } } };
+            profile.FileMask = new FileMask { Mode = "Exclude Selected", Masks = new Masks { FileTypes = new List<string> { "*.log", "bak", "draft#1.txt" } } };
             for (int i = 0; i < 2; i++)
             {
                 Host("FsaNode" + i, nodes[i]);
@@ -202,14 +207,17 @@ namespace RealTimeServer.Tests
             Event("FsaNode0", 3, Time(0), "CR", "/" + cluster + @"/docs\server.log");
             Event("FsaNode0", 4, Time(0), "CR", "/" + cluster + @"/docsarchive\deal.txt");
             Event("FsaNode0", 5, Time(0), "MD", "/" + cluster + @"/docsarchive\contract.bak");
-            foreach (string path in new[] { "docs/server.log", "docsarchive/deal.txt", "docsarchive/contract.bak" })
+            Event("FsaNode0", 6, Time(0), "CR", "/" + cluster + @"/docsarchive\draft#1.txt");
+            foreach (string path in new[] { "docs/server.log", "docsarchive/deal.txt", "docsarchive/contract.bak", "docsarchive/draft#1.txt" })
                 Documents.Write("/" + cluster, path, "SSN 123-45-6789");
             RealTimeClassification classifier = Classifier(profile, "CentralCluster");
+            // The loop's record stamp from before a restart: node 1 has read its docs events up to 2 already.
+            File.WriteAllText(Path.Combine(m_Folder, "Cluster_RecordStamp.txt"), "2<LEP_SEP>" + nodes[0] + @"\\" + cluster + @"\docs" + Environment.NewLine);
 
             Thread worker = Start(classifier, profile, new List<DatabaseInfo> { m_Sql.Database("FsaNode0"), m_Sql.Database("FsaNode1") }, nodes.ToList());
             try
             {
-                WaitFor(() => new[] { "docs/file0.txt", "docs/file1.txt", "docsarchive/deal.txt" }.All(path => Tags("/" + cluster + "/" + path) != ""));
+                WaitFor(() => new[] { "docs/file1.txt", "docsarchive/deal.txt" }.All(path => Tags("/" + cluster + "/" + path) != ""));
             }
             finally
             {
@@ -217,7 +225,61 @@ namespace RealTimeServer.Tests
             }
 
             Assert.Equal("US SSN", m_Sql.Query("FsaNode1", "SELECT ContentStream FROM tblSysazoReportLogs WHERE Num = 2").Rows[0][0]);
-            Assert.Equal("", Tags("/" + cluster + "/docs/server.log") + Tags("/" + cluster + "/docsarchive/contract.bak"));
+            Assert.Equal("", Tags("/" + cluster + "/docs/file0.txt") + Tags("/" + cluster + "/docs/server.log") + Tags("/" + cluster + "/docsarchive/contract.bak") + Tags("/" + cluster + "/docsarchive/draft#1.txt"));
+        }
+
+        [Fact]
+        public void IncludedFilesOfAClusterAreClassifiedByExtensionOrName()
+        {
+            string cluster = NewServer("docs");
+            Profile profile = Samples.Profile("wincluster", cluster, @"\\" + cluster + @"\docs");
+            profile.Name = "ClusterInclude";
+            profile.FileMask = new FileMask { Mode = "Include Selected", Masks = new Masks { FileTypes = new List<string> { "*.txt", "report#2.csv" } } };
+            Host("FsaInclude", cluster + "n1");
+            string[] names = { "a.txt", "report#2.csv", "other.csv" };
+            Event("FsaInclude", 1, Time(-1), "DL", "/" + cluster + @"/docs\old.txt");
+            for (int i = 0; i < names.Length; i++)
+            {
+                Event("FsaInclude", i + 2, Time(0), "CR", "/" + cluster + @"/docs\" + names[i]);
+                Documents.Write("/" + cluster + "/docs", names[i], "SSN 123-45-6789");
+            }
+            RealTimeClassification classifier = Classifier(profile, "CentralInclude");
+
+            Thread worker = Start(classifier, profile, new List<DatabaseInfo> { m_Sql.Database("FsaInclude") }, new List<string> { cluster + "n1" });
+            try
+            {
+                WaitFor(() => Tags("/" + cluster + "/docs/a.txt") != "" && Tags("/" + cluster + "/docs/report#2.csv") != "");
+            }
+            finally
+            {
+                Stop(classifier, worker);
+            }
+
+            Assert.Equal("", Tags("/" + cluster + "/docs/other.csv"));
+        }
+
+        [Fact]
+        public void AnUnreachableClusterShareIsTriedAgainAfterAMinute()
+        {
+            string cluster = NewServer();
+            Directory.CreateDirectory("/" + cluster);
+            Profile profile = Samples.Profile("wincluster", cluster, @"\\" + cluster + @"\docs");
+            profile.Name = "ClusterOffline";
+            RealTimeClassification classifier = Classifier(profile, "CentralClusterOffline");
+            string log = Path.Combine(m_Folder, "Logs", "RTCLogs_ClusterOffline.txt");
+            Func<int> tries = () => File.ReadAllLines(log).Count(line => line.Contains("Not able to communicate with docs"));
+
+            Thread worker = Start(classifier, profile, new List<DatabaseInfo> { m_Sql.Database("FsaClusterOffline") }, new List<string> { cluster + "n1" });
+            try
+            {
+                WaitFor(() => tries() > 0);
+                Thread.Sleep(3000);
+                Assert.Equal(1, tries());
+            }
+            finally
+            {
+                Stop(classifier, worker);
+            }
         }
 
         [Fact]
@@ -230,6 +292,7 @@ namespace RealTimeServer.Tests
             DatabaseInfo fsa = m_Sql.Database("FsaOffline");
             fsa.Password = Samples.Encrypt("wrong", Samples.PasswordKey, Samples.PasswordIV);
             string log = Path.Combine(m_Folder, "Logs", "RTCLogs_Offline.txt");
+            Assert.False(Classifier(profile, "CentralOffline").StartRealTimeServer(profile, new List<DatabaseInfo>(), new List<string> { server }, 7));
 
             Thread worker = Start(classifier, profile, new List<DatabaseInfo> { fsa }, new List<string> { server });
             try

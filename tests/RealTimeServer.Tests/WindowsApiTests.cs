@@ -43,7 +43,7 @@ namespace RealTimeServer.Tests
             Directory.CreateDirectory("/" + server + "/docs");
             Directory.CreateDirectory("/" + server + "/hr");
             File.WriteAllText("/" + server + "/note.txt", "not a share");
-            // Sessions are those of this machine (NULL server), whose folder is its host name.
+            // The open files and sessions of this machine are those under the folder of its host name.
             string host = "/" + Environment.MachineName;
             bool bNewHost = !Directory.Exists(host);
             string held = host + "/" + server + "/held.txt";
@@ -61,7 +61,8 @@ namespace RealTimeServer.Tests
                     Assert.Equal(Environment.UserName, file.fi3_username);
                     Assert.Equal(3, file.fi3_permission);
                     Assert.Empty(GetNetShares.BuildNetFileEnumList(server));
-                    GetNetShares.SESSION_INFO_502 session = GetNetShares.BuildNetSessionEnumList(server).Single(user => user.si502_username == Environment.UserName);
+                    Assert.Empty(GetNetShares.BuildNetSessionEnumList(server));
+                    GetNetShares.SESSION_INFO_502 session = GetNetShares.BuildNetSessionEnumList(Environment.MachineName).Single(user => user.si502_username == Environment.UserName);
                     Assert.Equal(@"\\127.0.0.1", session.si502_cname);
                     Assert.Equal(1u, session.si502_num_opens);
                 }

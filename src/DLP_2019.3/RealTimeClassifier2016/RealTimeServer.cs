@@ -32,7 +32,7 @@ namespace RealTimeServer
                     {
                         string sharePath = extractedSharedPaths.First().SharePath;
                         string logicalPath = extractedSharedPaths.First().LogicalPath;
-                        FilePath = FilePath.Replace(sharePath, logicalPath);
+                        FilePath = logicalPath + FilePath.Substring(sharePath.Length);
                         ErrorMessage = ErrorMessage.Replace(sharePath, logicalPath);
                     }
                 }
@@ -100,6 +100,7 @@ namespace RealTimeServer
                 SQLiteDataReader sqReader = ObjSQLiteHelper.GetDataFromSQLite("tblErrorInfo", Start, 1000, "limit");
                 if (sqReader.HasRows)
                 {
+                    m_FailedSQLiteTOMainDBDataTable.Clear();
                     m_FailedSQLiteTOMainDBDataTable.Load(sqReader);
                     int count = m_FailedSQLiteTOMainDBDataTable.Rows.Count;
                     if (count > 0)
@@ -107,7 +108,6 @@ namespace RealTimeServer
                         if (BulkErrorInfoInsertInMainDB(m_FailedSQLiteTOMainDBDataTable))
                         {
                             ObjSQLiteHelper.DeleteDataFromSQLite("tblErrorInfo", count);
-                            Start = Start + 1000;
                             InsertDataSQLiteToMainDB(Start, 1000);
                             IsDone = true;
                         }
@@ -182,7 +182,7 @@ namespace RealTimeServer
             bool isDelayCleared = false;
             try
             {
-                if ((DateTime.Now - dLastWriteTime).Minutes > iTimeIntervalInMin)
+                if ((DateTime.Now - dLastWriteTime).TotalMinutes > iTimeIntervalInMin)
                 {
                     isDelayCleared = true;
                     dLastWriteTime = DateTime.Now;

@@ -70,7 +70,11 @@ namespace RealTimeServer
                     bReturnValue = StartRealTimeServer(ObjProfile, p_FSADBInfo[0], ProfileID);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                WriteErrorLog("StartRealTimeServer Error: " + ex.Message, "", m_LogFolderpath);
+                bReturnValue = false;
+            }
 
             return bReturnValue;
         }

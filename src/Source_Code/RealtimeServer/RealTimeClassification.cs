@@ -407,14 +407,14 @@ namespace RealTimeServer
                             if (strTaggingXml.Length < 10)
                             {
                                 Classifier.m_DeleteRecord.Add(pathScope.strFileLogicalPath);
-                                Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "lp_ddc");
-                                Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "pi");
-                                Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "DATE_SIZE");
-                                Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "ct");
                                 if (PInvokeWin32Api.ReadAlternateStream(fileInfo.FullName, "lp_ddc").Contains("<mv>"))
                                 {
                                     Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "lp_comp");
                                 }
+                                Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "lp_ddc");
+                                Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "pi");
+                                Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "DATE_SIZE");
+                                Classifier.m_PInvokeWin32Api.DeleteAlternateStream(fileInfo.FullName, "ct");
                             }
                             else
                             {
@@ -456,7 +456,7 @@ namespace RealTimeServer
 
                                 string strClassifiedOn = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtNow.ToString("yyyy"), dtNow.ToString("MM"), dtNow.ToString("dd"), dtNow.ToString("HH"), dtNow.ToString("mm"), dtNow.ToString("ss"), dtNow.ToString("tt"));
                                 string strLastAccessed = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtLastAccessTime.ToString("yyyy"), dtLastAccessTime.ToString("MM"), dtLastAccessTime.ToString("dd"), dtLastAccessTime.ToString("HH"), dtLastAccessTime.ToString("mm"), dtLastAccessTime.ToString("ss"), dtLastAccessTime.ToString("tt"));
-                                string strPathInfo = string.Format("<ps><fp>{0}</fp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr>", pathScope.strFileLogicalPath, strClassifiedOn, strLastAccessed, FileServer, ProfileID);
+                                string strPathInfo = string.Format("<ps><fp>{0}</fp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr>", System.Security.SecurityElement.Escape(pathScope.strFileLogicalPath), strClassifiedOn, strLastAccessed, FileServer, ProfileID);
 
                                 for (int iTag = 0; iTag < tagDisplayNames.Count(); iTag++)
                                 {

@@ -423,11 +423,11 @@ namespace RealTimeServer
                         }
                         catch (Exception ex)
                         {
-                            if (ex.Message.Contains("Invalid object name 'tblSysazoReportLogs'."))
+                            if (ex.Message.Contains("Invalid object name 'tblSysazoReportLogs'.") && m_bIsThreadRunning)
                             {
                                 WriteErrorLog("Exception in Get Top Record Id: " + ex.Message, "", m_LogFolderpath, false);
                                 System.Threading.Thread.Sleep(6000);
-                                this.StartRealTimeServer(ObjProfile, m_FSADBInfo, ProfileID);
+                                return this.StartRealTimeServer(ObjProfile, m_FSADBInfo, ProfileID);
                             }
                             m_bIsFSAMainSQLRunning = false;
                             WriteErrorLog("Agent unable to connect to File Server database. : " + ex.Message, "", m_LogFolderpath, false);

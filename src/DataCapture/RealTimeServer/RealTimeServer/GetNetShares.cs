@@ -174,7 +174,7 @@ namespace RealTimeServer
             SESSION_INFO_502[] results1 = new SESSION_INFO_502[0];
 
             // Call the NetSessionEnum function.
-            res = NetSessionEnum(null, null, null, 502, out BufPtr, -1, ref EntriesRead, ref TotalEntries, ref resume_handle);
+            res = NetSessionEnum(server, null, null, 502, out BufPtr, -1, ref EntriesRead, ref TotalEntries, ref resume_handle);
             results1 = new SESSION_INFO_502[EntriesRead];
             // If the call succeeds
             if ((res == (int)NET_API_STATUS.ERROR_MORE_DATA) || (res == (int)NET_API_STATUS.NERR_Success))
@@ -194,7 +194,7 @@ namespace RealTimeServer
                 }
 
             }
-            Marshal.FreeHGlobal(BufPtr);
+            NetApiBufferFree(BufPtr);
 
             return results;
         }

@@ -56,7 +56,7 @@ namespace RealTimeServer
 
             if (LocalFile != null)
             {
-                string Physicalpath = WinSharePath.Replace(LocalFile.SharePath, LocalFile.LocalPath);
+                string Physicalpath = LocalFile.LocalPath + WinSharePath.Substring(LocalFile.SharePath.Length);
                 NetworkFolder FolderInfo = new NetworkFolder();
                 string Mtype = "SharePoint";
 

@@ -110,7 +110,6 @@ namespace RealTimeServer
                                 objbulk.DestinationTableName = "TmpTable";
                                 objbulk.WriteToServer(m_RealTimeDataTable);
                                 objbulk.Close();
-                                m_RealTimeDataTable.Clear();
                             }
 
                             cmd.CommandTimeout = 300;
@@ -119,6 +118,7 @@ namespace RealTimeServer
                             else
                                 cmd.CommandText = "UPDATE T SET T.ContentStream=Temp.ContentStream,T.RiskLevelStream=Temp.RiskLevelStream FROM SysazoSensitiveDataInformation T INNER JOIN TmpTable Temp ON T.Record_id = Temp.Record_id; DROP TABLE TmpTable;";
                             cmd.ExecuteNonQuery();
+                            m_RealTimeDataTable.Clear();
                         }
                         catch (Exception ex)
                         {
@@ -410,7 +410,7 @@ namespace RealTimeServer
 
         public bool MakeTempConnection(string ServerIP, string DomainNameWithUserName, string Password)
         {
-            bool bReturn = true;
+            bool bReturn = false;
             try
             {
                 WindowsIdentity originalIdentity = WindowsIdentity.GetCurrent();
@@ -433,6 +433,7 @@ namespace RealTimeServer
                 {
                     WindowsIdentity impersonatedUser = new WindowsIdentity(userHandle);
                     m_wic = impersonatedUser.Impersonate();
+                    bReturn = true;
                     objConnection.CheckOrCreateConnection(userNameSplit.First(), userNameSplit.Last(), Password, ServerIP, ref Drive, "", ref ret, ref objErrorDetail);
 
                     if (ret != 0)
@@ -510,24 +511,23 @@ namespace RealTimeServer
             string strContent = "";
             try
             {
-                System.Drawing.Bitmap image = new System.Drawing.Bitmap(FilePath);
-
+                using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(FilePath))
                 if (image.PixelFormat.ToString() == "8207")
                 {
                     using (System.Drawing.Bitmap img = new System.Drawing.Bitmap(FilePath))
                     using (System.Drawing.Bitmap clone = new Bitmap(img))
                     using (System.Drawing.Bitmap aux = clone.Clone(new Rectangle(0, 0, clone.Width, clone.Height), PixelFormat.Format32bppArgb))
                     {
-                        var engine = new Tesseract.TesseractEngine(TessDataPath, "eng", Tesseract.EngineMode.Default);
-                        var page = engine.Process(aux);
+                        using (var engine = new Tesseract.TesseractEngine(TessDataPath, "eng", Tesseract.EngineMode.Default))
+                        using (var page = engine.Process(aux))
                         strContent = page.GetText();
                     }
 
                 }
                 else
                 {
-                    var engine = new Tesseract.TesseractEngine(TessDataPath, "eng", Tesseract.EngineMode.Default);
-                    var page = engine.Process(image);
+                    using (var engine = new Tesseract.TesseractEngine(TessDataPath, "eng", Tesseract.EngineMode.Default))
+                    using (var page = engine.Process(image))
                     strContent = page.GetText();
                 }
             }
