@@ -261,19 +261,20 @@ namespace RealTimeServer.Tests
         [Fact]
         public void AnUnreachableClusterShareIsTriedAgainAfterAMinute()
         {
-            string cluster = NewServer();
-            Directory.CreateDirectory("/" + cluster);
-            Profile profile = Samples.Profile("wincluster", cluster, @"\\" + cluster + @"\docs");
+            // A share that this machine does not have, on a cluster name that resolves at once.
+            string share = "rts" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Profile profile = Samples.Profile("wincluster", "localhost", @"\\localhost\" + share);
             profile.Name = "ClusterOffline";
             RealTimeClassification classifier = Classifier(profile, "CentralClusterOffline");
             string log = Path.Combine(m_Folder, "Logs", "RTCLogs_ClusterOffline.txt");
-            Func<int> tries = () => File.ReadAllLines(log).Count(line => line.Contains("Not able to communicate with docs"));
+            Func<int> tries = () => File.ReadAllLines(log).Count(line => line.Contains("Not able to communicate with " + share));
 
-            Thread worker = Start(classifier, profile, new List<DatabaseInfo> { m_Sql.Database("FsaClusterOffline") }, new List<string> { cluster + "n1" });
+            Thread worker = Start(classifier, profile, new List<DatabaseInfo> { m_Sql.Database("FsaClusterOffline") }, new List<string> { "localhost" });
             try
             {
+                // Reporting the error in the profile takes 30 s each time; the next pass is a minute later.
                 WaitFor(() => tries() > 0);
-                Thread.Sleep(3000);
+                Thread.Sleep(40000);
                 Assert.Equal(1, tries());
             }
             finally
