@@ -140,24 +140,24 @@ namespace RealTimeServer
                 int iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName, strPassword1);
 
                 //If the Logon status code is 1219, then close the connection & again  add the user connction
-                if (iLogonstatus == 1219)
+                if (iLogonstatus == (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                 {
                     CloseConnection(strServerAddedbName, strShareFolderName);
                     iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName, strPassword1);
                 }
 
-                if (iLogonstatus != 0 && iLogonstatus != 1219)
+                if (iLogonstatus != 0 && iLogonstatus != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                 {
                     iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName1, strPassword1);
                 }
-                if (iLogonstatus != 0 && iLogonstatus != 1219)
+                if (iLogonstatus != 0 && iLogonstatus != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                 {
                     iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName2, strPassword1);
                 }
 
                 //Check user connection is success and also check the network file path is exist
                 bool direxist = false;
-                if (iLogonstatus == 0 || iLogonstatus == 1219)
+                if (iLogonstatus == 0 || iLogonstatus == (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                 {
                     if (Directory.Exists("\\\\" + strServerIp))
                     {
@@ -177,22 +177,22 @@ namespace RealTimeServer
                         // If older name or ip is different with new name or ip then try to connect from beginning
                         iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName, strPassword1);
 
-                        if (iLogonstatus == 1219)
+                        if (iLogonstatus == (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                         {
                             CloseConnection(strServerNameOrIp, strShareFolderName);
                             iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName, strPassword1);
                         }
 
-                        if (iLogonstatus != 0 && iLogonstatus != 1219)
+                        if (iLogonstatus != 0 && iLogonstatus != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                         {
                             iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName1, strPassword1);
                         }
-                        if (iLogonstatus != 0 && iLogonstatus != 1219)
+                        if (iLogonstatus != 0 && iLogonstatus != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                         {
                             iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName2, strPassword1);
                         }
 
-                        if (iLogonstatus == 0 || iLogonstatus == 1219)
+                        if (iLogonstatus == 0 || iLogonstatus == (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                         {
                             if (Directory.Exists("\\\\" + strServerOldNameOrIp))
                             {

@@ -174,7 +174,7 @@ namespace RealTimeServer
             SESSION_INFO_502[] results1 = new SESSION_INFO_502[0];
 
             // Call the NetSessionEnum function.
-            res = NetSessionEnum(server, null, null, 502, out BufPtr, -1, ref EntriesRead, ref TotalEntries, ref resume_handle);
+            res = NetSessionEnum(server, null, null, 502, out BufPtr, MAX_PREFERRED_LENGTH, ref EntriesRead, ref TotalEntries, ref resume_handle);
             results1 = new SESSION_INFO_502[EntriesRead];
             // If the call succeeds
             if ((res == (int)NET_API_STATUS.ERROR_MORE_DATA) || (res == (int)NET_API_STATUS.NERR_Success))
@@ -208,7 +208,7 @@ namespace RealTimeServer
             IntPtr buffer = IntPtr.Zero;
             FILE_INFO_3 fileinfo = new FILE_INFO_3();
 
-            int ret = NetFileEnum(server, null, null, 3, ref buffer, -1, out entriesRead, out totalEntries, IntPtr.Zero);
+            int ret = NetFileEnum(server, null, null, 3, ref buffer, MAX_PREFERRED_LENGTH, out entriesRead, out totalEntries, IntPtr.Zero);
             if (ret == (int)NET_API_STATUS.NERR_Success)
             {
                 for (int i = 0; i < entriesRead; i++)
@@ -239,7 +239,7 @@ namespace RealTimeServer
             do
             {
                 IntPtr bufPtr = IntPtr.Zero;
-                lret = NetShareEnum(server, 2, out bufPtr, -1, out entriesRead, out totalRead, ref resumeHandle);
+                lret = NetShareEnum(server, 2, out bufPtr, MAX_PREFERRED_LENGTH, out entriesRead, out totalRead, ref resumeHandle);
 
                 if (entriesRead > 0)
                 {
@@ -256,7 +256,7 @@ namespace RealTimeServer
                     }
                 }
                 NetApiBufferFree(bufPtr);
-            } while (lret == 234);
+            } while (lret == (int)NET_API_STATUS.ERROR_MORE_DATA);
             return results;
         }
 

@@ -429,7 +429,7 @@ namespace RealTimeServer
                 else
                     strDomain = userNameSplit.First();
 
-                if (LogonUser(userNameSplit.Last(), strDomain.TrimEnd('.'), Password, 9, 0, ref userHandle) != 0)
+                if (LogonUser(userNameSplit.Last(), strDomain.TrimEnd('.'), Password, 9, LOGON32_PROVIDER_DEFAULT, ref userHandle) != 0)
                 {
                     WindowsIdentity impersonatedUser = new WindowsIdentity(userHandle);
                     m_wic = impersonatedUser.Impersonate();
@@ -438,7 +438,7 @@ namespace RealTimeServer
 
                     if (ret != 0)
                     {
-                        if (ret == 1219)
+                        if (ret == (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                         {
                         }
                         else if (ret == 71)
