@@ -125,7 +125,6 @@ namespace RealTimeServer
             {
                 string strUserName1 = strUserName + "@" + strDomainName;
                 string strUserName2 = strDomainName + "\\" + strUserName;
-                string strPassword1 = strPassword;
 
                 //First try using Server Address Field Data
                 if (string.IsNullOrEmpty(strServerNameOrIp))
@@ -137,22 +136,22 @@ namespace RealTimeServer
                 string strServerOldNameOrIp = (strServerNameOrIp.TrimStart('\\').TrimEnd('\\') + "\\" + strShareFolderName.TrimStart('\\'));
 
                 //Add User Connection Using NetAdd Connection
-                int iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName, strPassword1);
+                int iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName, strPassword);
 
                 //If the Logon status code is 1219, then close the connection & again  add the user connction
                 if (iLogonstatus == (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                 {
                     CloseConnection(strServerAddedbName, strShareFolderName);
-                    iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName, strPassword1);
+                    iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName, strPassword);
                 }
 
                 if (iLogonstatus != 0 && iLogonstatus != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                 {
-                    iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName1, strPassword1);
+                    iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName1, strPassword);
                 }
                 if (iLogonstatus != 0 && iLogonstatus != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                 {
-                    iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName2, strPassword1);
+                    iLogonstatus = ConnectIPCWNetAddConnection3(strServerIp, strUserName2, strPassword);
                 }
 
                 //Check user connection is success and also check the network file path is exist
@@ -175,21 +174,21 @@ namespace RealTimeServer
                     if (iLogonstatus != 0 || !direxist)
                     {
                         // If older name or ip is different with new name or ip then try to connect from beginning
-                        iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName, strPassword1);
+                        iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName, strPassword);
 
                         if (iLogonstatus == (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                         {
                             CloseConnection(strServerNameOrIp, strShareFolderName);
-                            iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName, strPassword1);
+                            iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName, strPassword);
                         }
 
                         if (iLogonstatus != 0 && iLogonstatus != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                         {
-                            iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName1, strPassword1);
+                            iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName1, strPassword);
                         }
                         if (iLogonstatus != 0 && iLogonstatus != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
                         {
-                            iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName2, strPassword1);
+                            iLogonstatus = ConnectIPCWNetAddConnection3(strServerOldNameOrIp, strUserName2, strPassword);
                         }
 
                         if (iLogonstatus == 0 || iLogonstatus == (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT)
@@ -242,10 +241,10 @@ namespace RealTimeServer
                     strFileServerIPFilePath = strFileServerIP;
 
                 //Try to cancel the connecion with the file server
-                int iCancelConnectionSuccess = WNetCancelConnection2(strFileServerIPFilePath, 0, 1);
-                int iCancelConnectionSuccess1 = WNetCancelConnection2(strFileServerIPFilePath + @"\IPC$", 0, 1);
-                int iCancelConnectionSuccess2 = WNetCancelConnection2(strFileServerIPFilePath + Folderpath, 0, 1);
-                int iCancelConnectionSuccess3 = WNetCancelConnection2(strFileServerIPFilePath + Folderpath, 1, 1);
+                WNetCancelConnection2(strFileServerIPFilePath, 0, 1);
+                WNetCancelConnection2(strFileServerIPFilePath + @"\IPC$", 0, 1);
+                WNetCancelConnection2(strFileServerIPFilePath + Folderpath, 0, 1);
+                WNetCancelConnection2(strFileServerIPFilePath + Folderpath, 1, 1);
                 System.GC.SuppressFinalize(this);
                 Thread.Sleep(1000);
             }
@@ -329,7 +328,7 @@ namespace RealTimeServer
             bool bStatus = false;
             try
             {
-                IPAddress address = IPAddress.Parse(strHost);
+                IPAddress.Parse(strHost);
                 bStatus = true;
             }
             catch
@@ -385,9 +384,7 @@ namespace RealTimeServer
             NETRESOURCE resource = new NETRESOURCE();
             resource.dwType = RESOURCETYPE_ANY;
             resource.RemoteName = @"\\" + Hostname;
-            IntPtr ptrRes = IntPtr.Zero;
-            int result = WNetAddConnection3(ptrRes, ref resource, Password, UserName, 0);
-            return result;
+            return WNetAddConnection3(IntPtr.Zero, ref resource, Password, UserName, 0);
         }
         #endregion
     }

@@ -159,11 +159,7 @@ namespace RealTimeServer
 
         public static List<SESSION_INFO_502> BuildNetSessionEnumList(string server)
         {
-            #region Create SharePoint List
-
             List<SESSION_INFO_502> results = new List<SESSION_INFO_502>();
-
-            #endregion
 
             IntPtr BufPtr;
             int res = 0;
@@ -171,11 +167,8 @@ namespace RealTimeServer
             int TotalEntries = 0;
             int resume_handle = 0;
 
-            SESSION_INFO_502[] results1 = new SESSION_INFO_502[0];
-
             // Call the NetSessionEnum function.
             res = NetSessionEnum(server, null, null, 502, out BufPtr, MAX_PREFERRED_LENGTH, ref EntriesRead, ref TotalEntries, ref resume_handle);
-            results1 = new SESSION_INFO_502[EntriesRead];
             // If the call succeeds
             if ((res == (int)NET_API_STATUS.ERROR_MORE_DATA) || (res == (int)NET_API_STATUS.NERR_Success))
             {
@@ -186,10 +179,7 @@ namespace RealTimeServer
                     SESSION_INFO_502 stlocal =
                                (SESSION_INFO_502)Marshal.PtrToStructure(new System.IntPtr(p),
                            typeof(SESSION_INFO_502));
-                    results1[i] = stlocal;
                     p += Marshal.SizeOf(typeof(SESSION_INFO_502));
-
-                    // Assign the values from results1_Socket to the List
                     results.Add(stlocal);
                 }
 
@@ -245,9 +235,7 @@ namespace RealTimeServer
                 {
                     Type t = typeof(SHARE_INFO_2);
                     int offset = Marshal.SizeOf(t);
-                    long iter = (long)bufPtr;
-
-                    for (long i = 0, ofs = iter; i < entriesRead; i++, ofs += offset)
+                    for (long i = 0, ofs = (long)bufPtr; i < entriesRead; i++, ofs += offset)
                     {
                         IntPtr newBufPtr = new IntPtr(ofs);
                         SHARE_INFO_2 si = (SHARE_INFO_2)Marshal.PtrToStructure(newBufPtr, t);

@@ -153,9 +153,8 @@ namespace RealTimeServer
                 UNCToLogicalPath.Add(uncComponents[3], UNCtoLogicalPath);
                 return strPath;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string error = ex.Message;
                 return uncPath;
             }
         }
@@ -511,7 +510,7 @@ namespace RealTimeServer
                             .Where(x => x.Parent.Attribute("t") == null)
                             .Select(s => Environment.NewLine + s.Value);
 
-                        string LookedupData = string.Join(Environment.NewLine, sArr.Select(p => p.ToString()).ToArray());
+                        string LookedupData = string.Join(Environment.NewLine, sArr);
                         ReadData(LookedupData, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
                     }
                 }
@@ -535,7 +534,7 @@ namespace RealTimeServer
                         IEnumerable<string> sArr = sheetDoc.Descendants(ns + "t")
                             .Select(s => Environment.NewLine + s.Value);
 
-                        string LookedupData = string.Join(Environment.NewLine, sArr.Select(p => p.ToString()).ToArray());
+                        string LookedupData = string.Join(Environment.NewLine, sArr);
                         ReadData(LookedupData, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
                     }
                 }
@@ -568,7 +567,7 @@ namespace RealTimeServer
 
                         IEnumerable<string> sArr = sheetDoc.Descendants(ns + "t")
                             .Select(s => Environment.NewLine + s.Value);
-                        string LookedupData = string.Join(Environment.NewLine, sArr.Select(p => p.ToString()).ToArray());
+                        string LookedupData = string.Join(Environment.NewLine, sArr);
                         ReadData(LookedupData, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
                     }
                 }
@@ -602,7 +601,7 @@ namespace RealTimeServer
 
                         IEnumerable<string> sArr = sheetDoc.Descendants(ns + "t")
                             .Select(s => Environment.NewLine + s.Value);
-                        string LookedupData = string.Join(Environment.NewLine, sArr.Select(p => p.ToString()).ToArray());
+                        string LookedupData = string.Join(Environment.NewLine, sArr);
                         ReadData(LookedupData, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
                     }
                 }
@@ -636,7 +635,7 @@ namespace RealTimeServer
 
                         IEnumerable<string> sArr = sheetDoc.Descendants(ns + "p")
                             .Select(s => Environment.NewLine + s.Value);
-                        string LookedupData = string.Join(Environment.NewLine, sArr.Select(p => p.ToString()).ToArray());
+                        string LookedupData = string.Join(Environment.NewLine, sArr);
                         ReadData(LookedupData, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
                     }
                 }

@@ -23,14 +23,12 @@ namespace RealTimeServer
             if (LocalFile != null)
             {
                 NetworkFolder oFolder = new NetworkFolder();
-                string Mtype = "SharePoint";
-               
                 oFolder.DataAssetID = LocalFile.DataAssetID;
                 oFolder.DataAssetUID = LocalFile.DataAssetUID;
                 oFolder.RootFolderID = LocalFile.RootFolderID;
                 oFolder.RootFolderPath = LocalFile.SharePath ;
                 oFolder.RootFolderUID = LocalFile.FolderUID;
-                oFolder.FolderType = Mtype;
+                oFolder.FolderType = "SharePoint";
                 oFolder.DomainName = LocalFile.Domain;
                 oFolder.UserName = LocalFile.Username;
 
@@ -58,13 +56,12 @@ namespace RealTimeServer
             {
                 string Physicalpath = LocalFile.LocalPath + WinSharePath.Substring(LocalFile.SharePath.Length);
                 NetworkFolder FolderInfo = new NetworkFolder();
-                string Mtype = "SharePoint";
 
-                FolderInfo.DataAssetID = (int)oCluster.DataAssetID;
-                FolderInfo.DataAssetUID = (Guid)oCluster.DataAssetUID;
+                FolderInfo.DataAssetID = oCluster.DataAssetID;
+                FolderInfo.DataAssetUID = oCluster.DataAssetUID;
                 FolderInfo.RootFolderPath = Physicalpath;
                 FolderInfo.RootFolderUID = Guid.NewGuid();
-                FolderInfo.FolderType = Mtype;
+                FolderInfo.FolderType = "SharePoint";
                 FolderInfo.DomainName = oCluster.Domain;
                 FolderInfo.UserName = oCluster.InstanceUser;
                 FolderInfo.Password = oCluster.InstancePassword;

@@ -19,36 +19,26 @@ namespace RealTimeServer
     {
         public void ParsePPT(string strFileName, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, ref int[] iMatchCount, ref ErrorDetail ObjErrorDetails)
         {
-            int z = 0;//starting page number
-            MemoryStream img = new MemoryStream();
             try
             {
-                StringBuilder text = new StringBuilder();
                 Stream fileStream = null;
                 ZipArchive zipFile = ZipFile.OpenRead(strFileName);
                 var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
                 foreach (ZipArchiveEntry entry in entries)
                 {
-                    z++;
-
-
                     fileStream = entry.Open();
                     var xmlReader = new XmlTextReader(fileStream);
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
-                    var header = xmlDocument.Root.Value;
                     var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
                     var text6 = xmlDocument.Descendants(aNameSpace + "t")
                       .Select(s => Environment.NewLine + s.Value);
-                    string text2 = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    string text2 = string.Join(Environment.NewLine, text6);
                     ReadData(text2, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
 
-                img.Dispose();
-                text.Clear();
-                text = null;
                 zipFile.Dispose();
             }
             catch (Exception ex)
@@ -78,7 +68,7 @@ namespace RealTimeServer
                     var text6 = xmlDocument.Descendants(aNameSpace + "v")
                       .Where(x => x.Parent.Attribute("t") == null) // skip cells that are strings, because they are stored seperately
                       .Select(s => Environment.NewLine + s.Value);
-                    string text2 = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    string text2 = string.Join(Environment.NewLine, text6);
                     returntext += " " + text2;
 
 
@@ -99,7 +89,7 @@ namespace RealTimeServer
                     var aNameSpace = xmlDocument.Root.Name.Namespace;
                     var text6 = xmlDocument.Descendants(aNameSpace + "t")
                       .Select(s => Environment.NewLine + s.Value);
-                    string text2 = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    string text2 = string.Join(Environment.NewLine, text6);
                     returntext += " " + text2;
                     fileStream.Dispose();
                     xmlReader.Dispose();
@@ -157,7 +147,7 @@ namespace RealTimeServer
                     var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
                     var text6 = xmlDocument.Descendants(aNameSpace + "p")
                       .Select(s => Environment.NewLine + s.Value);
-                    returntext = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    returntext = string.Join(Environment.NewLine, text6);
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
@@ -201,7 +191,6 @@ namespace RealTimeServer
             var xmlDocFile = zipFile.Entries.Where(b => b.FullName == "word/document.xml");
 
             string returntext = "";
-            string returntext2 = "";
             try
             {
                 if (xmlDocFile.Count() == 1)
@@ -213,12 +202,9 @@ namespace RealTimeServer
                     var aNameSpace = xmlDocument.Root.Name.Namespace;
                     var text6 = xmlDocument.Descendants(aNameSpace + "t")
                       .Select(s => Environment.NewLine + s.Value);
-                    returntext = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    returntext = string.Join(Environment.NewLine, text6);
                     fileStream.Dispose();
                     xmlReader.Dispose();
-                }
-                if (m_bOCREnable == true)
-                {
                 }
             }
             catch (Exception ex)
@@ -250,7 +236,7 @@ namespace RealTimeServer
                     var aNameSpace = (XNamespace)@"urn:oasis:names:tc:opendocument:xmlns:text:1.0";
                     var text6 = xmlDocument.Descendants(aNameSpace + "p")
                       .Select(s => Environment.NewLine + s.Value);
-                    returntext = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    returntext = string.Join(Environment.NewLine, text6);
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
@@ -288,10 +274,7 @@ namespace RealTimeServer
         }
         public string ParsePPT(FileInfo objFileInfo, ref ErrorDetail ObjErrorDetails)
         {
-            int z = 0;//starting page number
-            MemoryStream img = new MemoryStream();
 
-            StringBuilder text = new StringBuilder();
             Stream fileStream = null;
             string StringForOCR = "", ReturnOCRClassifiedText = "";
             string txt = objFileInfo.FullName;
@@ -301,25 +284,20 @@ namespace RealTimeServer
                 var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
                 foreach (ZipArchiveEntry entry in entries)
                 {
-                    z++;
                     fileStream = entry.Open();
                     var xmlReader = new XmlTextReader(fileStream);
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
-                    var header = xmlDocument.Root.Value;
                     var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
                     var text6 = xmlDocument.Descendants(aNameSpace + "t")
                       .Select(s => Environment.NewLine + s.Value);
-                    string text2 = string.Join(Environment.NewLine, text6.ToArray().Select(p => p.ToString()));
+                    string text2 = string.Join(Environment.NewLine, text6);
 
                     StringForOCR += " " + text2;
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
 
-                img.Dispose();
-                text.Clear();
-                text = null;
                 zipFile.Dispose();
 
                 if (m_bOCREnable == true)

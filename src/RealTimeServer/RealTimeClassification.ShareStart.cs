@@ -25,13 +25,10 @@ namespace RealTimeServer
             {
                 m_DllFolderPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 TessDataPath = m_DllFolderPath + "\\tessdata";
-                List<string> m_SharedFolderPath = new List<string>();
                 List<string> IncludeFileExtention = new List<string>();
                 List<string> ExcludeFileExtention = new List<string>();
                 List<string> IncludeWildCard = new List<string>();
                 List<string> ExcludeWildCard = new List<string>();
-                List<string> m_FileExtention = new List<string>();
-                string WildCardString = "&?[]!-#*%";
                 List<Pattern> Numerical_Tags_pattern = new List<Pattern>();
                 List<Pattern> Disk_Tags_pattern = new List<Pattern>();
                 List<Pattern> Dict_Tags_pattern = new List<Pattern>();
@@ -46,7 +43,6 @@ namespace RealTimeServer
                 m_bSensitiveTableExist = false;
                 m_bSensitiveColumnCSExist = false;
                 m_bSensitiveColumnRLSExist = false;
-                m_FileExtention.Add(".db");
 
                 bool m_ReadCentralDBInfoFilePath = false;
                 bool m_MakeSQLConnectionCentralDB = false;
@@ -479,7 +475,6 @@ namespace RealTimeServer
 
                 WriteErrorLog("Number of Patterns : " + bMatchCount.Count().ToString(), "", m_LogFolderpath, false);
                 bool bSQLConnectionCheck = false;
-                WindowsIdentity m_WindowsID = WindowsIdentity.GetCurrent();
                 IntPtr handle = new IntPtr();
                 while (m_bIsThreadRunning)
                 {
@@ -644,7 +639,6 @@ namespace RealTimeServer
                             }
 
                             List<FSADataCollection> FileDataList = new List<FSADataCollection>();
-                            List<System.IO.FileInfo> FileInfoList = new List<System.IO.FileInfo>();
                             IEnumerable<FSADataCollection> DataList = null;
                             IEnumerable<FSADataCollection> CombinedDataList = null;
                             try
@@ -747,7 +741,6 @@ namespace RealTimeServer
                                             ObjFSADataCollection.LogicalPath = ObjFSADataCollection.PATH_NAME.Replace(m_IFSAShareInfo[FSA_Count].LogicalPath, m_IFSAShareInfo[FSA_Count].SharePath);
                                             ObjFSADataCollection.UNCPath = ObjFSADataCollection.PATH_NAME;
                                             ObjFSADataCollection.ObjFileInfo = new System.IO.FileInfo(ObjFSADataCollection.LogicalPath);
-                                            FileInfoList.Add(ObjFSADataCollection.ObjFileInfo);
 
                                             FileDataList.Add(ObjFSADataCollection);
                                         }

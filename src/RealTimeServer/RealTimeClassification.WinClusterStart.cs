@@ -19,7 +19,6 @@ namespace RealTimeServer
     using System.Collections;
     using System.Drawing.Imaging;
     using System.Drawing;
-    using System.Text.RegularExpressions;
     using Tesseract;
     using System.Management;
     using System.Data.SQLite;
@@ -58,15 +57,11 @@ namespace RealTimeServer
             {
                 m_DllFolderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 TessDataPath = m_DllFolderPath + @"\tessdata";
-                m_DllFolderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 List<string> m_IncludeWildCard = new List<string>();
                 List<string> m_ExcludeWildCard = new List<string>();
                 List<string> IncludeFileExtention = new List<string>();
                 List<string> ExcludeFileExtention = new List<string>();
-                List<string> m_sExtCollection = new List<string>();
-                List<string> SearchWildCards = new List<string>();
-                string WildCardString = @"&?[]!-#*%";
 
                 List<Pattern> RegularPatternCollection = new List<Pattern>();
                 List<Pattern> CaseSensitivePatternCollection = new List<Pattern>();
@@ -81,7 +76,6 @@ namespace RealTimeServer
                 m_bSensitiveTableExist = false;
                 m_bSensitiveColumnCSExist = false;
                 m_bSensitiveColumnRLSExist = false;
-                m_sExtCollection.Add(".db");
                 try
                 {
                     WriteErrorLog("Real Time Classification Start : ", "", m_LogFolderpath);
@@ -113,7 +107,7 @@ namespace RealTimeServer
                     var IsCentralInfoFound = ReadCentralDBInfo(m_DllFolderPath + @"\dbinfo.dat");
                     bool bIsConnectionSuccess = MakeSQLConnectionCentralDB(m_CentralDBInfo);
                     bool binfodata = CheckErrorTableExistance();
-                    if (IsCentralInfoFound && bIsConnectionSuccess != false && binfodata == true)
+                    if (IsCentralInfoFound && bIsConnectionSuccess && binfodata)
                     {
                         m_bIsCentralMainSQLRunning = true;
                     }
@@ -161,7 +155,7 @@ namespace RealTimeServer
 
                 if (m_bSQLiteToMainDB)
                 {
-                    tSQLiteToMainDB = new Thread(new ThreadStart(SQLiteToMainDB));
+                    tSQLiteToMainDB = new Thread(SQLiteToMainDB);
                     tSQLiteToMainDB.Start();
                     WriteErrorLog("tSQLiteToMainDB : " + tSQLiteToMainDB.IsBackground.ToString(), "", m_LogFolderpath);
                     WriteErrorLog("tSQLiteToMainDB.Start() : ", "", m_LogFolderpath);
@@ -192,12 +186,9 @@ namespace RealTimeServer
                 WriteErrorLog("File Size in Byte : " + iFileSizeLimit.ToString(), "", m_LogFolderpath);
                 if (ObjProfile.FileMask.Mode == "Include Selected")
                 {
-                    System.Collections.Generic.List<string> test = ObjProfile.FileMask.Masks.FileTypes;
-                    var withoutDuplicates = test.Distinct();
-                    var WithOutEmpty = withoutDuplicates.Where(s => !string.IsNullOrWhiteSpace(s));
-                    ObjProfile.FileMask.Masks.FileTypes = WithOutEmpty.ToList();
+                    ObjProfile.FileMask.Masks.FileTypes = ObjProfile.FileMask.Masks.FileTypes.Distinct().Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
                     // Add Only Wild Card as Specific file
-                    m_IncludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(new Predicate<string>(CheckForWildCard));
+                    m_IncludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(CheckForWildCard);
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("*."))
@@ -218,7 +209,7 @@ namespace RealTimeServer
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
                     // Add Only Wild Card as Specific file
-                    m_ExcludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(new Predicate<string>(CheckForWildCard));
+                    m_ExcludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(CheckForWildCard);
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("*."))
@@ -321,7 +312,6 @@ namespace RealTimeServer
                     }
                 }
 
-                bool _dataavail = false;
                 string password = SysazoDDCPro.SysazoEncryption.DecryptString(ObjProfile.Dataset.Password);
 
                 if (m_ComponentType == "wincluster")
@@ -331,7 +321,7 @@ namespace RealTimeServer
                     // To Impersonate User for Increase the Connection 
                     if (m_WinClusterShareInfo.Count() == 0)
                     {
-                        bool bIsSuccess = MakeTempConnection(ObjProfile.Dataset.Sharefolders[0].Server
+                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[0].Server
                             , ObjProfile.Dataset.Username, password);
                         GetWinClusterShareInfo(ObjProfile.Dataset.Sharefolders[0].Server);
                     }
@@ -406,7 +396,6 @@ namespace RealTimeServer
                                         {
                                             if (reader.Read())
                                             {
-                                                _dataavail = true;
                                                 ObjFSAShareInfo.RecordID = Convert.ToInt32(string.IsNullOrEmpty(reader["Num"].ToString()) ? "0" : reader["Num"].ToString());
                                                 m_RecordId = ObjFSAShareInfo.RecordID;
                                                 UpdateOTFErrorToProfile("", ProfileID.ToString());
@@ -467,8 +456,7 @@ namespace RealTimeServer
                                         }
                                     }
                                 }
-                                var previousmaxrecordid = System.IO.File.ReadAllText(m_ProfileFolderpath + m_RecordStamp).Trim();
-                                if (int.TryParse(previousmaxrecordid, out m_RecordId))
+                                if (int.TryParse(lines, out m_RecordId))
                                     for (int l = 0; l < m_IFSAShareInfo.Count(); l++)
                                     {
                                         m_IFSAShareInfo[l].RecordID = m_RecordId;
@@ -488,9 +476,7 @@ namespace RealTimeServer
                 bMatchCount = new bool[RegularPatternCollection.Count() + CaseSensitivePatternCollection.Count() + ExactPatternCollection.Count()];
                 WriteErrorLog("Number of Patterns : " + bMatchCount.Count().ToString(), "", m_LogFolderpath);
                 bool bIsShareWithDollar = false;
-                var currentUser = WindowsIdentity.GetCurrent();
-                IntPtr ReturnLogonUser = new IntPtr();
-                ReturnLogonUser = IntPtr.Zero;
+                IntPtr ReturnLogonUser = IntPtr.Zero;
                 while (m_bIsThreadRunning)
                 {
                     if (m_bIsCentralMainSQLRunning == false)
@@ -498,7 +484,7 @@ namespace RealTimeServer
                         var IsCentralInfoFound1 = ReadCentralDBInfo(m_DllFolderPath + @"\dbinfo.dat");
                         bool bIsConnectionSuccess1 = MakeSQLConnectionCentralDB(m_CentralDBInfo);
                         bool binfodata1 = CheckErrorTableExistance();
-                        if (IsCentralInfoFound1 && bIsConnectionSuccess1 != false && binfodata1 == true)
+                        if (IsCentralInfoFound1 && bIsConnectionSuccess1 && binfodata1)
                         {
                             m_bIsCentralMainSQLRunning = true;
                         }
@@ -654,7 +640,6 @@ namespace RealTimeServer
                                          "WHERE (HOST_NAME = @ClusterNodeIP OR HOST_IP = @ClusterNodeIP) and (NUM>" + m_IFSAShareInfo[Data].RecordID + ")and (EVENT_INFO='CR' OR EVENT_INFO='MD' OR EVENT_INFO='CRZ' OR EVENT_INFO='MDZ' OR EVENT_INFO='MV' OR EVENT_INFO='MVZ' OR EVENT_INFO='RE' OR EVENT_INFO='REZ')and (PATH_NAME LIKE @LogicalPath + N'\\%' OR RENAME_PATH LIKE @LogicalPath + N'\\%')ORDER BY NUM ASC";
                             }
                             List<FSADataCollection> OriginalFileCollection = new List<FSADataCollection>();
-                            List<FileInfo> FileCollection = new List<FileInfo>();
                             IEnumerable<FSADataCollection> FilteredFileCollection = null;
                             IEnumerable<FSADataCollection> FilteredFileCollection1 = null;
                             try
@@ -678,7 +663,6 @@ namespace RealTimeServer
                                             tmpInfo.EVENT_INFO = string.IsNullOrEmpty(reader["EVENT_INFO"].ToString()) ? "" : reader["EVENT_INFO"].ToString();
                                             tmpInfo.EventStatusTitle = string.IsNullOrEmpty(reader["EventStatusTitle"].ToString()) ? "" : reader["EventStatusTitle"].ToString();
 
-                                            // To Fix Record Id Issue
                                             DateTime ObjDateTime = DateTime.Now;
                                             tmpInfo.LOG_TIME_STAMP = string.IsNullOrEmpty(reader["LOG_TIME_STAMP"].ToString()) ? "" : reader["LOG_TIME_STAMP"].ToString();
                                             DateTime.TryParse(tmpInfo.LOG_TIME_STAMP, out ObjDateTime);
@@ -745,7 +729,6 @@ namespace RealTimeServer
                                             tmpInfo.LogicalPath = tmpInfo.PATH_NAME.Replace(m_IFSAShareInfo[Data].LogicalPath, m_IFSAShareInfo[Data].SharePath);
                                             tmpInfo.UNCPath = tmpInfo.PATH_NAME;
                                             tmpInfo.ObjFileInfo = new FileInfo(tmpInfo.LogicalPath);
-                                            FileCollection.Add(tmpInfo.ObjFileInfo);
                                             OriginalFileCollection.Add(tmpInfo);
 
                                         }
@@ -768,7 +751,7 @@ namespace RealTimeServer
                                 }
                                 m_bIsFSAMainSQLRunning = false;
 
-                                UpdateOTFErrorToProfile("Agent unable to connect to File Server database.", ProfileID.ToString()); // add on 10-Feb-2016
+                                UpdateOTFErrorToProfile("Agent unable to connect to File Server database.", ProfileID.ToString());
                             }
 
                             if (OriginalFileCollection.Count() == 0)
