@@ -153,7 +153,7 @@ namespace RealTimeServer
                             {
                                 var result = Regex.Split(list[i], "<LEP_RTC_SEP>");
                                 int id = Convert.ToInt32(result.First());
-                                InsertDataInRealTimeTable(id, result[1].ToString(), result[2].ToString(), result.Last().ToString());
+                                InsertDataInRealTimeTable(id, result[1], result[2], result.Last());
                             }
                         }
                         File.Delete(file.FullName);
@@ -189,13 +189,13 @@ namespace RealTimeServer
                 {
                     if (m_DeleteRecord.Count() > 0 && m_bIsCentralMainSQLRunning)
                     {
-                        string sqlCommand = "";
+                        string strCondition = "";
                         for (int i = 0; i < m_DeleteRecord.Count(); i++)
                         {
-                            sqlCommand = sqlCommand + ",'" + (m_DeleteRecord[i] ?? "").Replace("'", "''") + "'";
+                            strCondition = strCondition + ",'" + (m_DeleteRecord[i] ?? "").Replace("'", "''") + "'";
                         }
-                        sqlCommand = sqlCommand.Trim(',');
-                        string sqlQuery = "delete from RiskAnalysis where FilePath in (" + sqlCommand + ")";
+                        strCondition = strCondition.Trim(',');
+                        string sqlQuery = "delete from RiskAnalysis where FilePath in (" + strCondition + ")";
 
                         using (SqlCommand cmd = new SqlCommand(sqlQuery, m_CentralSqlConnection))
                         {
@@ -218,13 +218,13 @@ namespace RealTimeServer
                 {
                     if (m_RemovableRecord.Count() > 0 && m_bIsCentralMainSQLRunning)
                     {
-                        string sqlCommand = "";
+                        string strCondition = "";
                         for (int i = 0; i < m_RemovableRecord.Count(); i++)
                         {
-                            sqlCommand = sqlCommand + " OR (FilePath = '" + m_RemovableRecord[i].FilePath.Replace("'", "''") + "' and ClassificationType = '" + m_RemovableRecord[i].Tag.Replace("'", "''") + "') ";
+                            strCondition = strCondition + " OR (FilePath = '" + m_RemovableRecord[i].FilePath.Replace("'", "''") + "' and ClassificationType = '" + m_RemovableRecord[i].Tag.Replace("'", "''") + "') ";
                         }
-                        sqlCommand = "(" + sqlCommand.Trim(new char[] { 'O', 'R', ' ' }) + ")";
-                        string sqlQuery = "delete from RiskAnalysis where " + sqlCommand;
+                        strCondition = "(" + strCondition.Trim(new char[] { 'O', 'R', ' ' }) + ")";
+                        string sqlQuery = "delete from RiskAnalysis where " + strCondition;
 
                         using (SqlCommand cmd = new SqlCommand(sqlQuery, m_CentralSqlConnection))
                         {
@@ -390,11 +390,11 @@ namespace RealTimeServer
                     int slashidx = share.Path.IndexOf("/");
                     if (colonidx > 0)
                     {
-                        winClusterInfo.SharePathWithOutClUsterName = share.Path.Substring(colonidx + 2);
+                        winClusterInfo.SharePathWithOutClusterName = share.Path.Substring(colonidx + 2);
                     }
                     else if (slashidx == 0)
                     {
-                        winClusterInfo.SharePathWithOutClUsterName = share.Path.Substring(slashidx + 1);
+                        winClusterInfo.SharePathWithOutClusterName = share.Path.Substring(slashidx + 1);
                     }
                     winClusterInfo.LocalPath = share.Path;
                     winClusterInfo.ShareName = share.NetName;

@@ -106,9 +106,9 @@ namespace RealTimeServer
 
                 ManagementScope scope = new ManagementScope(@"\\" + uncComponents[2] + "\\root\\cimv2");
 
-                string m_strserverPath = @"\\\\" + uncComponents[2] + @"\\" + uncComponents[3].Replace("'", @"\'");
+                string strServerPath = @"\\\\" + uncComponents[2] + @"\\" + uncComponents[3].Replace("'", @"\'");
 
-                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncComponents[3].Replace("'", @"\'") + "' or Name = '" + m_strserverPath + "'");
+                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncComponents[3].Replace("'", @"\'") + "' or Name = '" + strServerPath + "'");
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
                 ManagementObjectCollection collection = null;
 
@@ -130,7 +130,7 @@ namespace RealTimeServer
                     scope.Options = options;
 
 
-                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncComponents[3].Replace("'", @"\'") + "' or Name = '" + m_strserverPath + "'");
+                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + uncComponents[3].Replace("'", @"\'") + "' or Name = '" + strServerPath + "'");
                     searcher = new ManagementObjectSearcher(scope, query);
                     collection = searcher.Get();
                 }
@@ -223,9 +223,9 @@ namespace RealTimeServer
                         return GetLogicalPathFromSharePath(UNCPath, "", "", true, bIsLocal);
                     }
 
-                    string DomainNameWithUserName1 = DomainNameWithUserName.Split(new char[] { '\\' }).Last();
+                    string UserName = DomainNameWithUserName.Split(new char[] { '\\' }).Last();
 
-                    return GetLogicalPathFromSharePath(UNCPath, DomainNameWithUserName1, Password, true, false);
+                    return GetLogicalPathFromSharePath(UNCPath, UserName, Password, true, false);
                 }
 
                 return "[ERROR RESOLVING UNC PATH: " + UNCPath + ": " + ex.Message + "]";
@@ -241,10 +241,10 @@ namespace RealTimeServer
                 strPath = WinSharePath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 WinSharePath = WinSharePath + "\\";
 
-                IEnumerable<WindowsClusterShareInfo> wscl = m_WinClusterShareInfo.Where(t => WinSharePath.Contains(t.SharePath + "\\"));
-                if(wscl != null)
+                IEnumerable<WindowsClusterShareInfo> ClusterShares = m_WinClusterShareInfo.Where(t => WinSharePath.Contains(t.SharePath + "\\"));
+                if(ClusterShares != null)
                 {
-                    sLogicalPath = wscl.FirstOrDefault().LocalPath;
+                    sLogicalPath = ClusterShares.FirstOrDefault().LocalPath;
                 }
 
                 if (strPath.Length > 2)

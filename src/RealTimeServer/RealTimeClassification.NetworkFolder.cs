@@ -12,30 +12,30 @@ namespace RealTimeServer
     public partial class RealTimeClassification
     {
        
-        private NetworkFolder GetNetworkFolder(string FilePath, List<FSAShareInfo> ShareIfoFSA)
+        private NetworkFolder GetNetworkFolder(string FilePath, List<FSAShareInfo> ShareInfoFSA)
         {
              
             string strFileLogicalPath = ConvertSystemPath(FilePath);
 
             
-            var LocalFile = ShareIfoFSA.Where(file => strFileLogicalPath.StartsWith(file.SharePath)).FirstOrDefault();
+            var ObjShareInfo = ShareInfoFSA.Where(file => strFileLogicalPath.StartsWith(file.SharePath)).FirstOrDefault();
             
-            if (LocalFile != null)
+            if (ObjShareInfo != null)
             {
                 NetworkFolder oFolder = new NetworkFolder();
-                oFolder.DataAssetID = LocalFile.DataAssetID;
-                oFolder.DataAssetUID = LocalFile.DataAssetUID;
-                oFolder.RootFolderID = LocalFile.RootFolderID;
-                oFolder.RootFolderPath = LocalFile.SharePath ;
-                oFolder.RootFolderUID = LocalFile.FolderUID;
+                oFolder.DataAssetID = ObjShareInfo.DataAssetID;
+                oFolder.DataAssetUID = ObjShareInfo.DataAssetUID;
+                oFolder.RootFolderID = ObjShareInfo.RootFolderID;
+                oFolder.RootFolderPath = ObjShareInfo.SharePath ;
+                oFolder.RootFolderUID = ObjShareInfo.FolderUID;
                 oFolder.FolderType = "SharePoint";
-                oFolder.DomainName = LocalFile.Domain;
-                oFolder.UserName = LocalFile.Username;
+                oFolder.DomainName = ObjShareInfo.Domain;
+                oFolder.UserName = ObjShareInfo.Username;
 
-                oFolder.Password = LocalFile.Password;
+                oFolder.Password = ObjShareInfo.Password;
                 oFolder.IsShare = true;
-                oFolder.ConnectionString = LocalFile.ConnectionString;
-                oFolder.DataSourceName = LocalFile.DataSourceName;
+                oFolder.ConnectionString = ObjShareInfo.ConnectionString;
+                oFolder.DataSourceName = ObjShareInfo.DataSourceName;
 
                 return oFolder;
             }
@@ -46,15 +46,15 @@ namespace RealTimeServer
            
 
         }
-        private NetworkFolder GetNetworkFolderFromClusterShare(string WinSharePath, List<WindowsClusterShareInfo> ShareIfoFSA,string Noderemotename, Cluster oCluster)
+        private NetworkFolder GetNetworkFolderFromClusterShare(string WinSharePath, List<WindowsClusterShareInfo> ClusterShareInfo,string Noderemotename, Cluster oCluster)
         {
 
            
-            var LocalFile = ShareIfoFSA.Where(file => WinSharePath.StartsWith(file.SharePath + "\\", System.StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            var ObjShareInfo = ClusterShareInfo.Where(file => WinSharePath.StartsWith(file.SharePath + "\\", System.StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
-            if (LocalFile != null)
+            if (ObjShareInfo != null)
             {
-                string Physicalpath = LocalFile.LocalPath + WinSharePath.Substring(LocalFile.SharePath.Length);
+                string Physicalpath = ObjShareInfo.LocalPath + WinSharePath.Substring(ObjShareInfo.SharePath.Length);
                 NetworkFolder FolderInfo = new NetworkFolder();
 
                 FolderInfo.DataAssetID = oCluster.DataAssetID;

@@ -31,10 +31,10 @@ namespace RealTimeServer
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
                     var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
-                    var text6 = xmlDocument.Descendants(aNameSpace + "t")
+                    var lines = xmlDocument.Descendants(aNameSpace + "t")
                       .Select(s => Environment.NewLine + s.Value);
-                    string text2 = string.Join(Environment.NewLine, text6);
-                    ReadData(text2, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
+                    string strText = string.Join(Environment.NewLine, lines);
+                    ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetails);
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
@@ -51,9 +51,9 @@ namespace RealTimeServer
         private string ParseDataXl(FileInfo objFileInfo, string loc, ref ErrorDetail ObjErrorDetails)
         {
             string returntext = "";
-            string returntext2 = "";
-            string txt = objFileInfo.FullName;
-            ZipArchive zipFile = ZipFile.OpenRead(txt);
+            string strOcrText = "";
+            string fullFilePath = objFileInfo.FullName;
+            ZipArchive zipFile = ZipFile.OpenRead(fullFilePath);
             var entries = zipFile.Entries.Where(b => b.FullName.Contains("xl/worksheets") && b.FullName.EndsWith(".xml"));
             try
             {
@@ -65,11 +65,11 @@ namespace RealTimeServer
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
                     var aNameSpace = xmlDocument.Root.Name.Namespace;
-                    var text6 = xmlDocument.Descendants(aNameSpace + "v")
+                    var lines = xmlDocument.Descendants(aNameSpace + "v")
                       .Where(x => x.Parent.Attribute("t") == null) // skip cells that are strings, because they are stored seperately
                       .Select(s => Environment.NewLine + s.Value);
-                    string text2 = string.Join(Environment.NewLine, text6);
-                    returntext += " " + text2;
+                    string strText = string.Join(Environment.NewLine, lines);
+                    returntext += " " + strText;
 
 
                     fileStream.Dispose();
@@ -78,7 +78,7 @@ namespace RealTimeServer
                 }
 
                 zipFile.Dispose();
-                zipFile = ZipFile.OpenRead(txt);
+                zipFile = ZipFile.OpenRead(fullFilePath);
                 entries = zipFile.Entries.Where(b => b.FullName == "xl/sharedStrings.xml");
                 if (entries.Count() == 1)
                 {
@@ -87,10 +87,10 @@ namespace RealTimeServer
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
                     var aNameSpace = xmlDocument.Root.Name.Namespace;
-                    var text6 = xmlDocument.Descendants(aNameSpace + "t")
+                    var lines = xmlDocument.Descendants(aNameSpace + "t")
                       .Select(s => Environment.NewLine + s.Value);
-                    string text2 = string.Join(Environment.NewLine, text6);
-                    returntext += " " + text2;
+                    string strText = string.Join(Environment.NewLine, lines);
+                    returntext += " " + strText;
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
@@ -102,7 +102,7 @@ namespace RealTimeServer
                         List<System.IO.Stream> imageFileStreamToClassify = ObjOCR.GetImageFromCells(System.IO.File.OpenRead(objFileInfo.FullName));
                         foreach (Stream imgStream in imageFileStreamToClassify)
                         {
-                            returntext2 += Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
+                            strOcrText += Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
                         }
                         ObjErrorDetails.bIsSuccess = objErrorDetails.bIsSuccess;
                         ObjErrorDetails.strErrorMessage = objErrorDetails.strErrorMessage;
@@ -115,7 +115,7 @@ namespace RealTimeServer
                         }
                     }
                 }
-                returntext += Environment.NewLine + returntext2;
+                returntext += Environment.NewLine + strOcrText;
             }
             catch (Exception ex)
             {
@@ -133,7 +133,7 @@ namespace RealTimeServer
             var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides/slide1.xml"));
 
             string returntext = "";
-            String returntext2 = "";
+            String strOcrText = "";
 
 
             try
@@ -145,9 +145,9 @@ namespace RealTimeServer
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
                     var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
-                    var text6 = xmlDocument.Descendants(aNameSpace + "p")
+                    var lines = xmlDocument.Descendants(aNameSpace + "p")
                       .Select(s => Environment.NewLine + s.Value);
-                    returntext = string.Join(Environment.NewLine, text6);
+                    returntext = string.Join(Environment.NewLine, lines);
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
@@ -159,7 +159,7 @@ namespace RealTimeServer
                         List<System.IO.Stream> imageFileStreamToClassify = ObjOCR.GetImageFromWords(System.IO.File.OpenRead(objFileInfo.FullName));
                         foreach (Stream imgStream in imageFileStreamToClassify)
                         {
-                            returntext2 +=  Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
+                            strOcrText +=  Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
                         }
                         ObjErrorDetails.bIsSuccess = objErrorDetails.bIsSuccess;
                         ObjErrorDetails.strErrorMessage = objErrorDetails.strErrorMessage;
@@ -172,7 +172,7 @@ namespace RealTimeServer
                         }
                     }
                 }
-                returntext += Environment.NewLine + returntext2;
+                returntext += Environment.NewLine + strOcrText;
 
             }
             catch (Exception ex)
@@ -200,9 +200,9 @@ namespace RealTimeServer
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
                     var aNameSpace = xmlDocument.Root.Name.Namespace;
-                    var text6 = xmlDocument.Descendants(aNameSpace + "t")
+                    var lines = xmlDocument.Descendants(aNameSpace + "t")
                       .Select(s => Environment.NewLine + s.Value);
-                    returntext = string.Join(Environment.NewLine, text6);
+                    returntext = string.Join(Environment.NewLine, lines);
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
@@ -223,7 +223,7 @@ namespace RealTimeServer
             var entries = zipFile.Entries.Where(b => b.FullName == "content.xml");
 
             string returntext = "";
-            String returntext2 = "";
+            String strOcrText = "";
 
             try
             {
@@ -234,9 +234,9 @@ namespace RealTimeServer
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
                     var aNameSpace = (XNamespace)@"urn:oasis:names:tc:opendocument:xmlns:text:1.0";
-                    var text6 = xmlDocument.Descendants(aNameSpace + "p")
+                    var lines = xmlDocument.Descendants(aNameSpace + "p")
                       .Select(s => Environment.NewLine + s.Value);
-                    returntext = string.Join(Environment.NewLine, text6);
+                    returntext = string.Join(Environment.NewLine, lines);
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
@@ -248,7 +248,7 @@ namespace RealTimeServer
                         DistributionServer.ErrorDetail objErrorDetails = new DistributionServer.ErrorDetail();
                         foreach (Stream imgStream in imageFileStreamToClassify)
                         {
-                            returntext2 += Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
+                            strOcrText += Environment.NewLine + ObjOCR.OCRTesseract(imgStream, ref objErrorDetails);
                         }
                         ObjErrorDetails.bIsSuccess = objErrorDetails.bIsSuccess;
                         ObjErrorDetails.strErrorMessage = objErrorDetails.strErrorMessage;
@@ -261,7 +261,7 @@ namespace RealTimeServer
                         }
                     }
                 }
-                returntext += Environment.NewLine + returntext2;
+                returntext += Environment.NewLine + strOcrText;
 
             }
             catch (Exception ex)
@@ -277,10 +277,10 @@ namespace RealTimeServer
 
             Stream fileStream = null;
             string StringForOCR = "", ReturnOCRClassifiedText = "";
-            string txt = objFileInfo.FullName;
+            string fullFilePath = objFileInfo.FullName;
             try
             {
-                ZipArchive zipFile = ZipFile.OpenRead(txt);
+                ZipArchive zipFile = ZipFile.OpenRead(fullFilePath);
                 var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
                 foreach (ZipArchiveEntry entry in entries)
                 {
@@ -289,11 +289,11 @@ namespace RealTimeServer
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
                     var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
-                    var text6 = xmlDocument.Descendants(aNameSpace + "t")
+                    var lines = xmlDocument.Descendants(aNameSpace + "t")
                       .Select(s => Environment.NewLine + s.Value);
-                    string text2 = string.Join(Environment.NewLine, text6);
+                    string strText = string.Join(Environment.NewLine, lines);
 
-                    StringForOCR += " " + text2;
+                    StringForOCR += " " + strText;
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }

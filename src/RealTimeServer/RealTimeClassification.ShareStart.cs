@@ -12,7 +12,7 @@ namespace RealTimeServer
 {
     public partial class RealTimeClassification
     {
-        public bool StartRealTimeServer(Profile ObjProfile, DataAccessLayer.DatabaseInfo m_FSADBInfo, int ProfileID = 0)
+        public bool StartRealTimeServer(Profile ObjProfile, DataAccessLayer.DatabaseInfo FSADBInfo, int ProfileID = 0)
         {
             WriteParameters(ObjProfile);
             m_ProfileID = ProfileID;
@@ -29,9 +29,9 @@ namespace RealTimeServer
                 List<string> ExcludeFileExtention = new List<string>();
                 List<string> IncludeWildCard = new List<string>();
                 List<string> ExcludeWildCard = new List<string>();
-                List<Pattern> Numerical_Tags_pattern = new List<Pattern>();
-                List<Pattern> Disk_Tags_pattern = new List<Pattern>();
-                List<Pattern> Dict_Tags_pattern = new List<Pattern>();
+                List<Pattern> RegularPatternCollection = new List<Pattern>();
+                List<Pattern> ExactPatternCollection = new List<Pattern>();
+                List<Pattern> CaseSensitivePatternCollection = new List<Pattern>();
                 ulong MAX_FILE_SIZE = 99999999999999;
                 m_ProfileName = ObjProfile.Name;
                 Thread tSQLiteToMainDB = null;
@@ -44,9 +44,9 @@ namespace RealTimeServer
                 m_bSensitiveColumnCSExist = false;
                 m_bSensitiveColumnRLSExist = false;
 
-                bool m_ReadCentralDBInfoFilePath = false;
-                bool m_MakeSQLConnectionCentralDB = false;
-                bool m_CheckErrorTableExistance = false;
+                bool IsCentralInfoFound = false;
+                bool bIsConnectionSuccess = false;
+                bool bIsErrorTableFound = false;
                 try
                 {
                     WriteErrorLog("Real Time Classification Start : ", "", m_LogFolderpath, false);
@@ -75,10 +75,10 @@ namespace RealTimeServer
                     //-------Create Column in Failed Files
                     CreateColumnInFailedDataTable();
                     CreateColumnInRealTimeDataTable();
-                    m_ReadCentralDBInfoFilePath = ReadCentralDBInfo(m_DllFolderPath + "\\dbinfo.dat");
-                    m_MakeSQLConnectionCentralDB = MakeSQLConnectionCentralDB(m_CentralDBInfo);
-                    m_CheckErrorTableExistance = CheckErrorTableExistance();
-                    if (m_ReadCentralDBInfoFilePath && m_MakeSQLConnectionCentralDB && m_CheckErrorTableExistance)
+                    IsCentralInfoFound = ReadCentralDBInfo(m_DllFolderPath + "\\dbinfo.dat");
+                    bIsConnectionSuccess = MakeSQLConnectionCentralDB(m_CentralDBInfo);
+                    bIsErrorTableFound = CheckErrorTableExistance();
+                    if (IsCentralInfoFound && bIsConnectionSuccess && bIsErrorTableFound)
                     {
                         m_bIsCentralMainSQLRunning = true;
                     }
@@ -86,7 +86,7 @@ namespace RealTimeServer
                     {
                         m_bIsCentralMainSQLRunning = false;
                     }
-                    m_bIsFSAMainSQLRunning = MakeSQLConnectionToFSADB(m_FSADBInfo);
+                    m_bIsFSAMainSQLRunning = MakeSQLConnectionToFSADB(FSADBInfo);
                     if (m_bIsFSAMainSQLRunning)
                     {
                         UpdateOTFErrorToProfile("", ProfileID.ToString());
@@ -230,8 +230,8 @@ namespace RealTimeServer
                 List<String> Pattern_ProcessedTag = new List<string>();
 
                 CommonTask ObjCommonTask = new CommonTask();
-                byte[] m_KeyBytes = Convert.FromBase64String("Dv8mjSw3JJw2WzEAI9JCLiVkFVyo/rYIWOg0h9Wj21s=");
-                byte[] m_IVBytes = Convert.FromBase64String("6ASWtvIKdzsXN5p1XCDVSg==");
+                byte[] KeyBytes = Convert.FromBase64String("Dv8mjSw3JJw2WzEAI9JCLiVkFVyo/rYIWOg0h9Wj21s=");
+                byte[] IVBytes = Convert.FromBase64String("6ASWtvIKdzsXN5p1XCDVSg==");
                 using (var aesAlg = new System.Security.Cryptography.AesCryptoServiceProvider())
                 {
 
@@ -257,7 +257,7 @@ namespace RealTimeServer
 
                                             if (!Pattern_ProcessedTag.Contains(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].Name))
                                             {
-                                                byte[] m_CipherBytes = null;
+                                                byte[] CipherBytes = null;
                                                 Pattern_ProcessedTag.Add(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].Name);
                                                 if (ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].Type == "Regular Expression")
                                                 {
@@ -265,8 +265,8 @@ namespace RealTimeServer
                                                     {
                                                         try
                                                         {
-                                                            m_CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor);
-                                                            ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(m_CipherBytes, m_KeyBytes, m_IVBytes);
+                                                            CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor);
+                                                            ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(CipherBytes, KeyBytes, IVBytes);
                                                         }
                                                         catch
                                                         { }
@@ -288,7 +288,7 @@ namespace RealTimeServer
                                                         ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor + @"\b";
                                                     }
 
-                                                    Numerical_Tags_pattern.Add(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount]);
+                                                    RegularPatternCollection.Add(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount]);
                                                 }
                                                 else if (ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].Type == "Case Sensitive String")
                                                 {
@@ -296,14 +296,14 @@ namespace RealTimeServer
                                                     {
                                                         try
                                                         {
-                                                            m_CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor);
-                                                            ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(m_CipherBytes, m_KeyBytes, m_IVBytes);
+                                                            CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor);
+                                                            ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(CipherBytes, KeyBytes, IVBytes);
                                                         }
                                                         catch
                                                         { }
                                                     }
                                                     ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor + @"\b";
-                                                    Dict_Tags_pattern.Add(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount]);
+                                                    CaseSensitivePatternCollection.Add(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount]);
                                                 }
                                                 else
                                                 {
@@ -311,15 +311,15 @@ namespace RealTimeServer
                                                     {
                                                         try
                                                         {
-                                                            m_CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor);
-                                                            ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(m_CipherBytes, m_KeyBytes, m_IVBytes);
+                                                            CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor);
+                                                            ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(CipherBytes, KeyBytes, IVBytes);
                                                         }
                                                         catch
                                                         { }
                                                     }
 
                                                     ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount].SearchFor + @"\b";
-                                                    Disk_Tags_pattern.Add(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount]);
+                                                    ExactPatternCollection.Add(ObjProfile.Templates.TemplateList[tempCount].Tags.TagList[tagCount].Patterns.PatternList[patternCount]);
                                                 }
                                             }
                                         }
@@ -392,15 +392,15 @@ namespace RealTimeServer
                             using (SqlCommand cmd = m_FSASqlConnection.CreateCommand())
                             {
                                 cmd.CommandText = strSelect;
-                                using (SqlDataReader m_SQLReader = cmd.ExecuteReader())
+                                using (SqlDataReader reader = cmd.ExecuteReader())
                                 {
 
-                                    if (m_SQLReader.HasRows)
+                                    if (reader.HasRows)
                                     {
-                                        if (m_SQLReader.Read())
+                                        if (reader.Read())
                                         {
                                             bIsLoginSuccess = true;
-                                            ObjFSAShareInfo.RecordID = Convert.ToInt32(String.IsNullOrEmpty(m_SQLReader["Num"].ToString()) ? "0" : m_SQLReader["Num"].ToString());
+                                            ObjFSAShareInfo.RecordID = Convert.ToInt32(String.IsNullOrEmpty(reader["Num"].ToString()) ? "0" : reader["Num"].ToString());
                                             intTopRecordId = ObjFSAShareInfo.RecordID;
 
                                             UpdateOTFErrorToProfile("", ProfileID.ToString());
@@ -423,7 +423,7 @@ namespace RealTimeServer
                             {
                                 WriteErrorLog("Exception in Get Top Record Id: " + ex.Message, "", m_LogFolderpath, false);
                                 System.Threading.Thread.Sleep(6000);
-                                return this.StartRealTimeServer(ObjProfile, m_FSADBInfo, ProfileID);
+                                return this.StartRealTimeServer(ObjProfile, FSADBInfo, ProfileID);
                             }
                             m_bIsFSAMainSQLRunning = false;
                             WriteErrorLog("Agent unable to connect to File Server database. : " + ex.Message, "", m_LogFolderpath, false);
@@ -471,7 +471,7 @@ namespace RealTimeServer
                 WriteErrorLog("Get All Regex Count : " + bIsGetAllCount.ToString(), "", m_LogFolderpath, false);
                 WriteErrorLog("Error Data Flow SQLite to Main DB : " + m_bSQLiteToMainDB.ToString(), "", m_LogFolderpath, false);
 
-                bMatchCount = new bool[Numerical_Tags_pattern.Count() + Disk_Tags_pattern.Count() + Dict_Tags_pattern.Count()];
+                bMatchCount = new bool[RegularPatternCollection.Count() + ExactPatternCollection.Count() + CaseSensitivePatternCollection.Count()];
 
                 WriteErrorLog("Number of Patterns : " + bMatchCount.Count().ToString(), "", m_LogFolderpath, false);
                 bool bSQLConnectionCheck = false;
@@ -484,11 +484,11 @@ namespace RealTimeServer
                     }
                     else
                     {
-                        if (m_FSADBInfo.WindowsAuthentication)
+                        if (FSADBInfo.WindowsAuthentication)
                         {
                             m_wic.Dispose();
                         }
-                        m_bIsFSAMainSQLRunning = MakeSQLConnectionToFSADB(m_FSADBInfo);
+                        m_bIsFSAMainSQLRunning = MakeSQLConnectionToFSADB(FSADBInfo);
                         if (m_bIsFSAMainSQLRunning)
                         {
                             UpdateOTFErrorToProfile("", ProfileID.ToString());
@@ -501,17 +501,17 @@ namespace RealTimeServer
                             System.Threading.Thread.Sleep(3000);
                             continue;
                         }
-                        if (m_FSADBInfo.WindowsAuthentication)
+                        if (FSADBInfo.WindowsAuthentication)
                         {
                             m_wic = new WindowsIdentity(handle).Impersonate();
                         }
                     }
                     if (!m_bIsCentralMainSQLRunning)
                     {
-                        m_ReadCentralDBInfoFilePath = ReadCentralDBInfo(m_DllFolderPath + "\\dbinfo.dat");
-                        m_MakeSQLConnectionCentralDB = MakeSQLConnectionCentralDB(m_CentralDBInfo);
-                        m_CheckErrorTableExistance = CheckErrorTableExistance();
-                        if (m_ReadCentralDBInfoFilePath && m_MakeSQLConnectionCentralDB && m_CheckErrorTableExistance)
+                        IsCentralInfoFound = ReadCentralDBInfo(m_DllFolderPath + "\\dbinfo.dat");
+                        bIsConnectionSuccess = MakeSQLConnectionCentralDB(m_CentralDBInfo);
+                        bIsErrorTableFound = CheckErrorTableExistance();
+                        if (IsCentralInfoFound && bIsConnectionSuccess && bIsErrorTableFound)
                         {
                             m_bIsCentralMainSQLRunning = true;
                         }
@@ -524,64 +524,64 @@ namespace RealTimeServer
                     ReadRealTimeDumpData();
 
                     bool bIsAnyDataFound = false;
-                    int intWaitForFiveMinute = 0;
+                    int intIdleShareCount = 0;
                     for (int FSA_Count = 0; FSA_Count < m_IFSAShareInfo.Count(); FSA_Count++)
                     {
                         try
                         {
 
-                            string mFileNamePath = "";
+                            string strSharePath = "";
                             string SharePath = m_IFSAShareInfo[FSA_Count].SharePath;
                             if (SharePath.StartsWith(@"\\"))
                             {
                                 string[] spath = SharePath.TrimStart('\\').Split('\\');
                                 for (int i = 1; i < spath.Count(); i++)
                                 {
-                                    mFileNamePath = mFileNamePath + @"\" + spath[i];
+                                    strSharePath = strSharePath + @"\" + spath[i];
                                 }
-                                mFileNamePath = mFileNamePath.TrimStart('\\');
+                                strSharePath = strSharePath.TrimStart('\\');
                             }
                             else
                             {
-                                mFileNamePath = SharePath;
+                                strSharePath = SharePath;
                             }
 
                             Connection objConnection = new Connection();
                             ErrorDetail ObjErrorDetail = new ErrorDetail();
-                            string output = "";
+                            string strServerNameOrIp = "";
                             int intLastError = 0;
 
                             string[] DomainUserName = m_IFSAShareInfo[FSA_Count].DomainNameWithUserName.Split('\\');
-                            string Domin = "";
+                            string Domain = "";
                             if (DomainUserName.First().Contains("."))
-                                Domin = DomainUserName.First().Remove(DomainUserName.First().LastIndexOf(DomainUserName.First().Split('.').Last())).TrimEnd('.');
+                                Domain = DomainUserName.First().Remove(DomainUserName.First().LastIndexOf(DomainUserName.First().Split('.').Last())).TrimEnd('.');
                             else
-                                Domin = DomainUserName.First();
+                                Domain = DomainUserName.First();
 
                             if (!bSQLConnectionCheck)
                             {
 
-                                if (LogonUser(DomainUserName.Last(), Domin.TrimEnd('.'), m_IFSAShareInfo[FSA_Count].Password, 9, LOGON32_PROVIDER_DEFAULT, ref handle) != 0)
+                                if (LogonUser(DomainUserName.Last(), Domain.TrimEnd('.'), m_IFSAShareInfo[FSA_Count].Password, 9, LOGON32_PROVIDER_DEFAULT, ref handle) != 0)
                                 {
                                     m_wic = new WindowsIdentity(handle).Impersonate();
-                                    objConnection.CheckOrCreateConnection(DomainUserName.First(), DomainUserName.Last(), m_IFSAShareInfo[FSA_Count].Password, m_IFSAShareInfo[FSA_Count].ServerIP, ref output, mFileNamePath, ref intLastError, ref ObjErrorDetail);
+                                    objConnection.CheckOrCreateConnection(DomainUserName.First(), DomainUserName.Last(), m_IFSAShareInfo[FSA_Count].Password, m_IFSAShareInfo[FSA_Count].ServerIP, ref strServerNameOrIp, strSharePath, ref intLastError, ref ObjErrorDetail);
                                     if (intLastError != 0)
                                     {
                                         if (intLastError != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT && intLastError != 71)
                                         {
                                             lock (Locker_FailedFilesCount)
                                             {
-                                                UpdateOTFErrorToProfile("Not able to communicate with " + mFileNamePath + " Error Code " + intLastError.ToString(), ProfileID.ToString());
-                                                WriteErrorLog("Not able to communicate with " + mFileNamePath + " Error Code " + intLastError.ToString(), "", m_LogFolderpath, false);
+                                                UpdateOTFErrorToProfile("Not able to communicate with " + strSharePath + " Error Code " + intLastError.ToString(), ProfileID.ToString());
+                                                WriteErrorLog("Not able to communicate with " + strSharePath + " Error Code " + intLastError.ToString(), "", m_LogFolderpath, false);
                                             }
-                                            WriteErrorLog(m_IFSAShareInfo[FSA_Count].ServerIP + "\\" + mFileNamePath + "  Error Code : " + intLastError.ToString() + ObjErrorDetail.strErrorMessage, "", m_LogFolderpath, false);
+                                            WriteErrorLog(m_IFSAShareInfo[FSA_Count].ServerIP + "\\" + strSharePath + "  Error Code : " + intLastError.ToString() + ObjErrorDetail.strErrorMessage, "", m_LogFolderpath, false);
                                             continue;
                                         }
                                     }
                                     bSQLConnectionCheck = true;
                                 }
                             }
-                            string UNC_SharePath = @"\\" + m_IFSAShareInfo[FSA_Count].ServerIP + "\\" + mFileNamePath;
+                            string UNC_SharePath = @"\\" + m_IFSAShareInfo[FSA_Count].ServerIP + "\\" + strSharePath;
                             UNC_SharePath = GetWin32LongPath(UNC_SharePath);
                             if (String.IsNullOrEmpty(m_LogFolderpath))
                             {
@@ -651,25 +651,25 @@ namespace RealTimeServer
                                     cmd.Parameters.AddWithValue("@ServerIP", m_IFSAShareInfo[FSA_Count].ServerIP ?? "");
                                     cmd.Parameters.AddWithValue("@RecordID", m_IFSAShareInfo[FSA_Count].RecordID);
                                     cmd.Parameters.AddWithValue("@QueryPath", strForQueryPath);
-                                    using (SqlDataReader m_SQLReader = cmd.ExecuteReader())
+                                    using (SqlDataReader reader = cmd.ExecuteReader())
                                     {
-                                        while (m_SQLReader.Read())
+                                        while (reader.Read())
                                         {
                                             FSADataCollection ObjFSADataCollection = new FSADataCollection();
-                                            ObjFSADataCollection.CLIENTHOST_NAME = String.IsNullOrEmpty(m_SQLReader["CLIENTHOST_NAME"].ToString()) ? "" : m_SQLReader["CLIENTHOST_NAME"].ToString();
-                                            ObjFSADataCollection.ContentStream = String.IsNullOrEmpty(m_SQLReader["ContentStream"].ToString()) ? "" : m_SQLReader["ContentStream"].ToString();
-                                            ObjFSADataCollection.EVENT_INFO = String.IsNullOrEmpty(m_SQLReader["EVENT_INFO"].ToString()) ? "" : m_SQLReader["EVENT_INFO"].ToString();
-                                            ObjFSADataCollection.EventStatusTitle = String.IsNullOrEmpty(m_SQLReader["EventStatusTitle"].ToString()) ? "" : m_SQLReader["EventStatusTitle"].ToString();
+                                            ObjFSADataCollection.CLIENTHOST_NAME = String.IsNullOrEmpty(reader["CLIENTHOST_NAME"].ToString()) ? "" : reader["CLIENTHOST_NAME"].ToString();
+                                            ObjFSADataCollection.ContentStream = String.IsNullOrEmpty(reader["ContentStream"].ToString()) ? "" : reader["ContentStream"].ToString();
+                                            ObjFSADataCollection.EVENT_INFO = String.IsNullOrEmpty(reader["EVENT_INFO"].ToString()) ? "" : reader["EVENT_INFO"].ToString();
+                                            ObjFSADataCollection.EventStatusTitle = String.IsNullOrEmpty(reader["EventStatusTitle"].ToString()) ? "" : reader["EventStatusTitle"].ToString();
 
                                             DateTime stTime = DateTime.Now;
-                                            ObjFSADataCollection.LOG_TIME_STAMP = String.IsNullOrEmpty(m_SQLReader["LOG_TIME_STAMP"].ToString()) ? "" : m_SQLReader["LOG_TIME_STAMP"].ToString();
+                                            ObjFSADataCollection.LOG_TIME_STAMP = String.IsNullOrEmpty(reader["LOG_TIME_STAMP"].ToString()) ? "" : reader["LOG_TIME_STAMP"].ToString();
                                             DateTime.TryParse(ObjFSADataCollection.LOG_TIME_STAMP, out stTime);
                                             ObjFSADataCollection.LOG_TIME_STAMP = stTime.ToString("yyyy") + "-" + stTime.ToString("MM") + "-" +
                                                 stTime.ToString("dd") + " " + stTime.ToString("HH") + ":" + stTime.ToString("mm") +
                                                 ":" + stTime.ToString("ss") + ".000";
 
-                                            ObjFSADataCollection.OperationTitle = String.IsNullOrEmpty(m_SQLReader["OperationTitle"].ToString()) ? "" : m_SQLReader["OperationTitle"].ToString();
-                                            ObjFSADataCollection.PATH_NAME = String.IsNullOrEmpty(m_SQLReader["PATH_NAME"].ToString()) ? "" : m_SQLReader["PATH_NAME"].ToString();
+                                            ObjFSADataCollection.OperationTitle = String.IsNullOrEmpty(reader["OperationTitle"].ToString()) ? "" : reader["OperationTitle"].ToString();
+                                            ObjFSADataCollection.PATH_NAME = String.IsNullOrEmpty(reader["PATH_NAME"].ToString()) ? "" : reader["PATH_NAME"].ToString();
 
                                             if (ObjFSADataCollection.PATH_NAME.EndsWith(":pi"))
                                             {
@@ -687,11 +687,11 @@ namespace RealTimeServer
                                             {
                                                 ObjFSADataCollection.PATH_NAME = ObjFSADataCollection.PATH_NAME.Substring(0, ObjFSADataCollection.PATH_NAME.Length - 10);
                                             }
-                                            ObjFSADataCollection.PROCESS_NAME = String.IsNullOrEmpty(m_SQLReader["PROCESS_NAME"].ToString()) ? "" : m_SQLReader["PROCESS_NAME"].ToString();
+                                            ObjFSADataCollection.PROCESS_NAME = String.IsNullOrEmpty(reader["PROCESS_NAME"].ToString()) ? "" : reader["PROCESS_NAME"].ToString();
 
-                                            ObjFSADataCollection.Num = Convert.ToInt32(String.IsNullOrEmpty(m_SQLReader["Num"].ToString()) ? "0" : m_SQLReader["Num"].ToString());
+                                            ObjFSADataCollection.Num = Convert.ToInt32(String.IsNullOrEmpty(reader["Num"].ToString()) ? "0" : reader["Num"].ToString());
 
-                                            ObjFSADataCollection.RENAME_PATH = String.IsNullOrEmpty(m_SQLReader["RENAME_PATH"].ToString()) ? "" : m_SQLReader["RENAME_PATH"].ToString();
+                                            ObjFSADataCollection.RENAME_PATH = String.IsNullOrEmpty(reader["RENAME_PATH"].ToString()) ? "" : reader["RENAME_PATH"].ToString();
                                             if (ObjFSADataCollection.RENAME_PATH.EndsWith(":pi"))
                                             {
                                                 ObjFSADataCollection.RENAME_PATH = ObjFSADataCollection.RENAME_PATH.Substring(0, ObjFSADataCollection.RENAME_PATH.Length - 3);
@@ -734,9 +734,9 @@ namespace RealTimeServer
 
 
 
-                                            ObjFSADataCollection.RiskLevelStream = String.IsNullOrEmpty(m_SQLReader["RiskLevelStream"].ToString()) ? "" : m_SQLReader["RiskLevelStream"].ToString();
+                                            ObjFSADataCollection.RiskLevelStream = String.IsNullOrEmpty(reader["RiskLevelStream"].ToString()) ? "" : reader["RiskLevelStream"].ToString();
 
-                                            ObjFSADataCollection.USER_NAME = String.IsNullOrEmpty(m_SQLReader["USER_NAME"].ToString()) ? "" : m_SQLReader["USER_NAME"].ToString();
+                                            ObjFSADataCollection.USER_NAME = String.IsNullOrEmpty(reader["USER_NAME"].ToString()) ? "" : reader["USER_NAME"].ToString();
 
                                             ObjFSADataCollection.LogicalPath = ObjFSADataCollection.PATH_NAME.Replace(m_IFSAShareInfo[FSA_Count].LogicalPath, m_IFSAShareInfo[FSA_Count].SharePath);
                                             ObjFSADataCollection.UNCPath = ObjFSADataCollection.PATH_NAME;
@@ -771,7 +771,7 @@ namespace RealTimeServer
                                 WriteErrorLog("If no any changes occure at " + m_IFSAShareInfo[FSA_Count].LogicalPath, "", m_LogFolderpath, false);
                                 WriteErrorLog("Share Path : " + m_IFSAShareInfo[FSA_Count].LogicalPath, "", m_LogFolderpath, false);
                                 WriteErrorLog("Record ID : " + m_IFSAShareInfo[FSA_Count].RecordID, "", m_LogFolderpath, false);
-                                intWaitForFiveMinute++;
+                                intIdleShareCount++;
                             }
                             else
                             {
@@ -806,16 +806,16 @@ namespace RealTimeServer
                                         {
                                             THREADCOUNT = 20;
                                             IEnumerable<FSADataCollection> TextDataList = DataList.Where(@file => !OCRImageFileExtention.Contains(@file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
-                                            GetSensitive(ObjProfile, TextDataList, Numerical_Tags_pattern, Disk_Tags_pattern, Dict_Tags_pattern, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
+                                            GetSensitive(ObjProfile, TextDataList, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
                                             THREADCOUNT = 1;
                                             IEnumerable<FSADataCollection> ImageDataList = DataList.Where(@file => OCRImageFileExtention.Contains(@file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
-                                            GetSensitive(ObjProfile, ImageDataList, Numerical_Tags_pattern, Disk_Tags_pattern, Dict_Tags_pattern, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
+                                            GetSensitive(ObjProfile, ImageDataList, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
                                         }
                                         else
                                         {
                                             THREADCOUNT = 20;
                                             IEnumerable<FSADataCollection> TextDataList = DataList.Where(@file => !ImageFileExtention.Contains(@file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
-                                            GetSensitive(ObjProfile, TextDataList, Numerical_Tags_pattern, Disk_Tags_pattern, Dict_Tags_pattern, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
+                                            GetSensitive(ObjProfile, TextDataList, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
                                         }
                                     }
                                 }
@@ -841,7 +841,7 @@ namespace RealTimeServer
                     if (FailedFiles.Count > 0)
                     {
                         WriteErrorLog("Failed File Process : ", "", m_LogFolderpath, false);
-                        GetSensitive(ObjProfile, FailedFiles, Numerical_Tags_pattern, Disk_Tags_pattern, Dict_Tags_pattern, "", ProfileID, false);
+                        GetSensitive(ObjProfile, FailedFiles, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, "", ProfileID, false);
                     }
                     FailedFiles = new List<FSADataCollection>();
                     m_TempFailedDataTable = m_FailedDataTable.Copy();
@@ -885,7 +885,7 @@ namespace RealTimeServer
                             File.AppendAllText(m_ProfileFolderpath + m_RecordStamp, intTopRecordId.ToString());
                         }
                     }
-                    if (intWaitForFiveMinute == m_IFSAShareInfo.Count())
+                    if (intIdleShareCount == m_IFSAShareInfo.Count())
                     {
                         WriteErrorLog("If no any changes occure at any Share of FSA then we wait for 1 minute", "", m_LogFolderpath, false);
                         System.Threading.Thread.Sleep(60000);

@@ -58,8 +58,8 @@ namespace RealTimeServer
                 m_DllFolderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 TessDataPath = m_DllFolderPath + @"\tessdata";
 
-                List<string> m_IncludeWildCard = new List<string>();
-                List<string> m_ExcludeWildCard = new List<string>();
+                List<string> IncludeWildCard = new List<string>();
+                List<string> ExcludeWildCard = new List<string>();
                 List<string> IncludeFileExtention = new List<string>();
                 List<string> ExcludeFileExtention = new List<string>();
 
@@ -71,8 +71,8 @@ namespace RealTimeServer
                 Thread tSQLiteToMainDB = null;
                 m_RecordStamp = "\\" + m_ProfileName + "_RecordStamp.txt";
                 m_FSADBChange = "\\" + m_ProfileName + "FSADBChange";
-                int m_RecordId = 0;
-                string dteTimeStamp = "";
+                int intTopRecordId = 0;
+                string strStartTime = "";
                 m_bSensitiveTableExist = false;
                 m_bSensitiveColumnCSExist = false;
                 m_bSensitiveColumnRLSExist = false;
@@ -106,8 +106,8 @@ namespace RealTimeServer
                     ///////////////////////// Central DB Connection /////////////////////////////////
                     var IsCentralInfoFound = ReadCentralDBInfo(m_DllFolderPath + @"\dbinfo.dat");
                     bool bIsConnectionSuccess = MakeSQLConnectionCentralDB(m_CentralDBInfo);
-                    bool binfodata = CheckErrorTableExistance();
-                    if (IsCentralInfoFound && bIsConnectionSuccess && binfodata)
+                    bool bIsErrorTableFound = CheckErrorTableExistance();
+                    if (IsCentralInfoFound && bIsConnectionSuccess && bIsErrorTableFound)
                     {
                         m_bIsCentralMainSQLRunning = true;
                     }
@@ -119,17 +119,17 @@ namespace RealTimeServer
                     WriteErrorLog("FSA SQL Running : " + m_bIsFSAMainSQLRunning.ToString(), "", m_LogFolderpath);
 
 
-                    string DLLName = m_DllFolderPath + @"\SQLite";
-                    if (!System.IO.Directory.Exists(DLLName))
+                    string SQLiteFolder = m_DllFolderPath + @"\SQLite";
+                    if (!System.IO.Directory.Exists(SQLiteFolder))
                     {
-                        System.IO.Directory.CreateDirectory(DLLName);
+                        System.IO.Directory.CreateDirectory(SQLiteFolder);
                     }
 
                     /////////////////////////// SQlite Connection  //////////////////////////////
                     ErrorDetail ObjError = new ErrorDetail();
                     WriteErrorLog("Enter CreateDataBase : " + m_bIsCentralMainSQLRunning.ToString(), "", m_LogFolderpath);
 
-                    ObjSQLiteHelper.CreateDataBase(DLLName, ObjProfile.Name, ref ObjError);
+                    ObjSQLiteHelper.CreateDataBase(SQLiteFolder, ObjProfile.Name, ref ObjError);
 
                     WriteErrorLog("Exist CreateDataBase : " + m_bIsCentralMainSQLRunning.ToString(), "", m_LogFolderpath);
 
@@ -188,7 +188,7 @@ namespace RealTimeServer
                 {
                     ObjProfile.FileMask.Masks.FileTypes = ObjProfile.FileMask.Masks.FileTypes.Distinct().Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
                     // Add Only Wild Card as Specific file
-                    m_IncludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(CheckForWildCard);
+                    IncludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(CheckForWildCard);
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("*."))
@@ -204,12 +204,12 @@ namespace RealTimeServer
                             IncludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
-                    IncludeFileExtention = IncludeFileExtention.Except(m_IncludeWildCard).ToList();
+                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard).ToList();
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
                     // Add Only Wild Card as Specific file
-                    m_ExcludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(CheckForWildCard);
+                    ExcludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(CheckForWildCard);
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("*."))
@@ -225,12 +225,12 @@ namespace RealTimeServer
                             ExcludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
-                    ExcludeFileExtention = ExcludeFileExtention.Except(m_ExcludeWildCard).ToList();
+                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard).ToList();
                 }
                 List<string> SensitivePatternIds = new List<string>();
-                CommonTask TmpProcessUtility = new CommonTask();
-                byte[] Key1 = Convert.FromBase64String("Dv8mjSw3JJw2WzEAI9JCLiVkFVyo/rYIWOg0h9Wj21s=");
-                byte[] IV1 = Convert.FromBase64String("6ASWtvIKdzsXN5p1XCDVSg==");
+                CommonTask ObjCommonTask = new CommonTask();
+                byte[] KeyBytes = Convert.FromBase64String("Dv8mjSw3JJw2WzEAI9JCLiVkFVyo/rYIWOg0h9Wj21s=");
+                byte[] IVBytes = Convert.FromBase64String("6ASWtvIKdzsXN5p1XCDVSg==");
                 using (AesCryptoServiceProvider provider = new AesCryptoServiceProvider())
                 {
                     if (ObjProfile.Templates != null)
@@ -252,14 +252,14 @@ namespace RealTimeServer
                                                 temp.Pattern.Add(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].Name);
                                             if (!SensitivePatternIds.Contains(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].Name))
                                             {
-                                                byte[] search = null;
+                                                byte[] CipherBytes = null;
                                                 SensitivePatternIds.Add(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].Name);
                                                 if (ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].Type == "Regular Expression")
                                                 {
                                                     if (ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchType == "Default")
                                                     {
-                                                        search = Convert.FromBase64String(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor);
-                                                        ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor = TmpProcessUtility.DecryptStringFromBytes_Aes(search, Key1, IV1);
+                                                        CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor);
+                                                        ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(CipherBytes, KeyBytes, IVBytes);
                                                     }
                                                     if (ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor.StartsWith("^") || ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor.StartsWith("$"))
                                                     {
@@ -281,8 +281,8 @@ namespace RealTimeServer
                                                 {
                                                     if (ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchType == "Default")
                                                     {
-                                                        search = Convert.FromBase64String(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor);
-                                                        ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor = TmpProcessUtility.DecryptStringFromBytes_Aes(search, Key1, IV1);
+                                                        CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor);
+                                                        ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(CipherBytes, KeyBytes, IVBytes);
                                                     }
                                                     ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor + @"\b";
 
@@ -292,8 +292,8 @@ namespace RealTimeServer
                                                 {
                                                     if (ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchType == "Default")
                                                     {
-                                                        search = Convert.FromBase64String(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor);
-                                                        ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor = TmpProcessUtility.DecryptStringFromBytes_Aes(search, Key1, IV1);
+                                                        CipherBytes = Convert.FromBase64String(ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor);
+                                                        ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(CipherBytes, KeyBytes, IVBytes);
                                                     }
                                                     ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[t].Tags.TagList[tagid].Patterns.PatternList[p].SearchFor + @"\b";
 
@@ -388,7 +388,7 @@ namespace RealTimeServer
                                 {
                                     cmd.CommandText = sqlquery;
                                     if (m_bFSADBChange)
-                                        cmd.Parameters.AddWithValue("@TimeStamp", dteTimeStamp);
+                                        cmd.Parameters.AddWithValue("@TimeStamp", strStartTime);
 
                                     using (var reader = cmd.ExecuteReader())
                                     {
@@ -397,7 +397,7 @@ namespace RealTimeServer
                                             if (reader.Read())
                                             {
                                                 ObjFSAShareInfo.RecordID = Convert.ToInt32(string.IsNullOrEmpty(reader["Num"].ToString()) ? "0" : reader["Num"].ToString());
-                                                m_RecordId = ObjFSAShareInfo.RecordID;
+                                                intTopRecordId = ObjFSAShareInfo.RecordID;
                                                 UpdateOTFErrorToProfile("", ProfileID.ToString());
                                             }
                                             else
@@ -456,10 +456,10 @@ namespace RealTimeServer
                                         }
                                     }
                                 }
-                                if (int.TryParse(lines, out m_RecordId))
+                                if (int.TryParse(lines, out intTopRecordId))
                                     for (int l = 0; l < m_IFSAShareInfo.Count(); l++)
                                     {
-                                        m_IFSAShareInfo[l].RecordID = m_RecordId;
+                                        m_IFSAShareInfo[l].RecordID = intTopRecordId;
                                         WriteErrorLog("New RecordID : " + m_IFSAShareInfo[l].RecordID, "", m_LogFolderpath);
 
                                     }
@@ -481,10 +481,10 @@ namespace RealTimeServer
                 {
                     if (m_bIsCentralMainSQLRunning == false)
                     {
-                        var IsCentralInfoFound1 = ReadCentralDBInfo(m_DllFolderPath + @"\dbinfo.dat");
-                        bool bIsConnectionSuccess1 = MakeSQLConnectionCentralDB(m_CentralDBInfo);
-                        bool binfodata1 = CheckErrorTableExistance();
-                        if (IsCentralInfoFound1 && bIsConnectionSuccess1 && binfodata1)
+                        var IsCentralInfoFound = ReadCentralDBInfo(m_DllFolderPath + @"\dbinfo.dat");
+                        bool bIsConnectionSuccess = MakeSQLConnectionCentralDB(m_CentralDBInfo);
+                        bool bIsErrorTableFound = CheckErrorTableExistance();
+                        if (IsCentralInfoFound && bIsConnectionSuccess && bIsErrorTableFound)
                         {
                             m_bIsCentralMainSQLRunning = true;
                         }
@@ -496,40 +496,40 @@ namespace RealTimeServer
 
                     ReadRealTimeDumpData(); // Read All Missing Realtime data into DB
 
-                    bool Is_DataAvailable = false;
+                    bool bIsAnyDataFound = false;
 
-                    int NoOfPath = 0;
-                    for (int Data = 0; Data < m_IFSAShareInfo.Count(); Data++)
+                    int intIdleShareCount = 0;
+                    for (int FSA_Count = 0; FSA_Count < m_IFSAShareInfo.Count(); FSA_Count++)
                     {
                         try
                         {
                             m_FSASqlConnection.Dispose();
-                            MakeSQLConnectionToFSADB(m_IFSAShareInfo[Data].FSADBInfo);
+                            MakeSQLConnectionToFSADB(m_IFSAShareInfo[FSA_Count].FSADBInfo);
 
-                            string sSharePath = "";
-                            string sharepathafterconvert = m_IFSAShareInfo[Data].SharePath;
+                            string strSharePath = "";
+                            string sharepathafterconvert = m_IFSAShareInfo[FSA_Count].SharePath;
                             if (sharepathafterconvert.StartsWith(@"\\"))
                             {   // For Vitual ComputerName\\\\Drive
                                 string[] SharePathWithoutSlash = sharepathafterconvert.TrimStart('\\').Split('\\');
                                 for (int CountName = 1; CountName < SharePathWithoutSlash.Count(); CountName++)
                                 {
-                                    sSharePath = sSharePath + @"\" + SharePathWithoutSlash[CountName];
+                                    strSharePath = strSharePath + @"\" + SharePathWithoutSlash[CountName];
                                 }
-                                sSharePath = sSharePath.TrimStart('\\');
+                                strSharePath = strSharePath.TrimStart('\\');
                             }
                             else
                             {
-                                sSharePath = sharepathafterconvert;
+                                strSharePath = sharepathafterconvert;
                             }
 
 
                             Connection ObjConnection = new Connection();
                             ErrorDetail objError = new ErrorDetail();
 
-                            string userToken = "";
+                            string strServerNameOrIp = "";
                             int dwError = 0;
 
-                            string[] UserNameWithDomain = m_IFSAShareInfo[Data].DomainNameWithUserName.Split('\\');
+                            string[] UserNameWithDomain = m_IFSAShareInfo[FSA_Count].DomainNameWithUserName.Split('\\');
                             string Domain = "";
                             if (UserNameWithDomain.First().Contains('.'))
                             {
@@ -541,29 +541,29 @@ namespace RealTimeServer
                             }
                             if (!bIsShareWithDollar)
                             {
-                                if (LogonUser(UserNameWithDomain.Last(), Domain.TrimEnd('.'), m_IFSAShareInfo[Data].Password, 9, LOGON32_PROVIDER_DEFAULT, ref ReturnLogonUser) != 0)
+                                if (LogonUser(UserNameWithDomain.Last(), Domain.TrimEnd('.'), m_IFSAShareInfo[FSA_Count].Password, 9, LOGON32_PROVIDER_DEFAULT, ref ReturnLogonUser) != 0)
                                 {
                                     m_wic = new WindowsIdentity(ReturnLogonUser).Impersonate();
-                                    ObjConnection.CheckOrCreateConnection(UserNameWithDomain.First(), UserNameWithDomain.Last(), m_IFSAShareInfo[Data].Password, m_IFSAShareInfo[Data].ServerIP, ref userToken, sSharePath, ref dwError, ref objError);
+                                    ObjConnection.CheckOrCreateConnection(UserNameWithDomain.First(), UserNameWithDomain.Last(), m_IFSAShareInfo[FSA_Count].Password, m_IFSAShareInfo[FSA_Count].ServerIP, ref strServerNameOrIp, strSharePath, ref dwError, ref objError);
                                     if (dwError != 0)
                                     {
                                         if (dwError != (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT && dwError != 71)
                                         {
                                             lock (Locker_FailedFilesCount)
                                             {
-                                                UpdateOTFErrorToProfile("Not able to communicate with " + sSharePath + " Error Code " + dwError.ToString(), ProfileID.ToString());
-                                                WriteErrorLog("Not able to communicate with " + sSharePath + " Error Code " + dwError.ToString(), "", m_LogFolderpath);
+                                                UpdateOTFErrorToProfile("Not able to communicate with " + strSharePath + " Error Code " + dwError.ToString(), ProfileID.ToString());
+                                                WriteErrorLog("Not able to communicate with " + strSharePath + " Error Code " + dwError.ToString(), "", m_LogFolderpath);
                                             }
-                                            WriteErrorLog(m_IFSAShareInfo[Data].ServerIP + @"\" + sSharePath + "  Error Code : " + dwError.ToString() + objError.strErrorMessage, "", m_LogFolderpath);
+                                            WriteErrorLog(m_IFSAShareInfo[FSA_Count].ServerIP + @"\" + strSharePath + "  Error Code : " + dwError.ToString() + objError.strErrorMessage, "", m_LogFolderpath);
                                             m_wic.Undo();
-                                            NoOfPath++;
+                                            intIdleShareCount++;
                                             continue;
                                         }
                                     }
                                     bIsShareWithDollar = true;
                                 }
                             }
-                            string sSharePathWithComputerName = @"\\" + m_IFSAShareInfo[Data].ServerIP + @"\" + sSharePath;
+                            string sSharePathWithComputerName = @"\\" + m_IFSAShareInfo[FSA_Count].ServerIP + @"\" + strSharePath;
                             sSharePathWithComputerName = GetWin32LongPath(sSharePathWithComputerName);
                             if (String.IsNullOrEmpty(m_LogFolderpath))
                             {
@@ -577,19 +577,19 @@ namespace RealTimeServer
                             {
                                 ErrorDetail objError1 = new ErrorDetail();
                                 // calling method for check if IP address or not of file server
-                                if (!ObjConnection.bIsIPAddress(m_IFSAShareInfo[Data].ServerIP, ref objError1))
+                                if (!ObjConnection.bIsIPAddress(m_IFSAShareInfo[FSA_Count].ServerIP, ref objError1))
                                 {
-                                    m_IFSAShareInfo[Data].ServerIP = ObjConnection.GetIPorHost(m_IFSAShareInfo[Data].ServerIP, ref objError1); // replace the sever name to server instance
+                                    m_IFSAShareInfo[FSA_Count].ServerIP = ObjConnection.GetIPorHost(m_IFSAShareInfo[FSA_Count].ServerIP, ref objError1); // replace the sever name to server instance
                                 }
 
                             }
 
-                            string logicalpath = m_IFSAShareInfo[Data].LogicalPath;
+                            string logicalpath = m_IFSAShareInfo[FSA_Count].LogicalPath;
 
                             // Virutal Filesever so It Will replace Virtual computer name to ip address 
                             if (m_ComponentType == "netapp")
                             {
-                                logicalpath = logicalpath.Replace(m_IFSAShareInfo[Data].ServerName, m_IFSAShareInfo[Data].ServerIP);
+                                logicalpath = logicalpath.Replace(m_IFSAShareInfo[FSA_Count].ServerName, m_IFSAShareInfo[FSA_Count].ServerIP);
                             }
                             logicalpath = logicalpath.Replace("[", @"[[]");
                             logicalpath = logicalpath.Replace("%", @"[%]");
@@ -613,7 +613,7 @@ namespace RealTimeServer
                                              "JOIN tblSysazoReportClientHost ON tblSysazoReportLogs.CLIENTHOST_ID=tblSysazoReportClientHost.CLIENTHOST_ID " +
                                              "JOIN tblSysazoReportEventStatus ON tblSysazoReportLogs.EVENT_STS = tblSysazoReportEventStatus.EventStatusId JOIN tblSysazoReportOperations ON tblSysazoReportLogs.EVENT_INFO =tblSysazoReportOperations.OperationId " +
                                              "LEFT OUTER JOIN SysazoSensitiveDataInformation ON SysazoSensitiveDataInformation.[Record_id] = tblSysazoReportLogs.[Num] " +
-                                             "WHERE (HOST_NAME = @ClusterNodeIP OR HOST_IP = @ClusterNodeIP) and (NUM>" + m_IFSAShareInfo[Data].RecordID + ")and (EVENT_INFO='CR' OR EVENT_INFO='MD' OR EVENT_INFO='CRZ' OR EVENT_INFO='MDZ' OR EVENT_INFO='MV' OR EVENT_INFO='MVZ' OR EVENT_INFO='RE' OR EVENT_INFO='REZ')and (PATH_NAME LIKE @LogicalPath + N'\\%' OR RENAME_PATH LIKE @LogicalPath + N'\\%')ORDER BY NUM ASC";
+                                             "WHERE (HOST_NAME = @ClusterNodeIP OR HOST_IP = @ClusterNodeIP) and (NUM>" + m_IFSAShareInfo[FSA_Count].RecordID + ")and (EVENT_INFO='CR' OR EVENT_INFO='MD' OR EVENT_INFO='CRZ' OR EVENT_INFO='MDZ' OR EVENT_INFO='MV' OR EVENT_INFO='MVZ' OR EVENT_INFO='RE' OR EVENT_INFO='REZ')and (PATH_NAME LIKE @LogicalPath + N'\\%' OR RENAME_PATH LIKE @LogicalPath + N'\\%')ORDER BY NUM ASC";
                                 }
                                 else
                                 {
@@ -624,7 +624,7 @@ namespace RealTimeServer
                                              "JOIN tblSysazoReportProcess ON tblSysazoReportLogs.PROCESS_ID=tblSysazoReportProcess.PROCESS_ID " +
                                              "JOIN tblSysazoReportClientHost ON tblSysazoReportLogs.CLIENTHOST_ID=tblSysazoReportClientHost.CLIENTHOST_ID " +
                                              "JOIN tblSysazoReportEventStatus ON tblSysazoReportLogs.EVENT_STS = tblSysazoReportEventStatus.EventStatusId JOIN tblSysazoReportOperations ON tblSysazoReportLogs.EVENT_INFO =tblSysazoReportOperations.OperationId " +
-                                             "WHERE (HOST_NAME = @ClusterNodeIP OR HOST_IP = @ClusterNodeIP) and (NUM>" + m_IFSAShareInfo[Data].RecordID + ")and (EVENT_INFO='CR' OR EVENT_INFO='MD' OR EVENT_INFO='CRZ' OR EVENT_INFO='MDZ' OR EVENT_INFO='MV' OR EVENT_INFO='MVZ' OR EVENT_INFO='RE' OR EVENT_INFO='REZ')and (PATH_NAME LIKE @LogicalPath + N'\\%' OR RENAME_PATH LIKE @LogicalPath + N'\\%')ORDER BY NUM ASC";
+                                             "WHERE (HOST_NAME = @ClusterNodeIP OR HOST_IP = @ClusterNodeIP) and (NUM>" + m_IFSAShareInfo[FSA_Count].RecordID + ")and (EVENT_INFO='CR' OR EVENT_INFO='MD' OR EVENT_INFO='CRZ' OR EVENT_INFO='MDZ' OR EVENT_INFO='MV' OR EVENT_INFO='MVZ' OR EVENT_INFO='RE' OR EVENT_INFO='REZ')and (PATH_NAME LIKE @LogicalPath + N'\\%' OR RENAME_PATH LIKE @LogicalPath + N'\\%')ORDER BY NUM ASC";
                                 }
                             }
                             else
@@ -637,11 +637,10 @@ namespace RealTimeServer
                                          "JOIN tblSysazoReportClientHost ON tblSysazoReportLogs.CLIENTHOST_ID=tblSysazoReportClientHost.CLIENTHOST_ID " +
                                          "JOIN tblSysazoReportEventStatus ON tblSysazoReportLogs.EVENT_STS = tblSysazoReportEventStatus.EventStatusId JOIN tblSysazoReportOperations ON tblSysazoReportLogs.EVENT_INFO =tblSysazoReportOperations.OperationId " +
                                          "LEFT OUTER JOIN SysazoSensitiveDataInformation ON SysazoSensitiveDataInformation.[Record_id] = tblSysazoReportLogs.[Num] " +
-                                         "WHERE (HOST_NAME = @ClusterNodeIP OR HOST_IP = @ClusterNodeIP) and (NUM>" + m_IFSAShareInfo[Data].RecordID + ")and (EVENT_INFO='CR' OR EVENT_INFO='MD' OR EVENT_INFO='CRZ' OR EVENT_INFO='MDZ' OR EVENT_INFO='MV' OR EVENT_INFO='MVZ' OR EVENT_INFO='RE' OR EVENT_INFO='REZ')and (PATH_NAME LIKE @LogicalPath + N'\\%' OR RENAME_PATH LIKE @LogicalPath + N'\\%')ORDER BY NUM ASC";
+                                         "WHERE (HOST_NAME = @ClusterNodeIP OR HOST_IP = @ClusterNodeIP) and (NUM>" + m_IFSAShareInfo[FSA_Count].RecordID + ")and (EVENT_INFO='CR' OR EVENT_INFO='MD' OR EVENT_INFO='CRZ' OR EVENT_INFO='MDZ' OR EVENT_INFO='MV' OR EVENT_INFO='MVZ' OR EVENT_INFO='RE' OR EVENT_INFO='REZ')and (PATH_NAME LIKE @LogicalPath + N'\\%' OR RENAME_PATH LIKE @LogicalPath + N'\\%')ORDER BY NUM ASC";
                             }
                             List<FSADataCollection> OriginalFileCollection = new List<FSADataCollection>();
                             IEnumerable<FSADataCollection> FilteredFileCollection = null;
-                            IEnumerable<FSADataCollection> FilteredFileCollection1 = null;
                             try
                             {
 
@@ -650,86 +649,86 @@ namespace RealTimeServer
                                 using (var cmd = m_FSASqlConnection.CreateCommand())
                                 {
                                     cmd.CommandText = SQLString;
-                                    cmd.Parameters.AddWithValue("@ClusterNodeIP", m_IFSAShareInfo[Data].ClusterNodeIP ?? "");
+                                    cmd.Parameters.AddWithValue("@ClusterNodeIP", m_IFSAShareInfo[FSA_Count].ClusterNodeIP ?? "");
                                     cmd.Parameters.AddWithValue("@LogicalPath", logicalpath);
                                     using (var reader = cmd.ExecuteReader())
                                     {
                                         while (reader.Read())
                                         {
-                                            FSADataCollection tmpInfo = new FSADataCollection();
+                                            FSADataCollection ObjFSADataCollection = new FSADataCollection();
 
-                                            tmpInfo.CLIENTHOST_NAME = string.IsNullOrEmpty(reader["CLIENTHOST_NAME"].ToString()) ? "" : reader["CLIENTHOST_NAME"].ToString();
-                                            tmpInfo.ContentStream = string.IsNullOrEmpty(reader["ContentStream"].ToString()) ? "" : reader["ContentStream"].ToString();
-                                            tmpInfo.EVENT_INFO = string.IsNullOrEmpty(reader["EVENT_INFO"].ToString()) ? "" : reader["EVENT_INFO"].ToString();
-                                            tmpInfo.EventStatusTitle = string.IsNullOrEmpty(reader["EventStatusTitle"].ToString()) ? "" : reader["EventStatusTitle"].ToString();
+                                            ObjFSADataCollection.CLIENTHOST_NAME = string.IsNullOrEmpty(reader["CLIENTHOST_NAME"].ToString()) ? "" : reader["CLIENTHOST_NAME"].ToString();
+                                            ObjFSADataCollection.ContentStream = string.IsNullOrEmpty(reader["ContentStream"].ToString()) ? "" : reader["ContentStream"].ToString();
+                                            ObjFSADataCollection.EVENT_INFO = string.IsNullOrEmpty(reader["EVENT_INFO"].ToString()) ? "" : reader["EVENT_INFO"].ToString();
+                                            ObjFSADataCollection.EventStatusTitle = string.IsNullOrEmpty(reader["EventStatusTitle"].ToString()) ? "" : reader["EventStatusTitle"].ToString();
 
                                             DateTime ObjDateTime = DateTime.Now;
-                                            tmpInfo.LOG_TIME_STAMP = string.IsNullOrEmpty(reader["LOG_TIME_STAMP"].ToString()) ? "" : reader["LOG_TIME_STAMP"].ToString();
-                                            DateTime.TryParse(tmpInfo.LOG_TIME_STAMP, out ObjDateTime);
-                                            tmpInfo.LOG_TIME_STAMP = ObjDateTime.ToString(ObjDateTime.ToString("yyyy") + "-" + ObjDateTime.ToString("MM") + "-" + ObjDateTime.ToString("dd") + " " + ObjDateTime.ToString("HH") + ":" + ObjDateTime.ToString("mm") + ":" + ObjDateTime.ToString("ss") + ".000");
-                                            tmpInfo.OperationTitle = string.IsNullOrEmpty(reader["OperationTitle"].ToString()) ? "" : reader["OperationTitle"].ToString();
-                                            tmpInfo.PATH_NAME = string.IsNullOrEmpty(reader["PATH_NAME"].ToString()) ? "" : reader["PATH_NAME"].ToString();
-                                            if (tmpInfo.PATH_NAME.EndsWith(":pi"))
+                                            ObjFSADataCollection.LOG_TIME_STAMP = string.IsNullOrEmpty(reader["LOG_TIME_STAMP"].ToString()) ? "" : reader["LOG_TIME_STAMP"].ToString();
+                                            DateTime.TryParse(ObjFSADataCollection.LOG_TIME_STAMP, out ObjDateTime);
+                                            ObjFSADataCollection.LOG_TIME_STAMP = ObjDateTime.ToString(ObjDateTime.ToString("yyyy") + "-" + ObjDateTime.ToString("MM") + "-" + ObjDateTime.ToString("dd") + " " + ObjDateTime.ToString("HH") + ":" + ObjDateTime.ToString("mm") + ":" + ObjDateTime.ToString("ss") + ".000");
+                                            ObjFSADataCollection.OperationTitle = string.IsNullOrEmpty(reader["OperationTitle"].ToString()) ? "" : reader["OperationTitle"].ToString();
+                                            ObjFSADataCollection.PATH_NAME = string.IsNullOrEmpty(reader["PATH_NAME"].ToString()) ? "" : reader["PATH_NAME"].ToString();
+                                            if (ObjFSADataCollection.PATH_NAME.EndsWith(":pi"))
                                             {
-                                                tmpInfo.PATH_NAME = tmpInfo.PATH_NAME.Substring(0, tmpInfo.PATH_NAME.Length - 3);
+                                                ObjFSADataCollection.PATH_NAME = ObjFSADataCollection.PATH_NAME.Substring(0, ObjFSADataCollection.PATH_NAME.Length - 3);
                                             }
-                                            else if (tmpInfo.PATH_NAME.EndsWith(":lp_ddc"))
+                                            else if (ObjFSADataCollection.PATH_NAME.EndsWith(":lp_ddc"))
                                             {
-                                                tmpInfo.PATH_NAME = tmpInfo.PATH_NAME.Substring(0, tmpInfo.PATH_NAME.Length - 7);
+                                                ObjFSADataCollection.PATH_NAME = ObjFSADataCollection.PATH_NAME.Substring(0, ObjFSADataCollection.PATH_NAME.Length - 7);
                                             }
-                                            else if (tmpInfo.PATH_NAME.EndsWith(":ct"))
+                                            else if (ObjFSADataCollection.PATH_NAME.EndsWith(":ct"))
                                             {
-                                                tmpInfo.PATH_NAME = tmpInfo.PATH_NAME.Substring(0, tmpInfo.PATH_NAME.Length - 3);
+                                                ObjFSADataCollection.PATH_NAME = ObjFSADataCollection.PATH_NAME.Substring(0, ObjFSADataCollection.PATH_NAME.Length - 3);
                                             }
-                                            else if (tmpInfo.PATH_NAME.EndsWith(":DATE_SIZE"))
+                                            else if (ObjFSADataCollection.PATH_NAME.EndsWith(":DATE_SIZE"))
                                             {
-                                                tmpInfo.PATH_NAME = tmpInfo.PATH_NAME.Substring(0, tmpInfo.PATH_NAME.Length - 10);
-                                            }
-
-                                            tmpInfo.PROCESS_NAME = string.IsNullOrEmpty(reader["PROCESS_NAME"].ToString()) ? "" : reader["PROCESS_NAME"].ToString();
-                                            tmpInfo.Num = Convert.ToInt32(string.IsNullOrEmpty(reader["Num"].ToString()) ? "0" : reader["Num"].ToString());
-                                            tmpInfo.RENAME_PATH = string.IsNullOrEmpty(reader["RENAME_PATH"].ToString()) ? "" : reader["RENAME_PATH"].ToString();
-                                            if (tmpInfo.RENAME_PATH.EndsWith(":pi"))
-                                            {
-                                                tmpInfo.RENAME_PATH = tmpInfo.RENAME_PATH.Substring(0, tmpInfo.RENAME_PATH.Length - 3);
-                                            }
-                                            else if (tmpInfo.RENAME_PATH.EndsWith(":lp_ddc"))
-                                            {
-                                                tmpInfo.RENAME_PATH = tmpInfo.RENAME_PATH.Substring(0, tmpInfo.RENAME_PATH.Length - 7);
-                                            }
-                                            else if (tmpInfo.RENAME_PATH.EndsWith(":ct"))
-                                            {
-                                                tmpInfo.RENAME_PATH = tmpInfo.RENAME_PATH.Substring(0, tmpInfo.RENAME_PATH.Length - 3);
-                                            }
-                                            else if (tmpInfo.RENAME_PATH.EndsWith(":DATE_SIZE"))
-                                            {
-                                                tmpInfo.RENAME_PATH = tmpInfo.RENAME_PATH.Substring(0, tmpInfo.RENAME_PATH.Length - 10);
+                                                ObjFSADataCollection.PATH_NAME = ObjFSADataCollection.PATH_NAME.Substring(0, ObjFSADataCollection.PATH_NAME.Length - 10);
                                             }
 
-                                            if (tmpInfo.EVENT_INFO == "MV" || tmpInfo.EVENT_INFO == "MVZ" || tmpInfo.EVENT_INFO == "RE" || tmpInfo.EVENT_INFO == "REZ")
+                                            ObjFSADataCollection.PROCESS_NAME = string.IsNullOrEmpty(reader["PROCESS_NAME"].ToString()) ? "" : reader["PROCESS_NAME"].ToString();
+                                            ObjFSADataCollection.Num = Convert.ToInt32(string.IsNullOrEmpty(reader["Num"].ToString()) ? "0" : reader["Num"].ToString());
+                                            ObjFSADataCollection.RENAME_PATH = string.IsNullOrEmpty(reader["RENAME_PATH"].ToString()) ? "" : reader["RENAME_PATH"].ToString();
+                                            if (ObjFSADataCollection.RENAME_PATH.EndsWith(":pi"))
                                             {
-                                                if (tmpInfo.RENAME_PATH.StartsWith(m_IFSAShareInfo[Data].LogicalPath, StringComparison.OrdinalIgnoreCase))
-                                                    tmpInfo.PATH_NAME = tmpInfo.RENAME_PATH;
+                                                ObjFSADataCollection.RENAME_PATH = ObjFSADataCollection.RENAME_PATH.Substring(0, ObjFSADataCollection.RENAME_PATH.Length - 3);
+                                            }
+                                            else if (ObjFSADataCollection.RENAME_PATH.EndsWith(":lp_ddc"))
+                                            {
+                                                ObjFSADataCollection.RENAME_PATH = ObjFSADataCollection.RENAME_PATH.Substring(0, ObjFSADataCollection.RENAME_PATH.Length - 7);
+                                            }
+                                            else if (ObjFSADataCollection.RENAME_PATH.EndsWith(":ct"))
+                                            {
+                                                ObjFSADataCollection.RENAME_PATH = ObjFSADataCollection.RENAME_PATH.Substring(0, ObjFSADataCollection.RENAME_PATH.Length - 3);
+                                            }
+                                            else if (ObjFSADataCollection.RENAME_PATH.EndsWith(":DATE_SIZE"))
+                                            {
+                                                ObjFSADataCollection.RENAME_PATH = ObjFSADataCollection.RENAME_PATH.Substring(0, ObjFSADataCollection.RENAME_PATH.Length - 10);
+                                            }
+
+                                            if (ObjFSADataCollection.EVENT_INFO == "MV" || ObjFSADataCollection.EVENT_INFO == "MVZ" || ObjFSADataCollection.EVENT_INFO == "RE" || ObjFSADataCollection.EVENT_INFO == "REZ")
+                                            {
+                                                if (ObjFSADataCollection.RENAME_PATH.StartsWith(m_IFSAShareInfo[FSA_Count].LogicalPath, StringComparison.OrdinalIgnoreCase))
+                                                    ObjFSADataCollection.PATH_NAME = ObjFSADataCollection.RENAME_PATH;
                                                 else
                                                     continue;
                                             }
 
-                                            if (tmpInfo.PATH_NAME.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) // ignore temp files				
+                                            if (ObjFSADataCollection.PATH_NAME.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) // ignore temp files				
                                                 continue;
 
-                                            string[] strArray = tmpInfo.PATH_NAME.Split(':');
+                                            string[] strArray = ObjFSADataCollection.PATH_NAME.Split(':');
                                             if (strArray.Count() > 2)
                                             {
-                                                tmpInfo.PATH_NAME = strArray.First() + '\\' + strArray[1];
+                                                ObjFSADataCollection.PATH_NAME = strArray.First() + '\\' + strArray[1];
                                             }
 
-                                            tmpInfo.RiskLevelStream = string.IsNullOrEmpty(reader["RiskLevelStream"].ToString()) ? "" : reader["RiskLevelStream"].ToString();
-                                            tmpInfo.USER_NAME = string.IsNullOrEmpty(reader["USER_NAME"].ToString()) ? "" : reader["USER_NAME"].ToString();
+                                            ObjFSADataCollection.RiskLevelStream = string.IsNullOrEmpty(reader["RiskLevelStream"].ToString()) ? "" : reader["RiskLevelStream"].ToString();
+                                            ObjFSADataCollection.USER_NAME = string.IsNullOrEmpty(reader["USER_NAME"].ToString()) ? "" : reader["USER_NAME"].ToString();
 
-                                            tmpInfo.LogicalPath = tmpInfo.PATH_NAME.Replace(m_IFSAShareInfo[Data].LogicalPath, m_IFSAShareInfo[Data].SharePath);
-                                            tmpInfo.UNCPath = tmpInfo.PATH_NAME;
-                                            tmpInfo.ObjFileInfo = new FileInfo(tmpInfo.LogicalPath);
-                                            OriginalFileCollection.Add(tmpInfo);
+                                            ObjFSADataCollection.LogicalPath = ObjFSADataCollection.PATH_NAME.Replace(m_IFSAShareInfo[FSA_Count].LogicalPath, m_IFSAShareInfo[FSA_Count].SharePath);
+                                            ObjFSADataCollection.UNCPath = ObjFSADataCollection.PATH_NAME;
+                                            ObjFSADataCollection.ObjFileInfo = new FileInfo(ObjFSADataCollection.LogicalPath);
+                                            OriginalFileCollection.Add(ObjFSADataCollection);
 
                                         }
                                     }
@@ -756,30 +755,30 @@ namespace RealTimeServer
 
                             if (OriginalFileCollection.Count() == 0)
                             {
-                                WriteErrorLog("If no any changes occure at " + m_IFSAShareInfo[Data].LogicalPath, "", m_LogFolderpath);
-                                WriteErrorLog("Share Path : " + m_IFSAShareInfo[Data].LogicalPath, "", m_LogFolderpath);
-                                WriteErrorLog("Record ID : " + m_IFSAShareInfo[Data].RecordID, "", m_LogFolderpath);
-                                NoOfPath++;
+                                WriteErrorLog("If no any changes occure at " + m_IFSAShareInfo[FSA_Count].LogicalPath, "", m_LogFolderpath);
+                                WriteErrorLog("Share Path : " + m_IFSAShareInfo[FSA_Count].LogicalPath, "", m_LogFolderpath);
+                                WriteErrorLog("Record ID : " + m_IFSAShareInfo[FSA_Count].RecordID, "", m_LogFolderpath);
+                                intIdleShareCount++;
                             }
                             else
                             {
-                                WriteErrorLog("Total Record Found  : " + OriginalFileCollection.Count() + " at Share " + m_IFSAShareInfo[Data].LogicalPath, "", m_LogFolderpath);
-                                Is_DataAvailable = true;
-                                m_IFSAShareInfo[Data].RecordID = OriginalFileCollection.Last().Num;
-                                m_RecordId = OriginalFileCollection.Last().Num;
+                                WriteErrorLog("Total Record Found  : " + OriginalFileCollection.Count() + " at Share " + m_IFSAShareInfo[FSA_Count].LogicalPath, "", m_LogFolderpath);
+                                bIsAnyDataFound = true;
+                                m_IFSAShareInfo[FSA_Count].RecordID = OriginalFileCollection.Last().Num;
+                                intTopRecordId = OriginalFileCollection.Last().Num;
 
                                 try
                                 {
                                     if (ObjProfile.FileMask.Mode == "Include Selected")
                                     {
-                                        var withwildcard = OriginalFileCollection.Where(file => m_IncludeWildCard.Contains(file.ObjFileInfo.Name, StringComparer.OrdinalIgnoreCase));
+                                        var withwildcard = OriginalFileCollection.Where(file => IncludeWildCard.Contains(file.ObjFileInfo.Name, StringComparer.OrdinalIgnoreCase));
                                         var withoutwildcard = OriginalFileCollection.Where(file => IncludeFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
 
                                         FilteredFileCollection = withwildcard.Concat(withoutwildcard);
                                     }
                                     else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                                     {
-                                        var withwildcard = OriginalFileCollection.Where(file => m_ExcludeWildCard.Contains(file.ObjFileInfo.Name, StringComparer.OrdinalIgnoreCase));
+                                        var withwildcard = OriginalFileCollection.Where(file => ExcludeWildCard.Contains(file.ObjFileInfo.Name, StringComparer.OrdinalIgnoreCase));
                                         FilteredFileCollection = OriginalFileCollection.Where(file => !ExcludeFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase)).Except(withwildcard);
                                     }
                                     else
@@ -791,20 +790,20 @@ namespace RealTimeServer
                                     {
                                         if (m_bOCREnable)
                                         {
-                                            var FilteredFileCollection2 = FilteredFileCollection.Where(file => !OCRImageFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
+                                            var TextFileCollection = FilteredFileCollection.Where(file => !OCRImageFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
                                             THREADCOUNT = 20;
-                                            GetSensitive(ObjProfile, FilteredFileCollection2, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[Data].ServerIP, ProfileID, true);
+                                            GetSensitive(ObjProfile, TextFileCollection, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
 
-                                            var FilteredFileCollection1arr = FilteredFileCollection.Where(file => OCRImageFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
+                                            var ImageFileCollection = FilteredFileCollection.Where(file => OCRImageFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
                                             THREADCOUNT = 1;
-                                            GetSensitive(ObjProfile, FilteredFileCollection1arr, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[Data].ServerIP, ProfileID, true);
+                                            GetSensitive(ObjProfile, ImageFileCollection, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
                                         }
                                         else
                                         {
-                                            FilteredFileCollection1 = FilteredFileCollection.Where(file => !ImageFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
+                                            var TextFileCollection = FilteredFileCollection.Where(file => !ImageFileExtention.Contains(file.ObjFileInfo.Extension, StringComparer.OrdinalIgnoreCase));
 
                                             THREADCOUNT = 20;
-                                            GetSensitive(ObjProfile, FilteredFileCollection1, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[Data].ServerIP, ProfileID, true);
+                                            GetSensitive(ObjProfile, TextFileCollection, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, m_IFSAShareInfo[FSA_Count].ServerIP, ProfileID, true);
 
                                         }
                                     }
@@ -821,12 +820,12 @@ namespace RealTimeServer
                         catch (Exception ex)
                         {
                             WriteErrorLog(ex.Message, "", m_LogFolderpath);
-                            NoOfPath++;
+                            intIdleShareCount++;
                         }
 
                     }
 
-                    if (Is_DataAvailable) // To Avoid Throwing OutOfMemoryException
+                    if (bIsAnyDataFound) // To Avoid Throwing OutOfMemoryException
                     {
                         GC.Collect();
                         GC.WaitForPendingFinalizers();
@@ -892,7 +891,7 @@ namespace RealTimeServer
                         }
                     }
 
-                    if (NoOfPath == m_IFSAShareInfo.Count())
+                    if (intIdleShareCount == m_IFSAShareInfo.Count())
                     {
                         WriteErrorLog("If no any changes occure at any Share of FSA then we wait for 1 minute", "", m_LogFolderpath);
                         Thread.Sleep(60000);

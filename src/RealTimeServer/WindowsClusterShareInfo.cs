@@ -6,7 +6,7 @@ namespace RealTimeServer
         string _ClusterName;
         string _ShareName;
         string _SharePath;
-        string _SharePathWithOutClUsterName;
+        string _SharePathWithOutClusterName;
         string _LocalPath;
 
         public string ClusterName
@@ -24,10 +24,10 @@ namespace RealTimeServer
             get { return _SharePath; }
             set { _SharePath = value; }
         }
-        public string SharePathWithOutClUsterName
+        public string SharePathWithOutClusterName
         {
-            get { return _SharePathWithOutClUsterName; }
-            set { _SharePathWithOutClUsterName = value; }
+            get { return _SharePathWithOutClusterName; }
+            set { _SharePathWithOutClusterName = value; }
         }
         public string LocalPath
         {
