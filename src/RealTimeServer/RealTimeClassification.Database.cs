@@ -121,12 +121,12 @@ namespace RealTimeServer
                             Directory.CreateDirectory(dbPath);
                         }
 
-                        FileInfo LogFile = new FileInfo(dbPath + "\\" + m_ProfileName + ".sqlite");
-                        double filesize = (LogFile.Length / 1024f) / 1024f;
+                        FileInfo SQLiteFile = new FileInfo(dbPath + "\\" + m_ProfileName + ".sqlite");
+                        double filesize = (SQLiteFile.Length / 1024f) / 1024f;
                         filesize = filesize / 1024;
                         if (filesize > 1)
                         {
-                            System.IO.File.Delete(LogFile.FullName);
+                            System.IO.File.Delete(SQLiteFile.FullName);
                             ObjSQLiteHelper.CreateDataBase(dbPath, m_ProfileName, ref ObjErrorInfo);
                         }
 
@@ -302,14 +302,9 @@ namespace RealTimeServer
                     {
                         Directory.GetDirectories(directories[k]);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        string s = ex.Message;
                     }
-                }
-                foreach (String dir in directories)
-                {
-                    String AF = dir;
                 }
             }
             catch (UnauthorizedAccessException)

@@ -200,52 +200,52 @@ namespace RealTimeServer
 
                         }
                     }
-                    for (int ibstringcount = 0; ibstringcount < mscMatches.Count(); ibstringcount++)
+                    for (int icasestringcount = 0; icasestringcount < mscMatches.Count(); icasestringcount++)
                     {
                         if (mscbContinueLoop)
                         {
                             break;
                         }
-                        for (int inner = 0; inner < mscMatches[ibstringcount].Count; inner++)//Traverse the regex inner matches
+                        for (int inner = 0; inner < mscMatches[icasestringcount].Count; inner++)//Traverse the regex inner matches
                         {
                             if (mscbContinueLoop)
                             {
                                 break;
                             }
-                            if (mscMatches[ibstringcount][inner].Success && ICaseStringProfileCollection[ibstringcount].supportEvidence != null)
+                            if (mscMatches[icasestringcount][inner].Success && ICaseStringProfileCollection[icasestringcount].supportEvidence != null)
                             {
-                                if (ICaseStringProfileCollection[ibstringcount].supportEvidence.Enabled == 0)
+                                if (ICaseStringProfileCollection[icasestringcount].supportEvidence.Enabled == 0)
                                 {
-                                    ICaseStringProfileCollection[ibstringcount].Confidence = "Low";
-                                    iCaseStringMatchCount[ibstringcount] = 1;
-                                    bool bMinusWordKeywordMatch = objFalsePositive.ReadProximityData(Content, ICaseStringProfileCollection[ibstringcount].supportEvidence.KeywordsMinusList.Keyword, ICaseStringProfileCollection[ibstringcount].supportEvidence.Proximity, mscMatches[ibstringcount][inner].Index, mscMatches[ibstringcount][inner].Length);
+                                    ICaseStringProfileCollection[icasestringcount].Confidence = "Low";
+                                    iCaseStringMatchCount[icasestringcount] = 1;
+                                    bool bMinusWordKeywordMatch = objFalsePositive.ReadProximityData(Content, ICaseStringProfileCollection[icasestringcount].supportEvidence.KeywordsMinusList.Keyword, ICaseStringProfileCollection[icasestringcount].supportEvidence.Proximity, mscMatches[icasestringcount][inner].Index, mscMatches[icasestringcount][inner].Length);
                                     if (bMinusWordKeywordMatch)
                                     {
-                                        iCaseStringMatchCount[ibstringcount] = 0;
+                                        iCaseStringMatchCount[icasestringcount] = 0;
                                         break;
                                     }
 
-                                    if (ICaseStringProfileCollection[ibstringcount].supportEvidence.KeywordsPlusList.Keyword.Count == 0 && ICaseStringProfileCollection[ibstringcount].supportEvidence.KeywordsPlusList.Regex.Count == 0)
-                                        iCaseStringMatchCount[ibstringcount] = 1;
+                                    if (ICaseStringProfileCollection[icasestringcount].supportEvidence.KeywordsPlusList.Keyword.Count == 0 && ICaseStringProfileCollection[icasestringcount].supportEvidence.KeywordsPlusList.Regex.Count == 0)
+                                        iCaseStringMatchCount[icasestringcount] = 1;
                                     else
                                     {
-                                        bool bProximityKeywordMatch = objFalsePositive.ReadProximityData(Content, ICaseStringProfileCollection[ibstringcount].supportEvidence.KeywordsPlusList.Keyword, ICaseStringProfileCollection[ibstringcount].supportEvidence.Proximity, mscMatches[ibstringcount][inner].Index, mscMatches[ibstringcount][inner].Length);
+                                        bool bProximityKeywordMatch = objFalsePositive.ReadProximityData(Content, ICaseStringProfileCollection[icasestringcount].supportEvidence.KeywordsPlusList.Keyword, ICaseStringProfileCollection[icasestringcount].supportEvidence.Proximity, mscMatches[icasestringcount][inner].Index, mscMatches[icasestringcount][inner].Length);
                                         if (bProximityKeywordMatch)
-                                            iCaseStringMatchCount[ibstringcount] = 1;
+                                            iCaseStringMatchCount[icasestringcount] = 1;
                                         else
                                         {
-                                            iCaseStringMatchCount[ibstringcount] = 0;
-                                            bool bProximityRegexMatch = objFalsePositive.SupportiveRegex(Content, ICaseStringProfileCollection[ibstringcount].supportEvidence.KeywordsPlusList.Regex, ICaseStringProfileCollection[ibstringcount].supportEvidence.Proximity, mscMatches[ibstringcount][inner].Index, mscMatches[ibstringcount][inner].Length);
+                                            iCaseStringMatchCount[icasestringcount] = 0;
+                                            bool bProximityRegexMatch = objFalsePositive.SupportiveRegex(Content, ICaseStringProfileCollection[icasestringcount].supportEvidence.KeywordsPlusList.Regex, ICaseStringProfileCollection[icasestringcount].supportEvidence.Proximity, mscMatches[icasestringcount][inner].Index, mscMatches[icasestringcount][inner].Length);
                                             if (bProximityRegexMatch)
-                                                iCaseStringMatchCount[ibstringcount] = 1;
+                                                iCaseStringMatchCount[icasestringcount] = 1;
                                         }
                                     }
                                 }
                             }
-                            if (mscMatches[ibstringcount][inner].Success && (ICaseStringProfileCollection[ibstringcount].supportEvidence == null || ICaseStringProfileCollection[ibstringcount].supportEvidence.Enabled != 0))
+                            if (mscMatches[icasestringcount][inner].Success && (ICaseStringProfileCollection[icasestringcount].supportEvidence == null || ICaseStringProfileCollection[icasestringcount].supportEvidence.Enabled != 0))
                             {
-                                ICaseStringProfileCollection[ibstringcount].Confidence = "Low";
-                                iCaseStringMatchCount[ibstringcount] = 1;
+                                ICaseStringProfileCollection[icasestringcount].Confidence = "Low";
+                                iCaseStringMatchCount[icasestringcount] = 1;
                             }
 
                         }
