@@ -18,24 +18,24 @@ namespace RealTimeServer
             string strFileLogicalPath = ConvertSystemPath(FilePath);
 
             
-            var ObjShareInfo = ShareInfoFSA.Where(file => strFileLogicalPath.StartsWith(file.SharePath)).FirstOrDefault();
+            var LocalFile = ShareInfoFSA.Where(file => strFileLogicalPath.StartsWith(file.SharePath)).FirstOrDefault();
             
-            if (ObjShareInfo != null)
+            if (LocalFile != null)
             {
                 NetworkFolder oFolder = new NetworkFolder();
-                oFolder.DataAssetID = ObjShareInfo.DataAssetID;
-                oFolder.DataAssetUID = ObjShareInfo.DataAssetUID;
-                oFolder.RootFolderID = ObjShareInfo.RootFolderID;
-                oFolder.RootFolderPath = ObjShareInfo.SharePath ;
-                oFolder.RootFolderUID = ObjShareInfo.FolderUID;
+                oFolder.DataAssetID = LocalFile.DataAssetID;
+                oFolder.DataAssetUID = LocalFile.DataAssetUID;
+                oFolder.RootFolderID = LocalFile.RootFolderID;
+                oFolder.RootFolderPath = LocalFile.SharePath ;
+                oFolder.RootFolderUID = LocalFile.FolderUID;
                 oFolder.FolderType = "SharePoint";
-                oFolder.DomainName = ObjShareInfo.Domain;
-                oFolder.UserName = ObjShareInfo.Username;
+                oFolder.DomainName = LocalFile.Domain;
+                oFolder.UserName = LocalFile.Username;
 
-                oFolder.Password = ObjShareInfo.Password;
+                oFolder.Password = LocalFile.Password;
                 oFolder.IsShare = true;
-                oFolder.ConnectionString = ObjShareInfo.ConnectionString;
-                oFolder.DataSourceName = ObjShareInfo.DataSourceName;
+                oFolder.ConnectionString = LocalFile.ConnectionString;
+                oFolder.DataSourceName = LocalFile.DataSourceName;
 
                 return oFolder;
             }
@@ -50,11 +50,11 @@ namespace RealTimeServer
         {
 
            
-            var ObjShareInfo = ClusterShareInfo.Where(file => WinSharePath.StartsWith(file.SharePath + "\\", System.StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            var LocalFile = ClusterShareInfo.Where(file => WinSharePath.StartsWith(file.SharePath + "\\", System.StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
-            if (ObjShareInfo != null)
+            if (LocalFile != null)
             {
-                string Physicalpath = ObjShareInfo.LocalPath + WinSharePath.Substring(ObjShareInfo.SharePath.Length);
+                string Physicalpath = LocalFile.LocalPath + WinSharePath.Substring(LocalFile.SharePath.Length);
                 NetworkFolder FolderInfo = new NetworkFolder();
 
                 FolderInfo.DataAssetID = oCluster.DataAssetID;
