@@ -337,13 +337,9 @@ namespace RealTimeServer
                     MonetaryValue = o.MonetaryValue,
                     Confidence = o.Confidence
                 }).ToList();
-                var linqResult = filtered.Where(Patt => Patt.MatchCount > 0);
-
-                filtered = linqResult.ToList();
+                filtered = filtered.Where(Patt => Patt.MatchCount > 0).ToList();
                 if (filtered.Count > 0)
                 {
-                    combinedtemp = string.Empty;
-
                     combinedtemp = "<crm><cps>";
 
                     long totMonVal = 0;
@@ -444,8 +440,7 @@ namespace RealTimeServer
                 {
                     string ReplaceTagName = TagsName[j].Replace(" ", "");
                     string TagName = TagsName[j];
-                    string ClassifiableTag = "";
-                    ClassifiableTag = ">" + ReplaceTagName + "<";
+                    string ClassifiableTag = ">" + ReplaceTagName + "<";
                     if (TagName.Length > 0)
                     {
                         strResultString = strResultString.Replace(ClassifiableTag, ">" + TagName + "<");
