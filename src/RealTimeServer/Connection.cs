@@ -277,8 +277,9 @@ namespace RealTimeServer
                 #endregion
 
                 //check Server RAESPOND
-                System.Net.NetworkInformation.Ping p = new System.Net.NetworkInformation.Ping();
-                System.Net.NetworkInformation.PingReply pr = p.Send(strServerName, 5000);
+                System.Net.NetworkInformation.PingReply pr;
+                using (System.Net.NetworkInformation.Ping p = new System.Net.NetworkInformation.Ping())
+                    pr = p.Send(strServerName, 5000);
                 if (pr.Status == System.Net.NetworkInformation.IPStatus.Success)
                 {
                     bIsAvailable = true;

@@ -97,7 +97,7 @@ namespace RealTimeServer
             bool IsDone = false;
             try
             {
-                SQLiteDataReader sqReader = ObjSQLiteHelper.GetDataFromSQLite("tblErrorInfo", Start, 1000, "limit");
+                using (SQLiteDataReader sqReader = ObjSQLiteHelper.GetDataFromSQLite("tblErrorInfo", Start, 1000, "limit"))
                 if (sqReader.HasRows)
                 {
                     m_FailedSQLiteTOMainDBDataTable.Clear();
@@ -451,6 +451,7 @@ namespace RealTimeServer
             }
             catch (Exception ex)
             {
+                WriteErrorLog("MakeSQLConnectionCentralDB  : " + ex.Message, "", m_LogFolderpath);
             }
             return IsDone;
         }
@@ -635,7 +636,7 @@ namespace RealTimeServer
 
                 if (bFSADBChange)
                 {
-                    File.Create(m_ProfileFolderpath + m_FSADBChange);
+                    File.Create(m_ProfileFolderpath + m_FSADBChange).Dispose();
                     WriteErrorLog("bFSADBChange : " + bFSADBChange.ToString(), "", m_LogFolderpath);
                 }
 
@@ -717,7 +718,7 @@ namespace RealTimeServer
         }
         private bool CreateColumnInRealTimeDataTable()
         {
-            bool IsDone = true;
+            bool IsDone = false;
             try
             {
                 m_RealTimeDataTable.TableName = "SysazoSensitiveDataInformation";

@@ -152,8 +152,9 @@ namespace RealTimeServer
                             if (list[i] != "")
                             {
                                 var result = Regex.Split(list[i], "<LEP_RTC_SEP>");
-                                int id = Convert.ToInt32(result.First());
-                                InsertDataInRealTimeTable(id, result[1], result[2], result.Last());
+                                int id;
+                                if (result.Length == 4 && int.TryParse(result.First(), out id))
+                                    InsertDataInRealTimeTable(id, result[1], result[2], result.Last());
                             }
                         }
                         File.Delete(file.FullName);
@@ -455,6 +456,7 @@ namespace RealTimeServer
             }
             catch (Exception ex)
             {
+                bReturn = false;
                 WriteErrorLog(ex.Message, "", m_LogFolderpath, false);
             }
             return bReturn;

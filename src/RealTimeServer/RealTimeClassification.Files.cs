@@ -77,7 +77,7 @@ namespace RealTimeServer
                         InsertRowInDataTable("RTC", ObjProfile.DistributedClassifier, Files.Last().ObjFileInfo.DirectoryName, ex.Message, DateTime.Now, "", FileServer, ProfileID);
                     }
                 }
-                WriteErrorLog("Get GetSensitive Function : ", ex.Message, m_LogFolderpath, false);
+                WriteErrorLog("Get GetSensitive Function : " + ex.Message, "", m_LogFolderpath, false);
             }
         }
 
@@ -150,7 +150,8 @@ namespace RealTimeServer
                         strPath = strPath.EndsWith(@"\") ? strPath + uncComponents[i] : strPath + @"\" + uncComponents[i];
                     }
                 }
-                UNCToLogicalPath.Add(uncComponents[3], UNCtoLogicalPath);
+                if (UNCtoLogicalPath != string.Empty)
+                    UNCToLogicalPath.Add(uncComponents[3], UNCtoLogicalPath);
                 return strPath;
             }
             catch (Exception)
@@ -255,9 +256,9 @@ namespace RealTimeServer
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                WriteErrorLog("GetLogicalPathFromSharePath : " + ex.Message, "", m_LogFolderpath);
             }
 
             return sLogicalPath;
@@ -316,6 +317,7 @@ namespace RealTimeServer
                         if (m_FailedDataTable.Rows.Count > 0)
                         {
 
+                            m_FailedDataTable.Merge(m_TempFailedDataTable);
                             m_TempFailedDataTable = m_FailedDataTable.Copy();
                             m_FailedDataTable.Clear();
                             TempFailedDT = true;
@@ -398,6 +400,7 @@ namespace RealTimeServer
                         if (m_FailedDataTable.Rows.Count > 0)
                         {
 
+                            m_FailedDataTable.Merge(m_TempFailedDataTable);
                             m_TempFailedDataTable = m_FailedDataTable.Copy();
                             m_FailedDataTable.Clear();
                             TempFailedDT = true;

@@ -150,6 +150,7 @@ namespace RealTimeServer
                             iRegExMatchCount[iRegExcount] = imatch;
                         }
                     }
+                    Content = Content.Replace("&#039;", "\'"); // the text that the string matches were found in
                     for (int istringcount = 0; istringcount < msMatches.Count(); istringcount++)
                     {
                         if (mbContinueLoop)
@@ -254,6 +255,7 @@ namespace RealTimeServer
                     iMatchCountCollection.AddRange(iStringMatchCount);
                     iMatchCountCollection.AddRange(iCaseStringMatchCount);
                     iMatchCount = iMatchCount.Zip(iMatchCountCollection.ToArray(), (x, y) => x + y).ToArray();
+                    bCheckDocument = true;
                 }
             }
             catch (Exception Ex)
@@ -407,9 +409,9 @@ namespace RealTimeServer
                     RiskLevelStream = TrimEnd(RiskLevelStream, "<LEP_SEP>");
                     Confidence = TrimEnd(Confidence, "<LEP_SEP>");
                 }
-            }catch(Exception)
+            }catch(Exception ex)
             {
-
+                WriteErrorLog("PrepareTaggingString : " + ex.Message, "", m_LogFolderpath);
             }
 
             return strTaggedString;
@@ -483,10 +485,8 @@ namespace RealTimeServer
             }
             catch (Exception)
             {
-                //do nothing
+                throw;
             }
-
-            return ms.ToArray();
         }
 
         /// <summary>
@@ -519,7 +519,7 @@ namespace RealTimeServer
                         {
                             if (strValue.Length < 105730000)
                             {
-                                strValue = strValue + arrString[iarrCount];
+                                strValue = strValue + arrString[iarrCount] + Environment.NewLine;
                             }
                             else
                             {
@@ -527,7 +527,7 @@ namespace RealTimeServer
                                 {
                                     bReadData = true;
                                 }
-                                strValue = arrString[iarrCount];
+                                strValue = arrString[iarrCount] + Environment.NewLine;
                             }
                         }
                         if (strValue != "")

@@ -19,10 +19,11 @@ namespace RealTimeServer
     {
         public void ParsePPT(string strFileName, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, ref int[] iMatchCount, ref ErrorDetail ObjErrorDetails)
         {
+            ZipArchive zipFile = null;
             try
             {
                 Stream fileStream = null;
-                ZipArchive zipFile = ZipFile.OpenRead(strFileName);
+                zipFile = ZipFile.OpenRead(strFileName);
                 var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
                 foreach (ZipArchiveEntry entry in entries)
                 {
@@ -38,14 +39,14 @@ namespace RealTimeServer
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
-
-                zipFile.Dispose();
             }
             catch (Exception ex)
             {
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
+            if (zipFile != null)
+                zipFile.Dispose();
         }
 
         private string ParseDataXl(FileInfo objFileInfo, string loc, ref ErrorDetail ObjErrorDetails)
@@ -130,7 +131,7 @@ namespace RealTimeServer
         {
             string fullFilePath = objFileInfo.FullName;
             ZipArchive zipFile = ZipFile.OpenRead(fullFilePath);
-            var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides/slide1.xml"));
+            var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
 
             string returntext = "";
             String strOcrText = "";
@@ -138,16 +139,16 @@ namespace RealTimeServer
 
             try
             {
-                if (entries.Count() == 1)
+                foreach (ZipArchiveEntry entry in entries)
                 {
-                    Stream fileStream = entries.First().Open();
+                    Stream fileStream = entry.Open();
                     var xmlReader = new XmlTextReader(fileStream);
                     xmlReader.XmlResolver = null;
                     var xmlDocument = XDocument.Load(xmlReader, LoadOptions.SetBaseUri);
                     var aNameSpace = (XNamespace)@"http://schemas.openxmlformats.org/drawingml/2006/main";
                     var lines = xmlDocument.Descendants(aNameSpace + "p")
                       .Select(s => Environment.NewLine + s.Value);
-                    returntext = string.Join(Environment.NewLine, lines);
+                    returntext += string.Join(Environment.NewLine, lines);
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
@@ -278,9 +279,10 @@ namespace RealTimeServer
             Stream fileStream = null;
             string StringForOCR = "", ReturnOCRClassifiedText = "";
             string fullFilePath = objFileInfo.FullName;
+            ZipArchive zipFile = null;
             try
             {
-                ZipArchive zipFile = ZipFile.OpenRead(fullFilePath);
+                zipFile = ZipFile.OpenRead(fullFilePath);
                 var entries = zipFile.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
                 foreach (ZipArchiveEntry entry in entries)
                 {
@@ -297,8 +299,6 @@ namespace RealTimeServer
                     fileStream.Dispose();
                     xmlReader.Dispose();
                 }
-
-                zipFile.Dispose();
 
                 if (m_bOCREnable == true)
                 {
@@ -331,6 +331,8 @@ namespace RealTimeServer
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
+            if (zipFile != null)
+                zipFile.Dispose();
             return StringForOCR;
         }
     }

@@ -44,7 +44,7 @@ namespace RealTimeServer
             }
             catch (Exception ex)
             {
-                //// do nothing
+                WriteErrorLog("CheckRecordID : " + ex.Message, "", m_LogFolderpath);
             }
             return flag;
         }

@@ -148,8 +148,10 @@ namespace RealTimeServer
                         }
                     }
                 }
-                catch
-                { }
+                catch (Exception ex)
+                {
+                    WriteErrorLog("StartRealTimeServer Initialization : " + ex.Message, "", m_LogFolderpath, false);
+                }
                 ObjSQLiteHelper.BeginTransaction();
                 #region SQLiteToMainDB Threat
                 if (m_bSQLiteToMainDB)
@@ -844,6 +846,7 @@ namespace RealTimeServer
                         GetSensitive(ObjProfile, FailedFiles, RegularPatternCollection, ExactPatternCollection, CaseSensitivePatternCollection, "", ProfileID, false);
                     }
                     FailedFiles = new List<FSADataCollection>();
+                    m_FailedDataTable.Merge(m_TempFailedDataTable);
                     m_TempFailedDataTable = m_FailedDataTable.Copy();
                     m_FailedDataTable.Clear();
                     if (m_TempFailedDataTable.Rows.Count > 0)

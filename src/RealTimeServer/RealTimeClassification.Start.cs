@@ -11,7 +11,7 @@ namespace RealTimeServer
 
     public partial class RealTimeClassification
     {
-        private static Dictionary<string, string> UNCToLogicalPath;
+        private static Dictionary<string, string> UNCToLogicalPath = new Dictionary<string, string>();
         private const int LOGON32_PROVIDER_DEFAULT = 0;
 
         [DllImport("advapi32.DLL", EntryPoint = "LogonUser", SetLastError = true)]
@@ -26,7 +26,7 @@ namespace RealTimeServer
                 int cutStart = ctag.IndexOf(startTag) + startTag.Length;
                 int cutEnd = ctag.IndexOf(endTag);
 
-                while (cutEnd > 0)
+                while (cutEnd > 0 && cutStart >= startTag.Length)
                 {
                     string innerString = ctag.Substring(cutStart, cutEnd - cutStart);
                     ctag = ctag.Replace(startTag + innerString + endTag, "");

@@ -145,9 +145,9 @@ namespace RealTimeServer
 
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    WriteErrorLog("StartWinClusterRealTimeServer Initialization : " + ex.Message, "", m_LogFolderpath);
                 }
 
                 ObjSQLiteHelper.BeginTransaction();
@@ -840,6 +840,7 @@ namespace RealTimeServer
 
 
                     ////////////////////////////////// INSERT INTO FAILEDTABLE //////////////////////////
+                    m_FailedDataTable.Merge(m_TempFailedDataTable);
                     m_TempFailedDataTable = m_FailedDataTable.Copy();
                     m_FailedDataTable.Clear();
 

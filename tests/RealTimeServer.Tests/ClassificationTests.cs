@@ -59,7 +59,7 @@ namespace RealTimeServer.Tests
         {
             int[] counts = new int[regex.Count + strings.Count + caseStrings.Count];
             ErrorDetail error = new ErrorDetail();
-            new RealTimeClassification().ClassifyinChunks(content, "", regex, strings, caseStrings, ref counts, ref error);
+            Assert.True(new RealTimeClassification().ClassifyinChunks(content, "", regex, strings, caseStrings, ref counts, ref error));
             Assert.True(error.bIsSuccess, error.strErrorMessage);
             return counts;
         }
@@ -134,6 +134,7 @@ namespace RealTimeServer.Tests
             List<Pattern> strings = Strings(), caseStrings = CaseStrings();
             strings[0].supportEvidence = caseStrings[0].supportEvidence = card[0].supportEvidence;
             Assert.Equal(new[] { 0, 0 }, Counts("project falcon ACME " + new string('x', 40) + " visa", None, strings, caseStrings));
+            Assert.Equal(new[] { 1, 1 }, Counts(string.Concat(Enumerable.Repeat("&#039;", 10)) + "project falcon ACME visa", None, strings, caseStrings));
         }
 
         [Fact]

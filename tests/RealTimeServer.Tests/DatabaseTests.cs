@@ -102,7 +102,10 @@ namespace RealTimeServer.Tests
         public void ResultsReachTheLogTableOrTheSensitiveTable()
         {
             string folder = Priv.NewFolder();
-            m_Sql.Query("FsaC", "INSERT INTO tblSysazoReportLogs (Num, EVENT_INFO) VALUES (5, N'CR')");
+            m_Sql.Query("FsaC", "INSERT INTO tblSysazoReportLogs (Num, EVENT_INFO) VALUES (5, N'CR'), (9, N'CR')");
+            // Results that an earlier update left in the cache, its last line cut short.
+            Directory.CreateDirectory(Path.Combine(folder, "cache"));
+            File.WriteAllText(Path.Combine(folder, "cache", "earlier.rtc"), "9<LEP_RTC_SEP>ACME<LEP_RTC_SEP>2<LEP_RTC_SEP>Low" + Environment.NewLine + "8<LEP_RTC_SEP>US S");
             m_Sql.Query("FsaD", "ALTER TABLE tblSysazoReportLogs DROP COLUMN ContentStream; ALTER TABLE tblSysazoReportLogs DROP COLUMN RiskLevelStream; INSERT INTO SysazoSensitiveDataInformation (Record_id) VALUES (6)");
             // A failed update keeps the results in the cache folder, for the next update.
             m_Sql.Query("FsaE", "ALTER TABLE tblSysazoReportLogs DROP COLUMN ContentStream; DROP TABLE SysazoSensitiveDataInformation");
@@ -117,9 +120,10 @@ namespace RealTimeServer.Tests
                 Classify(classifier, database == "FsaC" ? 5 : database == "FsaD" ? 6 : 7, Documents.Write(folder, database + ".txt", "SSN 123-45-6789"));
             }
 
-            DataTable log = m_Sql.Query("FsaC", "SELECT ContentStream, RiskLevelStream FROM tblSysazoReportLogs WHERE Num = 5");
+            DataTable log = m_Sql.Query("FsaC", "SELECT ContentStream, RiskLevelStream FROM tblSysazoReportLogs WHERE Num IN (5, 9) ORDER BY Num");
             Assert.Equal("US SSN", log.Rows[0]["ContentStream"]);
             Assert.Equal("5", log.Rows[0]["RiskLevelStream"]);
+            Assert.Equal("ACME", log.Rows[1]["ContentStream"]);
             DataTable sensitive = m_Sql.Query("FsaD", "SELECT ContentStream, RiskLevelStream FROM SysazoSensitiveDataInformation WHERE Record_id = 6");
             Assert.Equal("US SSN", sensitive.Rows[0]["ContentStream"]);
             Assert.Equal("5", sensitive.Rows[0]["RiskLevelStream"]);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using DataAccessLayer;
 using Xunit;
 using XMLManager;
@@ -31,6 +33,10 @@ namespace RealTimeServer.Tests
             Assert.Equal("<ps><p><n>US SSN</n><rl>5</rl><c>2</c><cn>Low</cn><mv>1</mv><t>PII</t></p></ps>", tag);
             Assert.Equal("US SSN", content);
             Assert.Equal("<crm><cps><t>PII</t></cps><rlt>10</rlt><mvt>2</mvt><count>2</count></crm>", combined);
+            // A closing template tag without its opening tag is left as it is.
+            Thread removal = new Thread(() => Priv.Call(classifier, "removeTempTag", "<ps><p><n>US SSN</n></p>x</t>")) { IsBackground = true };
+            removal.Start();
+            Assert.True(removal.Join(10000));
         }
 
         [Fact]
@@ -58,22 +64,25 @@ namespace RealTimeServer.Tests
             RealTimeClassification classifier = new RealTimeClassification();
             SQLiteHelper store = Priv.Get<SQLiteHelper>(classifier, "ObjSQLiteHelper");
             ErrorDetail error = new ErrorDetail();
-            store.CreateDataBase(folder, "Finance", ref error);
-            store.BeginTransaction();
             Priv.Call(classifier, "CreateColumnInFailedDataTable");
+            // Neither the central database nor the store takes the rows at first: they wait for the next try.
+            object[] flags = { false, false };
 
             Priv.Call(classifier, "InsertRowInDataTable", "RTC", "agent1", @"\\srv\rtc\a.bin", "Index was outside the bounds of the array.", DateTime.Now, "", "srv", 7, 0, 0, "", "");
             Priv.Call(classifier, "InsertRowInDataTable", "RTC", "agent1", @"\\srv\rtc\a.bin", "Index was outside the bounds of the array.", DateTime.Now, "", "srv", 7, 0, 0, "", "");
+            Priv.Call(classifier, "InsertFailedData", flags);
             Priv.Call(classifier, "InsertRowInDataTable", "RTC", "agent1", @"\\srv\rtc\it's.zip", "End of Central Directory record could not be found.", DateTime.Now, "", "srv", 7, 0, 0, "", "");
-            Assert.True((bool)Priv.Call(classifier, "InsertRowInSQLite", Priv.Get<DataTable>(classifier, "m_FailedDataTable")));
+            Priv.Call(classifier, "InsertFailedData", flags);
+            store.CreateDataBase(folder, "Finance", ref error);
+            store.BeginTransaction();
+            Priv.Call(classifier, "InsertFailedData", flags);
 
             DataTable rows = new DataTable();
             using (SQLiteDataReader reader = store.GetDataFromSQLite("tblErrorInfo", 0, 1000, "limit"))
                 rows.Load(reader);
             Assert.True(error.bIsSuccess);
-            Assert.Equal(2, rows.Rows.Count);
-            Assert.Equal(@"\\srv\rtc\it's.zip", rows.Rows[1]["FilePath"]);
-            Assert.Equal("File cannot be processed.", rows.Rows[1]["ErrorMessage"]);
+            Assert.Equal(new[] { @"\\srv\rtc\a.bin", @"\\srv\rtc\it's.zip" }, rows.Rows.Cast<DataRow>().Select(row => (string)row["FilePath"]).OrderBy(path => path));
+            Assert.Equal("File cannot be processed.", rows.Select("FilePath LIKE '%.zip'").Single()["ErrorMessage"]);
             store.CloseConnection();
         }
     }
