@@ -53,11 +53,11 @@ namespace DataAccessLayer
             {
                 if (m_Transaction != null)
                     m_Transaction.Commit();
+                m_Transaction = null;
             }
             catch (Exception)
             {
             }
-            m_Transaction = null;
         }
 
         public bool InsertIntoDb(string TableName, string FieldValues)
@@ -92,6 +92,7 @@ namespace DataAccessLayer
             {
                 m_Connection.Close();
                 m_Connection = null;
+                m_Transaction = null;
             }
         }
     }

@@ -141,7 +141,7 @@ namespace RealTimeServer
                 {
                     DirectoryInfo dirInfo = new DirectoryInfo(m_CacheFolderPath);
                     FileInfo[] files = dirInfo.GetFiles("*.rtc");
-                    List<System.IO.FileInfo> filesSorted = files.OrderBy(file => file.CreationTime.DayOfYear).ThenBy(file => file.CreationTime.TimeOfDay).ToList();
+                    List<System.IO.FileInfo> filesSorted = files.OrderBy(file => file.CreationTime).ToList();
                     foreach (System.IO.FileInfo file in filesSorted)
                     {
                         string str = File.ReadAllText(file.FullName);

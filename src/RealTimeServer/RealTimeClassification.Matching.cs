@@ -284,7 +284,7 @@ namespace RealTimeServer
                     }
                     else
                     {
-                        if (Regex.IsMatch(FileExtention, IWildcard[iWildCardCount], RegexOptions.IgnoreCase))
+                        if (Regex.IsMatch(FileExtention, Regex.Escape(IWildcard[iWildCardCount]), RegexOptions.IgnoreCase))
                         {
                             return true;
                         }
@@ -602,7 +602,7 @@ namespace RealTimeServer
         #region SQLITE INTERACTIVE METHOD TO INSERT DATA IN DATATABLE
         private bool CreateColumnInFailedDataTable()
         {
-            bool bIsSuccess = true;
+            bool bIsSuccess = false;
             try
             {
                 m_FailedDataTable.TableName = "tblErrorInfo";
